@@ -1,0 +1,407 @@
+using System;
+using XSharp;
+using XSharp.Internal;
+using XSharp.RDD.Enums;
+using static XSharp.RT.Functions;
+
+namespace solreTor.bServer
+{
+	public partial class bArrayServer : VO.DataServer
+	{
+		private const int InfoUserHandle = 21;
+		private const int InfoOrderFlag = 22;
+		private const int InfoConditionEmpty = 23;
+		private const int InfoFilterOff = 43;
+		private const int InfoOrderCount = 44;
+		private const int InfoCachedKeyCount = 48;
+
+		private const int NotifyIntentToMove = 2;
+		private const int NotifyFileChange = 10;
+
+		#region Methodes
+		[ClipperCallingConvention(new string[] { "iInfoType", "uReserved", "iOrderNo", "uValueNew" })]
+		public virtual __Usual OrderInfo(params __Usual[] args)
+		{
+			int pCount = args == null ? 0 : args.Length;
+			__Usual iInfoType = pCount < 1 ? __Usual._NIL : args[0];
+			__Usual iOrderNo = pCount < 3 ? __Usual._NIL : args[2];
+			__Usual uValueNew = pCount < 4 ? __Usual._NIL : args[3];
+			__Usual uRetVal = __Usual._NIL;
+			__Usual uError;
+			__Usual uErrorValue;
+			try
+			{
+				if (Empty(iOrderNo))
+				{
+					iOrderNo = this.iOrderNo;
+				}
+				lErrorFlag = false;
+
+				uError = ErrorBlock(new BreakErrorBlock());
+				try
+				{
+					if (iInfoType == InfoOrderCount)
+					{
+						uRetVal = iOrderCount;
+					}
+					else if (iInfoType == (int)DbOrder_Info.DBOI_NUMBER)		// Return order number of current tag
+					{
+						uRetVal = this.iOrderNo;
+					}
+					else if (iInfoType == (int)DbOrder_Info.DBOI_KEYCOUNT)
+					{
+						if (!Between(iOrderNo, 1, iOrderCount))
+						{
+							uRetVal = iLastRec;
+						}
+						else
+						{
+							// Old Version without filter support
+							if (oSelection == null)
+							{
+								if (IsNil(auOrder[(int)this.iOrderNo - 1, 9]) && IsNil(auOrder[(int)this.iOrderNo - 1, 10]))
+								{
+									uRetVal = auOrder[(int)iOrderNo - 1, 6];
+								}
+								else
+								{
+									uRetVal = 0;
+
+									__Usual cRecBackUp = RecordSave();
+
+									__GoTop();
+
+									if (!EoF)
+									{
+										int _nMin = (int)OrderInfo((int)DbOrder_Info.DBOI_POSITION, __Usual._NIL, 0);
+
+										__GoBottom();
+
+										int _nMax = (int)OrderInfo((int)DbOrder_Info.DBOI_POSITION, __Usual._NIL, 0);
+
+										if (_nMin <= _nMax)
+										{
+											uRetVal = Max(0, _nMax - _nMin + 1);
+										}
+									}
+
+									RecordRestore(cRecBackUp);
+								}
+							}
+							// New version with filter support
+							else
+							{
+								uRetVal = 0;
+
+								__Usual cRecBackUp = RecordSave();
+
+								if (__Seek(oSelection.SelectionValue, true))
+								{
+									int nMin = (int)OrderInfo((int)DbOrder_Info.DBOI_POSITION, __Usual._NIL, 0);
+
+									__Seek(oSelection.SelectionValue, false, true);
+
+									int nMax = (int)OrderInfo((int)DbOrder_Info.DBOI_POSITION, __Usual._NIL, 0);
+
+									if (nMin <= nMax)
+									{
+										uRetVal = Max(0, nMax - nMin + 1);
+									}
+								}
+								RecordRestore(cRecBackUp);
+							}
+						}
+					}
+					else if (iInfoType == InfoCachedKeyCount)
+					{
+						if (!Between(iOrderNo, 1, iOrderCount))
+						{
+							uRetVal = iLastRec;
+						}
+						else
+						{
+							uRetVal = auOrder[(int)iOrderNo - 1, 6];
+						}
+					}
+					else if (iInfoType == (int)DbOrder_Info.DBOI_POSITION)
+					{
+						if (!Between(iOrderNo, 1, iOrderCount))
+						{
+							uRetVal = iRecNo;
+						}
+						else
+						{
+							if (iOrderNo == this.iOrderNo)
+							{
+								uRetVal = auOrder[(int)iOrderNo - 1, 5];
+							}
+							else
+							{
+								uRetVal = OrderKeyNoToRecord(iOrderNo, iRecNo);
+							}
+
+							if (IsNumeric(uValueNew) && iOrderNo == this.iOrderNo)
+							{
+								OrderKeyGoTo(uValueNew);
+							}
+						}
+					}
+					else if (iInfoType == (int)DbOrder_Info.DBOI_RECNO)
+					{
+						uRetVal = iRecNo;
+					}
+					else if (iInfoType == (int)DbOrder_Info.DBOI_EXPRESSION)
+					{
+						if (!Between(iOrderNo, 1, iOrderCount))
+						{
+							uRetVal = "";
+						}
+						else
+						{
+							uRetVal = auOrder[(int)iOrderNo - 1, 0];
+						}
+					}
+					else if (iInfoType == InfoConditionEmpty)
+					{
+						if (!Between(iOrderNo, 1, iOrderCount))
+						{
+							uRetVal = false;
+						}
+						else
+						{
+							uRetVal = Empty(auOrder[(int)iOrderNo - 1, 3]);
+						}
+					}
+					else if (iInfoType == (int)DbOrder_Info.DBOI_CONDITION)
+					{
+						if (!Between(iOrderNo, 1, iOrderCount))
+						{
+							uRetVal = "";
+						}
+						else
+						{
+							uRetVal = auOrder[(int)iOrderNo - 1, 2];
+						}
+					}
+					else if (iInfoType == InfoOrderFlag)
+					{
+						if (!Between(iOrderNo, 1, iOrderCount))
+						{
+							uRetVal = false;
+						}
+						else
+						{
+							uRetVal = auOrder[(int)iOrderNo - 1, 4];
+						}
+					}
+					else if (iInfoType == (int)DbOrder_Info.DBOI_KEYTYPE)
+					{
+						uRetVal = "U";
+						if (Between(iOrderNo, 1, iOrderCount))
+						{
+							uRetVal = ValType(XSharp.RT.Functions.Eval(auOrder[(int)iOrderNo - 1, 1], new __Usual(this)));
+						}
+					}
+					else if (iInfoType == (int)DbOrder_Info.DBOI_KEYSIZE)
+					{
+						uRetVal = 0;
+						if (Between(iOrderNo, 1, iOrderCount))
+						{
+							__Usual uKey = XSharp.RT.Functions.Eval(auOrder[(int)iOrderNo - 1, 1], new __Usual(this));
+							if (IsString(uKey))
+							{
+								uRetVal = (uint)(((string)uKey)?.Length ?? 0);
+							}
+							else if (IsDate(uKey))
+							{
+								uRetVal = 8;
+							}
+							else if (IsLogic(uKey))
+							{
+								uRetVal = 1;
+							}
+							else if (IsNumeric(uKey))
+							{
+								uRetVal = (uint)(Str(uKey)?.Length ?? 0);
+							}
+						}
+					}
+					else if (iInfoType == (int)DbOrder_Info.DBOI_KEYDEC)
+					{
+						uRetVal = 0;
+						if (Between(iOrderNo, 1, iOrderCount))
+						{
+							__Usual uKey = XSharp.RT.Functions.Eval(auOrder[(int)iOrderNo - 1, 1], new __Usual(this));
+							if (IsNumeric(uKey))
+							{
+								uKey = Str(uKey);
+								uint nDecimalPos = XSharp.Core.Functions.RAt(XSharp.Core.Functions.Chr(XSharp.Core.Functions.SetDecimalSep()), (string)uKey);
+								if (nDecimalPos != 0)
+								{
+									uRetVal = (uint)(((string)uKey)?.Length ?? 0) - nDecimalPos;
+								}
+							}
+						}
+					}
+					else if (iInfoType == (int)DbOrder_Info.DBOI_KEYVAL)			// Get Key Value
+					{
+						if (Between(iOrderNo, 1, iOrderCount))
+						{
+							uRetVal = XSharp.RT.Functions.Eval(auOrder[(int)iOrderNo - 1, 1], new __Usual(this));
+						}
+					}
+					else if (iInfoType == (int)DbOrder_Info.DBOI_NAME)
+					{
+						uRetVal = "";
+						if (Between(iOrderNo, 1, iOrderCount))
+						{
+							uRetVal = auOrder[(int)iOrderNo - 1, 8];
+
+							if (IsString(uValueNew))
+							{
+								auOrder[(int)iOrderNo - 1, 8] = uValueNew;
+							}
+						}
+					}
+					else if (iInfoType == (int)DbOrder_Info.DBOI_SCOPETOP)
+					{
+						if (Between(iOrderNo, 1, iOrderCount))
+						{
+							uRetVal = auOrder[(int)iOrderNo - 1, 9];
+
+							if (pCount >= 4)
+							{
+								if (Notify(NotifyIntentToMove))
+								{
+									Commit();
+									auOrder[(int)iOrderNo - 1, 9] = uValueNew;
+									SuspendNotification();
+									__GoTop();
+									ResetNotification();
+									Notify(NotifyFileChange);
+								}
+							}
+						}
+					}
+					else if (iInfoType == (int)DbOrder_Info.DBOI_SCOPETOPCLEAR)
+					{
+						uRetVal = OrderInfo((int)DbOrder_Info.DBOI_SCOPETOP, __Usual._NIL, __Usual._NIL, __Usual._NIL);
+					}
+					else if (iInfoType == (int)DbOrder_Info.DBOI_SCOPEBOTTOM)
+					{
+						if (Between(iOrderNo, 1, iOrderCount))
+						{
+							uRetVal = auOrder[(int)iOrderNo - 1, 10];
+
+							if (pCount >= 4)
+							{
+								if (Notify(NotifyIntentToMove))
+								{
+									Commit();
+									auOrder[(int)iOrderNo - 1, 10] = uValueNew;
+									SuspendNotification();
+									__GoTop();
+									ResetNotification();
+									Notify(NotifyFileChange);
+								}
+							}
+						}
+					}
+					else if (iInfoType == (int)DbOrder_Info.DBOI_SCOPEBOTTOMCLEAR)
+					{
+						uRetVal = OrderInfo((int)DbOrder_Info.DBOI_SCOPEBOTTOM, __Usual._NIL, __Usual._NIL, __Usual._NIL);
+					}
+					else if (iInfoType == (int)DbOrder_Info.DBOI_CUSTOM)
+					{
+						uRetVal = false;
+					}
+					else if (iInfoType == InfoUserHandle)
+					{
+						uRetVal = (__Usual)IntPtr.Zero;
+					}
+					else if (iInfoType == (int)DbOrder_Info.DBOI_FULLPATH)
+					{
+						uRetVal = "";
+					}
+					else if (iInfoType == (int)DbOrder_Info.DBOI_HPLOCKING)
+					{
+						uRetVal = false;
+					}
+					else if (iInfoType == (int)DbOrder_Info.DBOI_BAGEXT)
+					{
+						uRetVal = "";
+					}
+					else if (iInfoType == (int)DbOrder_Info.DBOI_BAGNAME)
+					{
+						uRetVal = "";
+					}
+					else if (iInfoType == (int)DbOrder_Info.DBOI_LOCKOFFSET)
+					{
+						uRetVal = 0;
+					}
+					else if (iInfoType == (int)DbOrder_Info.DBOI_SETCODEBLOCK)
+					{
+						if (!Between(iOrderNo, 1, iOrderCount))
+						{
+							uRetVal = new __Usual((object)null);
+						}
+						else
+						{
+							uRetVal = auOrder[(int)iOrderNo - 1, 1];
+						}
+					}
+					else if (iInfoType == InfoFilterOff)
+					{
+						uRetVal = false;
+					}
+
+					ErrorBlock((Codeblock)__Usual.ToObject(uError));
+				}
+				catch (Exception exc)
+				{
+					if (exc is WrappedException)
+					{
+						uErrorValue = new __Usual(((WrappedException)exc).Value);
+					}
+					else if (exc is XSharp.Error)
+					{
+						uErrorValue = new __Usual((object)exc);
+					}
+					else if (exc != null)
+					{
+						uErrorValue = new __Usual((object)XSharp.Error.WrapRawException(exc));
+					}
+					else
+					{
+						uErrorValue = new __Usual((object)exc);
+					}
+					ErrorBlock((Codeblock)__Usual.ToObject(uError));
+					__CreateErrorInfo(uErrorValue);
+					Error(uErrorValue, new __Symbol("ORDERINFO"));
+				}
+			}
+			finally
+			{
+				if (pCount >= 3)
+				{
+					args[2] = iOrderNo;
+				}
+			}
+
+			return uRetVal;
+		}
+		#endregion
+
+		private sealed class BreakErrorBlock : Codeblock
+		{
+			public BreakErrorBlock() : base(1)
+			{
+			}
+
+			public override __Usual Eval(params __Usual[] args)
+			{
+				throw new WrappedException(args != null && args.Length > 0 ? args[0] : __Usual._NIL);
+			}
+		}
+	}
+}
