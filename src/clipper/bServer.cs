@@ -204,7 +204,7 @@ namespace solreTor.bServer
                     }
                     else if (valType == "O")
                     {
-                        value = ((XSharp.__Usual)((object)null));
+                        value = new XSharp.__Usual((object)null);
                     }
                 }
                 if (this.iDataFormat == 1 && valType == "C" && XSharp.RT.Functions.IsString(value))

@@ -15,7 +15,6 @@ namespace solreTor.bServer
 		private const int InfoOrderCount = 44;
 		private const int InfoCachedKeyCount = 48;
 
-		private const int NotifyIntentToMove = 2;
 		private const int NotifyFileChange = 10;
 
 		#region Methodes

@@ -400,7 +400,7 @@ namespace solreTor.bServer
 					{
 						if (iRecNo > iLastRec)
 						{
-							iRecNo = iLastRec;
+							iRecNo = iLastRec + 1;
 							AtEof = true;
 						}
 					}

@@ -150,7 +150,7 @@ namespace solreTor.bServer
                 {
                     errorObject = oErrorInfo;
                 }
-                return errorObject;
+                return new __Usual(errorObject);
             }
         }
 
@@ -385,7 +385,7 @@ namespace solreTor.bServer
                     iStartRecord = (uint)RecNo;
                 }
                 lErrorFlag = false;
-                oldError = ErrorBlock((Codeblock)new CodeBlock(new Callback<__Usual, __Usual>(CallbackCache.Instance.HandleErrorBreak1), "{|oError| _Break(oError)}"));
+                oldError = ErrorBlock((Codeblock)new CodeBlock(new ValueMapper<__Usual, __Usual>(oError => _Break(oError)), "{|oError| _Break(oError)}"));
                 try
                 {
                     try

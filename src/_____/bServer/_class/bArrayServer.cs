@@ -367,7 +367,7 @@ namespace solreTor.bServer
 
 									while (iField <= uFieldCount)
 									{
-										Rt.__InternalSend(new __Usual(oServer), "FieldPut", new __Usual[] { aServerFields[(int)iField - 1, 0], uFields[(int)iField - 1] });
+										Rt.__InternalSend(new __Usual(oServer), "FieldPut", new __Usual[] { FieldSym(aServerFields[(int)iField - 1, 0]), uFields[(int)iField - 1] });
 
 										iField += 1;
 									}
