@@ -394,8 +394,8 @@ namespace solreTor.bServer
                                 }
                                 else if (iOrderNo != 0)
                                 {
-                                    auOrder[(int)iOrderNo - 1, 5] = auOrder[(int)iOrderNo - 1, 5] + 1;
-                                    if (__Usual.__InexactEquals(auOrder[(int)iOrderNo - 1, 5], 0))
+                                    auOrder[(int)iOrderNo - 1, 5] = auOrder[(int)iOrderNo - 1, 6] + 1;
+                                    if (__Usual.__InexactEquals(auOrder[(int)iOrderNo - 1, 6], 0))
                                     {
                                         AtBof = true;
                                     }

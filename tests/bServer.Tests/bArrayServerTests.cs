@@ -239,6 +239,36 @@ namespace bServer.Tests
 		private static __Usual NIL => __Usual._NIL;
 
 		[Fact]
+		public void KeyCountAnswersForTheRequestedOrder()
+		{
+			bArrayServer oServer = Data.Customers();
+			oServer.CreateOrder("Server:LASTNAME");
+			oServer.CreateOrder("Server:CUSTNO");
+			oServer.SetOrder(0);
+			Assert.Equal(4, (int)oServer.OrderInfo(26, NIL, 1));
+			oServer.SetOrder(1);
+			oServer.OrderTopScope = "B";
+			Assert.Equal(3, (int)oServer.OrderInfo(26));
+			Assert.Equal(4, (int)oServer.OrderInfo(26, NIL, 2));
+		}
+
+		[Fact]
+		public void SeekLastSkipsHiddenKeysAndANewOrderKeepsEof()
+		{
+			bArrayServer oServer = Data.Customers();
+			oServer.CreateOrder("Server:CITY");
+			oServer.DeletedScope = 1;
+			oServer.GoTo(3);
+			oServer.Delete();
+			Assert.True((bool)oServer.Seek("Berlin", false, true));
+			Assert.Equal(1, (int)oServer.RecNo);
+			oServer.GoBottom();
+			oServer.Skip(1);
+			oServer.CreateOrder("Server:CUSTNO");
+			Assert.True((bool)oServer.EoF);
+		}
+
+		[Fact]
 		public void ScopesLimitNavigationAndSeek()
 		{
 			bArrayServer oServer = Data.Customers();
@@ -330,6 +360,7 @@ namespace bServer.Tests
 			Assert.True((bool)oChild.BoF);
 			Assert.False((bool)oChild.Seek(10));
 			Assert.True((bool)oChild.EoF);
+			Assert.Equal(5, (int)oChild.OrderInfo(3));
 
 			oServer.Skip(1);
 			Assert.Equal(new List<string> { "B" }, Items(oChild));
@@ -482,6 +513,7 @@ namespace bServer.Tests
 		public void FunctionsStepKeysAndSeekInAWorkArea()
 		{
 			Assert.Equal("Brown", (string)solreTor_bServer.Functions.bValueIncrease("Browm"));
+			Assert.Equal("C", (string)solreTor_bServer.Functions.bValueIncrease("B\u00ff"));
 			Assert.Equal("Browl", (string)solreTor_bServer.Functions.bValueDecrease("Browm"));
 			Assert.Equal(11, (int)solreTor_bServer.Functions.bValueIncrease(10));
 			Assert.Equal(new __Date(2000, 1, 1), (__Date)solreTor_bServer.Functions.bValueIncrease(new __Date(1999, 12, 31)));

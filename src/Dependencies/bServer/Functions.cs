@@ -448,7 +448,7 @@ namespace solreTor_bServer
 						}
 						else
 						{
-							o = Left((string)o, checked(dwPos - 1)) + Chr((uint)baWithAsciiOrder[checked(nPos + 1) - 1]) + SubStr2((string)o, checked(dwPos + 1));
+							o = Left((string)o, checked(dwPos - 1)) + Chr((uint)baWithAsciiOrder[checked(nPos + 1) - 1]);
 						}
 					}
 				}

@@ -58,7 +58,7 @@ namespace solreTor.bServer
 							// Old Version without filter support
 							if (oSelection == null)
 							{
-								if (IsNil(auOrder[(int)this.iOrderNo - 1, 9]) && IsNil(auOrder[(int)this.iOrderNo - 1, 10]))
+								if (IsNil(auOrder[(int)iOrderNo - 1, 9]) && IsNil(auOrder[(int)iOrderNo - 1, 10]))
 								{
 									uRetVal = auOrder[(int)iOrderNo - 1, 6];
 								}

@@ -20,6 +20,8 @@ namespace solreTor.bServer
         protected object oErrorInfo;
         protected __Array auProperty;
 
+        public bVirtualServer() { aoDataSource = new __Array(); auFieldInfo = new __Array(); auProperty = new __Array(); rRecNo = -1d; }
+
         public override __Usual BoF
         {
             get
@@ -999,6 +1001,8 @@ namespace solreTor.bServer
                         aFieldInfo[8] = new __Usual(oDataSource);
                         RT.AAdd(auFieldInfo, aFieldInfo);
                         iFieldCount += 1u;
+                        RT.AAdd(aDataFields, new __Usual(oField));
+                        wFieldCount += 1u;
                     }
                 }
                 DataSourceInitRecordFactor();

@@ -235,7 +235,7 @@ namespace solreTor.bServer
 				{
 					GoTop();
 				}
-				else if (iRecNo > (iLastRec + 1))
+				else if (iRecNo > iLastRec)
 				{
 					AtEof = true;
 				}

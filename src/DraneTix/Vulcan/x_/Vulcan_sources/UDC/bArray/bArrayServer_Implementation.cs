@@ -152,6 +152,7 @@ namespace solreTor.bServer {
 							if (XSharp.RT.Functions.Empty(uFilter) || (bool)XSharp.RT.Functions.Eval(uFilter, new __Usual(this), auFilterArg[0], auFilterArg[1], auFilterArg[2], auFilterArg[3], auFilterArg[4])) {		// Filter
 								if (__Usual.__InexactEquals(uRecordValue, uValue)) {
 									lFound = true;
+									iOldRecNo = iRecNo;
 									if (!(bool)uLast || i == iOrderLast) {
 										break;
 									}
@@ -173,10 +174,9 @@ namespace solreTor.bServer {
 							}
 						}
 					}
-					iOldRecNo = iRecNo;
 				}
 				if (i > iOrderLast) {  // not found
-					iRecNo = (int)iLastRec + 1;
+					iRecNo = (bool)uLast && lFound ? iOldRecNo : (int)iLastRec + 1;
 				}
 				auOrder[(int)iOrderNo - 1, 5] = OrderKeyNoToRecord(iOrderNo, iRecNo);
 				if (auOrder[(int)iOrderNo - 1, 5] == 0) {							// Eof, _BOF
