@@ -87,7 +87,7 @@ namespace solreTor.bServer
 
 				lErrorFlag = false;
 
-				oErrorBlock = Rt.ErrorBlock(new UsualBlock(oError => throw new WrappedException(__Usual.ToObject(oError)), "{|oError| _Break(oError)}"));
+				oErrorBlock = Rt.ErrorBlock(new CodeBlock(oError => throw new WrappedException(__Usual.ToObject(oError)), "{|oError| _Break(oError)}"));
 
 				try
 				{
@@ -111,7 +111,7 @@ namespace solreTor.bServer
 						auFieldID = Rt.ArrayCreate((uint)FCount);
 
 						iField = 0;
-						Rt.AEvalA((__Array)__Usual.ToObject(auFieldID), new UsualBlock(x => { iField += 1; return iField; }, "{|x| iField += 1, iField}"));
+						Rt.AEvalA((__Array)__Usual.ToObject(auFieldID), new CodeBlock(x => { iField += 1; return iField; }, "{|x| iField += 1, iField}"));
 					}
 
 					aServerFields = new __Array(new __Usual[0]);
