@@ -112,7 +112,7 @@ namespace XSharp
         public override int GetHashCode() => Value.GetHashCode();
 
         private static int Dec(__Float a, __Float b) => Math.Max(a.Decimals, b.Decimals);
-        public static explicit operator __Float(int v) => new __Float(v);
+        public static explicit operator __Float(int v) => new __Float(v, -1, 0);
         public static explicit operator __Float(double v) => new __Float(v);
         public static explicit operator double(__Float f) => f.Value;
         public static __Float operator +(__Float a, __Float b) => new __Float(a.Value + b.Value, -1, Dec(a, b));

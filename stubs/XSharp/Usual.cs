@@ -199,7 +199,7 @@ namespace XSharp
         public static explicit operator double(__Usual u) => u.ToDouble();
 
         public static explicit operator __Float(__Usual u) =>
-            u._type == __UsualType.Float ? (__Float)u._value : new __Float(u.ToDouble());
+            u._type == __UsualType.Float ? (__Float)u._value : new __Float(u.ToDouble(), -1, u._type == __UsualType.Long ? 0 : -1);
 
         public static explicit operator string(__Usual u)
         {

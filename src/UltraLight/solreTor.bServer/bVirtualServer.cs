@@ -179,7 +179,7 @@ namespace solreTor.bServer
             get
             {
                 int iRecCount = 0;
-                if (iDataSourceCount > 1u)
+                if (iDataSourceCount != 0u)
                 {
                     // When the DataServer contains more than one DataSource, than the record count is
                     // computed by using the fully qualified one-to-one and all one-to-many parent
@@ -400,7 +400,7 @@ namespace solreTor.bServer
                                     nAction = 1;
                                 }
                             }
-                            __DSSynchronize(iDataSource, 2u);
+                            __DSSynchronize(iDataSource, nAction == 3 ? 1u : 2u);
                         }
                         else if ((oDataSource.Options & 2u) != 0u)
                         {
@@ -723,6 +723,8 @@ namespace solreTor.bServer
                                 }
                             }
                         }
+                        uParent = oDataSource.Info(-2);
+                        lInvalid = oDataSource.Flags != 0u;
                     }
                 }
             }
