@@ -455,7 +455,7 @@ namespace solreTor.bServer
                     ResetNotification();
                     if (lRetOk)
                     {
-                        Notify(3, x);
+                        Notify(3, IsNil(uRecords) ? 1 : (int)uRecords);
                     }
                 }
             }

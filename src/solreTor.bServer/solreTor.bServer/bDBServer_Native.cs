@@ -230,7 +230,7 @@ namespace solreTor.bServer
 												}
 												else
 												{
-													auRecordFilterOrder[new int[] { iOrder - 1, (int)dwAt - 1, 0 }] = RT.DbOrderInfo(38, __Usual._NIL, iOrder);		// KeyVal()
+													auRecordFilterOrder[new int[] { iOrder - 1, (int)dwAt - 1, 1 }] = RT.DbOrderInfo(38, __Usual._NIL, iOrder);		// KeyVal()
 													if (RT.Empty(RT.DbOrderInfo(22, __Usual._NIL, iOrder)))
 													{
 														aField = (__Array)auRecordFilterOrder[iOrder - 1];

@@ -303,7 +303,7 @@ namespace solreTor.bServer
                         __Usual luKeyValue = RT.OrdKeyVal();
                         if (!RT.IsNil(luKeyValue))
                         {
-                            if (i == 1u)
+                            if (liCount == 0u)
                             {
                                 n = 1u;
                             }
@@ -311,10 +311,10 @@ namespace solreTor.bServer
                             {
                                 n = RT.AScan((__Array)__Usual.ToObject(auRecordFilterOrder[(int)liOrder - 1]),
                                     new __Usual((object)new CodeBlock(new ValueMapper<__Usual, __Usual>(uKey => ((__Array)__Usual.ToObject(uKey))[1] > luKeyValue), "{|uKey| uKey[2]>uValue}")),
-                                    (__Usual)1, (__Usual)(i - 1u));
+                                    (__Usual)1, (__Usual)liCount);
                                 if (n == 0u)
                                 {
-                                    n = i;
+                                    n = liCount + 1u;
                                 }
                                 else
                                 {
@@ -340,7 +340,7 @@ namespace solreTor.bServer
                         __Usual luKeyValue = RT.OrdKeyVal();
                         if (!RT.IsNil(luKeyValue))
                         {
-                            if (i == 1u)
+                            if (liCount == 0u)
                             {
                                 n = 1u;
                             }
@@ -348,10 +348,10 @@ namespace solreTor.bServer
                             {
                                 n = RT.AScan((__Array)__Usual.ToObject(auRecordFilterOrder[(int)liOrder - 1]),
                                     new __Usual((object)new CodeBlock(new ValueMapper<__Usual, __Usual>(uKey => ((__Array)__Usual.ToObject(uKey))[1] < luKeyValue), "{|uKey| uKey[2]<uValue}")),
-                                    (__Usual)1, (__Usual)(i - 1u));
+                                    (__Usual)1, (__Usual)liCount);
                                 if (n == 0u)
                                 {
-                                    n = i;
+                                    n = liCount + 1u;
                                 }
                                 else
                                 {
