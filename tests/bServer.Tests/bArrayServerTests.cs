@@ -13,12 +13,14 @@ namespace bServer.Tests
 	public class Client
 	{
 		public List<int> Notifications = new List<int>();
+		public List<__Usual> Descriptions = new List<__Usual>();
 		public List<__Usual> Errors = new List<__Usual>();
 		public bool lRefuseMove;
 
 		public __Usual Notify(params __Usual[] args)
 		{
 			Notifications.Add((int)args[0]);
+			Descriptions.Add(args.Length > 1 ? args[1] : __Usual._NIL);
 			return !((int)args[0] == 2 && lRefuseMove);
 		}
 

@@ -16,19 +16,6 @@ namespace bServer.Tests
 		private readonly string cDir = Path.Combine(Path.GetTempPath(), "bdbserver-" + Guid.NewGuid().ToString("N"));
 		private readonly List<DataServer> aOpen = new List<DataServer>();
 
-		// records notifications {kind, description}; may refuse moves
-		public class Listener
-		{
-			public List<__Usual[]> aNotes = new List<__Usual[]>();
-			public bool lRefuse;
-
-			public __Usual Notify(params __Usual[] args)
-			{
-				aNotes.Add(args);
-				return !(lRefuse && (int)args[0] == 2);
-			}
-		}
-
 		// {|oServer, n| ...} moving two records per step
 		private sealed class SkipTwo : Codeblock
 		{
@@ -270,12 +257,12 @@ namespace bServer.Tests
 		public void SkipBlockDrivesSkip()
 		{
 			bDBServer oServer = Customers();
-			Listener oListener = new Listener();
+			Client oListener = new Client();
 			oServer.RegisterClient(oListener);
 			oServer.SkipBlock = new SkipTwo();
 			Assert.True((bool)oServer.Skip(2));
 			Assert.Equal(5, Rec(oServer));
-			Assert.Equal(2, (int)oListener.aNotes[oListener.aNotes.Count - 1][1]);
+			Assert.Equal(2, (int)oListener.Descriptions[oListener.Descriptions.Count - 1]);
 			Assert.True((bool)oServer.Skip(-1));
 			Assert.Equal(3, Rec(oServer));
 			oServer.Skip(-1);
@@ -441,7 +428,7 @@ namespace bServer.Tests
 		{
 			bDBServer oServer = Customers();
 			oServer.RecordFilterSet(Row(2, 4), DBRFM_INCLUDE);
-			Listener oListener = new Listener { lRefuse = true };
+			Client oListener = new Client { lRefuseMove = true };
 			oServer.RegisterClient(oListener);
 			Assert.False((bool)oServer.GoBottom());
 			Assert.False((bool)oServer.Skip(1));

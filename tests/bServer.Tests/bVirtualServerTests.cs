@@ -78,25 +78,6 @@ namespace bServer.Tests
 
     public class bVirtualServerTests
     {
-        public class Listener
-        {
-            public List<int> Notifications = new List<int>();
-            public List<XSharp.Error> Errors = new List<XSharp.Error>();
-            public bool lRefuse;
-
-            public __Usual Notify(params __Usual[] args)
-            {
-                Notifications.Add((int)args[0]);
-                return !(lRefuse && (int)args[0] == 2);
-            }
-
-            public __Usual Error(params __Usual[] args)
-            {
-                Errors.Add((XSharp.Error)__Usual.ToObject(args[0]));
-                return __Usual._NIL;
-            }
-        }
-
         // ---- one test per job ----
 
         [Fact]
@@ -232,11 +213,11 @@ namespace bServer.Tests
         public void MoveErrorsReachTheClientAndNotificationControlReachesTheSources()
         {
             bVirtualServer oServer = VData.Join(VData.RELATION_1_N);
-            Listener oClient = new Listener();
+            Client oClient = new Client();
             oServer.RegisterClient(oClient);
             oServer.DataSourceGet(2).Info(7, "Server:NoSuchMethod(uJoinKey)");
             Assert.False((bool)oServer.GoTop());
-            XSharp.Error oError = Assert.Single(oClient.Errors);
+            XSharp.Error oError = (XSharp.Error)__Usual.ToObject(Assert.Single(oClient.Errors));
             Assert.Equal("GOTOP", (string)oError.FuncSym);
 
             bVirtualServer oOther = VData.Join(VData.RELATION_1_N);
@@ -317,14 +298,14 @@ namespace bServer.Tests
         public void MovesNotifyTheClientsWhoMayRefuseThem()
         {
             bVirtualServer oServer = VData.Join(VData.RELATION_1_N);
-            Listener oClient = new Listener();
+            Client oClient = new Client();
             oServer.RegisterClient(oClient);
             oServer.GoBottom();
             oServer.Skip(-2);
             oServer.GoTop();
             oServer.GoTo(3003);
             Assert.Equal(new List<int> { 2, 4, 2, 3, 2, 5, 2, 3 }, oClient.Notifications);
-            oClient.lRefuse = true;
+            oClient.lRefuseMove = true;
             Assert.False((bool)oServer.Skip(-1));
             Assert.False((bool)oServer.GoTop());
             Assert.Equal("Carl/12", VData.Row(oServer));
