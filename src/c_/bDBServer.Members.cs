@@ -432,95 +432,43 @@ namespace solreTor.bServer
         }
 
         //{{{Moves handed over to the RecordFilter* twins======================
-        public override __Usual GoTop(params __Usual[] args)
+        public override __Usual GoTop(params __Usual[] args) =>
+            aiRecordFilter == null ? base.GoTop(args) : __RecordFilterMove(() => RecordFilterGoTop(false, true), 5);
+
+        public override __Usual GoBottom(params __Usual[] args) =>
+            aiRecordFilter == null ? base.GoBottom(args) : __RecordFilterMove(() => RecordFilterGoBottom(false, true), 4);
+
+        public override __Usual GoTo(params __Usual[] args) =>
+            aiRecordFilter == null ? base.GoTo(args) : __RecordFilterMove(() => RecordFilterGoTo(Arg(args, 0), false, true), 3);
+
+        public override __Usual Locate(params __Usual[] args) =>
+            aiRecordFilter == null ? base.Locate(args) : __RecordFilterMove(() => RecordFilterLocate(Arg(args, 0), Arg(args, 1), Arg(args, 2), false, true), 3);
+
+        public override __Usual ClearIndex(params __Usual[] args) =>
+            aiRecordFilter == null ? base.ClearIndex(args) : __RecordFilterMove(() => RecordFilterClearIndex(Arg(args, 0), Arg(args, 1), false, true), 10);
+
+        // Notify(2) may refuse the move; afterwards the clients hear kNotification
+        private __Usual __RecordFilterMove(ResultProducer<__Usual> oMove, int kNotification)
         {
             bool lOk = false;
-            if (aiRecordFilter == null)
-            {
-                return base.GoTop(args);
-            }
             lErrorFlag = false;
             if ((bool)Notify(2))
             {
-                lOk = (bool)RecordFilterGoTop(false, true);
-                Notify(5);
+                lOk = (bool)oMove();
+                Notify(kNotification);
             }
             return lOk;
         }
 
-        public override __Usual GoBottom(params __Usual[] args)
-        {
-            bool lOk = false;
-            if (aiRecordFilter == null)
-            {
-                return base.GoBottom(args);
-            }
-            lErrorFlag = false;
-            if ((bool)Notify(2))
-            {
-                lOk = (bool)RecordFilterGoBottom(false, true);
-                Notify(4);
-            }
-            return lOk;
-        }
-
-        public override __Usual GoTo(params __Usual[] args)
-        {
-            bool lOk = false;
-            if (aiRecordFilter == null)
-            {
-                return base.GoTo(args);
-            }
-            lErrorFlag = false;
-            if ((bool)Notify(2))
-            {
-                lOk = (bool)RecordFilterGoTo(args == null || args.Length == 0 ? __Usual._NIL : args[0], false, true);
-                Notify(3);
-            }
-            return lOk;
-        }
-
-        public override __Usual Locate(params __Usual[] args)
-        {
-            int count = args == null ? 0 : args.Length;
-            bool lOk = false;
-            if (aiRecordFilter == null)
-            {
-                return base.Locate(args);
-            }
-            lErrorFlag = false;
-            if ((bool)Notify(2))
-            {
-                lOk = (bool)RecordFilterLocate(count >= 1 ? args[0] : __Usual._NIL, count >= 2 ? args[1] : __Usual._NIL, count >= 3 ? args[2] : __Usual._NIL, false, true);
-                Notify(3);
-            }
-            return lOk;
-        }
-
-        public override __Usual ClearIndex(params __Usual[] args)
-        {
-            int count = args == null ? 0 : args.Length;
-            bool lOk = false;
-            if (aiRecordFilter == null)
-            {
-                return base.ClearIndex(args);
-            }
-            if ((bool)Notify(2))
-            {
-                lOk = (bool)RecordFilterClearIndex(count >= 1 ? args[0] : __Usual._NIL, count >= 2 ? args[1] : __Usual._NIL, false, true);
-                Notify(10);
-            }
-            return lOk;
-        }
+        private static __Usual Arg(__Usual[] args, int iPos) => args != null && args.Length > iPos ? args[iPos] : __Usual._NIL;
 
         public override __Usual FIELDPUT(params __Usual[] args)
         {
-            int count = args == null ? 0 : args.Length;
             __Usual uResult = base.FIELDPUT(args);
             RecordInfo(DBRI_CHANGED, __Usual._NIL, true);
             if (aiRecordFilter != null)
             {
-                RecordFilterFieldPut(count >= 1 ? args[0] : __Usual._NIL, count >= 2 ? args[1] : __Usual._NIL, false);
+                RecordFilterFieldPut(Arg(args, 0), Arg(args, 1), false);
             }
             return uResult;
         } //}}}Moves
