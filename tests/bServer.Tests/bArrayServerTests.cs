@@ -455,6 +455,7 @@ namespace bServer.Tests
 			Assert.Equal(10, (int)oDbf.FIELDGET("CUSTNO"));
 			Assert.Equal(new __Date(1980, 2, 2), (__Date)oDbf.FIELDGET("BORN"));
 			oDbf.Close();
+			Directory.Delete(cDir, true);
 		}
 
 		[Fact]
@@ -537,6 +538,7 @@ namespace bServer.Tests
 			Assert.Equal(4, (int)solreTor_bServer.Functions.bdbOrderInfo(26));
 			solreTor_bServer.Functions.bdbRestoreSelect(dwOld);
 			oDbf.Close();
+			Directory.Delete(cDir, true);
 		}
 	}
 }
