@@ -345,48 +345,23 @@ namespace solreTor.bServer
         [ClipperCallingConvention(new string[] { "uIndexFileName", "lSelectAreaActive", "lProcessConcurrency" })]
         public virtual __Usual RecordFilterSetIndex(params __Usual[] args)
         {
-            int count = args == null ? 0 : args.Length;
-            __Usual uIndexFileName = count >= 1 ? args[0] : __Usual._NIL;
-            __Usual lSelectAreaActive = count >= 2 ? args[1] : __Usual._NIL;
-            __Usual lProcessConcurrency = count >= 3 ? args[2] : __Usual._NIL;
-            bool lAnswer;
-            uint dwSelect = 0u;
-
-            SuspendNotification();
-            if (Empty(lSelectAreaActive))
-            {
-                VoDbSelect(wWorkArea, out dwSelect);
-            }
-            lAnswer = (bool)base.SetIndex(uIndexFileName);
-            if (lAnswer)
-            {
-                __RecordFilterOrderSize();
-                RecordFilterGoTo(iRecordFilterLastRecNo, true, false);
-            }
-            if (!Empty(lProcessConcurrency))
-            {
-                if (!__ProcessConcurrency(false))
-                {
-                    lAnswer = false;
-                }
-            }
-            if (Empty(lSelectAreaActive))
-            {
-                bdbRestoreSelect(dwSelect);
-            }
-            ResetNotification();
-            return lAnswer;
+            return __RecordFilterOrderChange(() => base.SetIndex(Arg(args, 0)), Arg(args, 1), Arg(args, 2));
         } //}}}RecordFilterSetIndex()
 
         //{{{RecordFilterSetOrder()=============================================
         [ClipperCallingConvention(new string[] { "uOrder", "uIndexFileName", "lSelectAreaActive", "lProcessConcurrency" })]
         public virtual __Usual RecordFilterSetOrder(params __Usual[] args)
         {
-            int count = args == null ? 0 : args.Length;
-            __Usual uOrder = count >= 1 ? args[0] : __Usual._NIL;
-            __Usual uIndexFileName = count >= 2 ? args[1] : __Usual._NIL;
-            __Usual lSelectAreaActive = count >= 3 ? args[2] : __Usual._NIL;
-            __Usual lProcessConcurrency = count >= 4 ? args[3] : __Usual._NIL;
+            return __RecordFilterOrderChange(() =>
+            {
+                iRecordFilterLastRecNo = (int)VoDbRecno();
+                return base.SetOrder(Arg(args, 0), Arg(args, 1));
+            }, Arg(args, 2), Arg(args, 3));
+        } //}}}RecordFilterSetOrder()
+
+        // opens or selects orders (oChange, in this server's area), then stands on iRecordFilterLastRecNo if it is visible
+        private __Usual __RecordFilterOrderChange(ResultProducer<__Usual> oChange, __Usual lSelectAreaActive, __Usual lProcessConcurrency)
+        {
             bool lAnswer;
             uint dwSelect = 0u;
 
@@ -395,8 +370,7 @@ namespace solreTor.bServer
             {
                 VoDbSelect(wWorkArea, out dwSelect);
             }
-            iRecordFilterLastRecNo = (int)VoDbRecno();
-            lAnswer = (bool)base.SetOrder(uOrder, uIndexFileName);
+            lAnswer = (bool)oChange();
             if (lAnswer)
             {
                 __RecordFilterOrderSize();
@@ -415,7 +389,7 @@ namespace solreTor.bServer
             }
             ResetNotification();
             return lAnswer;
-        } //}}}RecordFilterSetOrder()
+        }
 
         // one auRecordFilterOrder element per open order of the selected area
         private void __RecordFilterOrderSize()
