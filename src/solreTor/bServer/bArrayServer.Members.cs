@@ -64,64 +64,39 @@ namespace solreTor.bServer
 		[ClipperCallingConvention(new string[] { })]
 		public override __Usual GoTop(params __Usual[] args)
 		{
-			__Usual lOk = false;
-			if ((bool)Notify(NotifyIntentToMove))
-			{
-				Commit();
-				lOk = oSelection == null ? __GoTop() : __Seek(oSelection.SelectionValue, false);
-				__UpdateRelations(RddSymbols._synchronize);
-				oSelection?.Update(true, false);
-				Notify(5);
-			}
-			return lOk;
+			return __Move(() => oSelection == null ? __GoTop() : __Seek(oSelection.SelectionValue, false), 5);
 		}
 
 		[ClipperCallingConvention(new string[] { })]
 		public override __Usual GoBottom(params __Usual[] args)
 		{
-			__Usual lOk = false;
-			if ((bool)Notify(NotifyIntentToMove))
-			{
-				Commit();
-				lOk = oSelection == null ? __GoBottom() : __Seek(oSelection.SelectionValue, false, true);
-				__UpdateRelations(RddSymbols._synchronize);
-				oSelection?.Update(true, false);
-				Notify(4);
-			}
-			return lOk;
+			return __Move(() => oSelection == null ? __GoBottom() : __Seek(oSelection.SelectionValue, false, true), 4);
 		}
 
 		[ClipperCallingConvention(new string[] { "iSkip" })]
 		public override __Usual Skip(params __Usual[] args)
 		{
-			__Usual iSkip = args != null && args.Length >= 1 ? args[0] : __Usual._NIL;
-			__Usual lOk = false;
-			if (IsNil(iSkip))
-			{
-				iSkip = 1;
-			}
-			if ((bool)Notify(NotifyIntentToMove))
-			{
-				Commit();
-				lOk = __Skip(iSkip);
-				__UpdateRelations(RddSymbols._synchronize);
-				oSelection?.Update(true, false);
-				Notify(NotifyRecordChange, iSkip);
-			}
-			return lOk;
+			__Usual iSkip = args != null && args.Length >= 1 && !IsNil(args[0]) ? args[0] : 1;
+			return __Move(() => __Skip(iSkip), NotifyRecordChange, iSkip);
 		}
 
 		[ClipperCallingConvention(new string[] { "iRecNo" })]
 		public override __Usual GoTo(params __Usual[] args)
 		{
+			return __Move(() => GoTo2(args), NotifyRecordChange);
+		}
+
+		// Notify(2) may refuse the move; then Commit, the move, the relations and the selection, and the clients hear auNotification
+		private __Usual __Move(ResultProducer<__Usual> oMove, params __Usual[] auNotification)
+		{
 			__Usual lOk = false;
 			if ((bool)Notify(NotifyIntentToMove))
 			{
 				Commit();
-				lOk = GoTo2(args);
+				lOk = oMove();
 				__UpdateRelations(RddSymbols._synchronize);
 				oSelection?.Update(true, false);
-				Notify(NotifyRecordChange);
+				Notify(auNotification);
 			}
 			return lOk;
 		}
