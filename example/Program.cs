@@ -31,7 +31,11 @@ internal static class Program
 		string cDbf = Path.Combine(cDir, "CUST.dbf"), cCsv = Path.Combine(cDir, "CUST.txt");
 		Console.WriteLine("2. Copy to DBF: " + (bool)oCustomers.CopyToFile(cDbf, __Usual._NIL, __Usual._NIL, __Usual._NIL, __Usual._NIL, new __Symbol("DBF")));
 		oCustomers.CopyToFile(cCsv, __Usual._NIL, __Usual._NIL, __Usual._NIL, __Usual._NIL, new __Symbol("DELIMITED"));
-		Console.Write("   Delimited:" + Environment.NewLine + "   " + File.ReadAllText(cCsv).TrimEnd().Replace(Environment.NewLine, Environment.NewLine + "   ") + Environment.NewLine);
+		Console.WriteLine("   Delimited:");
+		foreach (string cLine in File.ReadAllLines(cCsv))
+		{
+			Console.WriteLine("   " + cLine);
+		}
 
 		// 3. a bDBServer over the copy: an index on LASTNAME and a record filter of records 1 and 2, walked in LASTNAME order
 		bDBServer oTable = new bDBServer(cDbf);
