@@ -111,6 +111,8 @@ namespace VO
         // ---- label ----
         public virtual __Usual HyperLabel => new __Usual(oHyperLabel);
         public virtual __Usual Name => oHyperLabel == null ? "" : oHyperLabel.Name;
+        /// <summary>The HyperLabel of the last error the server reported (oHLStatus), NIL when none.</summary>
+        public virtual __Usual Status => oHLStatus;
 
         // ---- moves and edits only a subclass can do ----
         public virtual __Usual GoTop(params __Usual[] args) => false;

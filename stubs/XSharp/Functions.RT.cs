@@ -1,5 +1,5 @@
 // Stand-in for the X# runtime: XSharp.RT.Functions (arrays, type tests, conversions, numbers, codeblocks,
-// errors, late binding, FWriteText). The work-area functions (§2.5) live in stubs/VO/.
+// errors, late binding, FWriteText). The work-area functions (VoDb*, DbCreate and the like) live in stubs/VO/.
 using System;
 using System.Globalization;
 using System.Linq;
@@ -238,7 +238,9 @@ namespace XSharp.RT
         public static __Symbol String2Symbol(string c) => new __Symbol(c);
         public static string Symbol2String(__Symbol s) => s.ToString();
 
-        public static int __StringCompare(string a, string b) => Math.Sign(string.CompareOrdinal(a ?? "", b ?? ""));
+        /// <summary>String order under SET EXACT off (the only setting here): only as many characters as the
+        /// right-hand string has are compared, so "B07" and "B" are equal.</summary>
+        public static int __StringCompare(string a, string b) => Math.Sign(string.CompareOrdinal(a ?? "", 0, b ?? "", 0, (b ?? "").Length));
 
         // ---------------- codeblocks and errors ----------------
         private static Codeblock oErrorBlock;

@@ -98,7 +98,7 @@ namespace XSharp
         {
             if (a.IsNil || b.IsNil) return (a.IsNil ? 0 : 1) - (b.IsNil ? 0 : 1);
             if (a.IsNumeric && b.IsNumeric) return a.ToDouble().CompareTo(b.ToDouble());
-            if (IsText(a) && IsText(b)) return Math.Sign(string.CompareOrdinal(a.StringValue, b.StringValue));
+            if (IsText(a) && IsText(b)) return RT.Functions.__StringCompare(a.StringValue, b.StringValue);
             if (a._type != b._type) throw new Error("Data type mismatch in comparison: " + RT.Functions.ValType(a) + " and " + RT.Functions.ValType(b)) { GenCode = 33 };
             switch (a._type)
             {

@@ -287,6 +287,14 @@ namespace bServer.Tests
 			oServer.OrderTopScope = NIL;
 			oServer.OrderBottomScope = NIL;
 			Assert.Equal(4, Data.Names(oServer).Count);
+
+			// string scopes compare as many characters as the scope value has (SET EXACT off)
+			oServer.CreateOrder("Server:LASTNAME");
+			oServer.SetOrder(2);
+			oServer.OrderTopScope = "B";
+			oServer.OrderBottomScope = "C";
+			Assert.Equal(new List<string> { "Brown", "Clark" }, Data.Names(oServer));
+			Assert.Equal(2, (int)oServer.OrderInfo(26));
 		}
 
 		[Fact]
@@ -483,6 +491,7 @@ namespace bServer.Tests
 			Assert.Equal("CREATEORDER", oError.FuncSym);
 			Assert.Same(oError, __Usual.ToObject(oClient.Errors[0]));
 			Assert.Equal(0, (int)oServer.OrderInfo(44));
+			Assert.StartsWith("BARRAYSERVER: ", (string)((HyperLabel)__Usual.ToObject(oServer.Status)).Description);
 		}
 
 		[Fact]

@@ -219,6 +219,7 @@ namespace bServer.Tests
             Assert.False((bool)oServer.GoTop());
             XSharp.Error oError = (XSharp.Error)__Usual.ToObject(Assert.Single(oClient.Errors));
             Assert.Equal("GOTOP", (string)oError.FuncSym);
+            Assert.StartsWith("BVIRTUALSERVER: ", (string)((HyperLabel)__Usual.ToObject(oServer.Status)).Description);
 
             bVirtualServer oOther = VData.Join(VData.RELATION_1_N);
             bArrayServer oCustomers = (bArrayServer)oOther.DataSourceGet(1).Server;
