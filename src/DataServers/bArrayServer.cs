@@ -465,6 +465,7 @@ namespace solreTor.bServer
                 Commit();
                 lErrorFlag = false;
                 __Usual oErr;
+                int iSuspended = iSuspendNotification;
                 __Usual uOldBlock = ErrorBlock(new CodeBlock(new ValueMapper<__Usual, __Usual>(oError => { _Break(oError); return __Usual._NIL; }), "{|oError| _Break(oError)}"));
                 try
                 {
@@ -543,6 +544,10 @@ namespace solreTor.bServer
                     }
                     cFilter = "";
                     uFilter = __Usual._NIL;
+                    if (iSuspendNotification > iSuspended)
+                    {
+                        ResetNotification();
+                    }
                     ErrorBlock((Codeblock)__Usual.ToObject(uOldBlock));
                     __CreateErrorInfo(oErr);
                     Error(oErr, new __Symbol("SetFilter"));

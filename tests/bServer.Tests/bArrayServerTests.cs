@@ -491,7 +491,15 @@ namespace bServer.Tests
 			Assert.Equal("CREATEORDER", oError.FuncSym);
 			Assert.Same(oError, __Usual.ToObject(oClient.Errors[0]));
 			Assert.Equal(0, (int)oServer.OrderInfo(44));
+			Assert.Equal(0, (int)oServer.SuspendNotificationCount);
 			Assert.StartsWith("BARRAYSERVER: ", (string)((HyperLabel)__Usual.ToObject(oServer.Status)).Description);
+
+			// a filter that fails leaves the notifications on
+			Assert.False((bool)oServer.SetFilter("Server:ISBN = 'x'"));
+			Assert.Equal(0, (int)oServer.SuspendNotificationCount);
+			oClient.Notifications.Clear();
+			oServer.GoTo(2);
+			Assert.Equal(new List<int> { 2, 3 }, oClient.Notifications);
 		}
 
 		[Fact]

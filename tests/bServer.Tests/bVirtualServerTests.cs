@@ -220,6 +220,11 @@ namespace bServer.Tests
             XSharp.Error oError = (XSharp.Error)__Usual.ToObject(Assert.Single(oClient.Errors));
             Assert.Equal("GOTOP", (string)oError.FuncSym);
             Assert.StartsWith("BVIRTUALSERVER: ", (string)((HyperLabel)__Usual.ToObject(oServer.Status)).Description);
+            Assert.Equal(0, oServer.SuspendNotificationCount);
+            Assert.Equal(0, (int)((bArrayServer)oServer.DataSourceGet(2).Server).SuspendNotificationCount);
+            oClient.Notifications.Clear();
+            oServer.Skip(1);
+            Assert.Equal(new List<int> { 2, 3 }, oClient.Notifications);
 
             bVirtualServer oOther = VData.Join(VData.RELATION_1_N);
             bArrayServer oCustomers = (bArrayServer)oOther.DataSourceGet(1).Server;

@@ -1340,6 +1340,7 @@ namespace solreTor.bServer
             bool lOk;
             __Usual uError;
             lErrorFlag = false;
+            int iSuspended = iSuspendNotification;
             __Usual oldErrorHandler = RT.ErrorBlock(new CodeBlock(oError => RT._Break(oError), "{|oError| _Break(oError)}"));
             try
             {
@@ -1375,6 +1376,10 @@ namespace solreTor.bServer
                 {
                     uError = new __Usual(XSharp.Error.WrapRawException(oException));
                 }
+                if (iSuspendNotification > iSuspended)
+                {
+                    ResetNotification();
+                }
                 RT.ErrorBlock((XSharp.Codeblock)__Usual.ToObject(oldErrorHandler));
                 if (RT.IsLogic(uError))
                 {
@@ -1401,6 +1406,7 @@ namespace solreTor.bServer
             bool lOk;
             __Usual uError;
             lErrorFlag = false;
+            int iSuspended = iSuspendNotification;
             __Usual oldErrorHandler = RT.ErrorBlock(new CodeBlock(oError => RT._Break(oError), "{|oError| _Break(oError)}"));
             try
             {
@@ -1436,6 +1442,10 @@ namespace solreTor.bServer
                 {
                     uError = new __Usual(XSharp.Error.WrapRawException(oException));
                 }
+                if (iSuspendNotification > iSuspended)
+                {
+                    ResetNotification();
+                }
                 RT.ErrorBlock((XSharp.Codeblock)__Usual.ToObject(oldErrorHandler));
                 if (RT.IsLogic(uError))
                 {
@@ -1460,6 +1470,7 @@ namespace solreTor.bServer
             bool lOk;
             __Usual uError;
             lErrorFlag = false;
+            int iSuspended = iSuspendNotification;
             __Usual oldErrorHandler = RT.ErrorBlock(new CodeBlock(oError => RT._Break(oError), "{|oError| _Break(oError)}"));
             try
             {
@@ -1494,6 +1505,10 @@ namespace solreTor.bServer
                 else
                 {
                     uError = new __Usual(XSharp.Error.WrapRawException(oException));
+                }
+                if (iSuspendNotification > iSuspended)
+                {
+                    ResetNotification();
                 }
                 RT.ErrorBlock((XSharp.Codeblock)__Usual.ToObject(oldErrorHandler));
                 if (RT.IsLogic(uError))
@@ -1702,6 +1717,7 @@ namespace solreTor.bServer
                 iRecCount = 1;
             }
             lErrorFlag = false;
+            int iSuspended = iSuspendNotification;
             __Usual oldErrorHandler = RT.ErrorBlock(new CodeBlock(oError => RT._Break(oError), "{|oError| _Break(oError)}"));
             try
             {
@@ -1736,6 +1752,10 @@ namespace solreTor.bServer
                 else
                 {
                     uError = new __Usual(XSharp.Error.WrapRawException(oException));
+                }
+                if (iSuspendNotification > iSuspended)
+                {
+                    ResetNotification();
                 }
                 RT.ErrorBlock((XSharp.Codeblock)__Usual.ToObject(oldErrorHandler));
                 if (RT.IsLogic(uError))

@@ -119,6 +119,7 @@ namespace solreTor.bServer
 			}
 			Commit();
 			lErrorFlag = false;
+			int iSuspended = iSuspendNotification;
 			uOldEB = ErrorBlock(new DelegateBlock(1, a => { _Break(a[0]); return __Usual._NIL; }));
 			try
 			{
@@ -267,6 +268,10 @@ namespace solreTor.bServer
 				if (iOrderNo > iOrderCount)
 				{
 					iOrderNo = iOrderCount;
+				}
+				if (iSuspendNotification > iSuspended)
+				{
+					ResetNotification();
 				}
 				ErrorBlock((Codeblock)__Usual.ToObject(uOldEB));
 				__CreateErrorInfo(oError);
