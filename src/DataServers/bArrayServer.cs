@@ -283,6 +283,10 @@ namespace solreTor.bServer
                         lReturn = false;
                     }
                 }
+                if (iOrderNo != 0)
+                {
+                    auOrder[(int)iOrderNo - 1, 5] = OrderKeyNoToRecord(iOrderNo, iRecNo);
+                }
                 Notify(NotifyRecordChange);
             }
             return lReturn;
@@ -404,6 +408,7 @@ namespace solreTor.bServer
                                 lReturn = false;
                             }
                         }
+                        __UpdateRelations(RddSymbols._synchronize);
 
                         Notify(NotifyRecordChange);
 

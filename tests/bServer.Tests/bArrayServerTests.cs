@@ -284,6 +284,14 @@ namespace bServer.Tests
 			Assert.False((bool)oServer.Seek(50));
 			Assert.False((bool)oServer.Seek(10));
 			Assert.True((bool)oServer.Seek(30));
+			// a bottom scope between two keys, and one above every key
+			oServer.OrderBottomScope = 40;
+			oServer.GoBottom();
+			Assert.Equal("Miller", Data.Name(oServer));
+			Assert.Equal(2, (int)oServer.OrderInfo(26));
+			oServer.OrderBottomScope = 60;
+			oServer.GoBottom();
+			Assert.Equal("Clark", Data.Name(oServer));
 			oServer.OrderTopScope = NIL;
 			oServer.OrderBottomScope = NIL;
 			Assert.Equal(4, Data.Names(oServer).Count);
@@ -326,6 +334,8 @@ namespace bServer.Tests
 			Assert.Equal("Aaron", (string)((__Array)oServer.RecordGet())[1]);
 			oServer.Refresh();
 			Assert.Equal("Miller", Data.Name(oServer));
+			oServer.Skip(-1);
+			Assert.Equal("Clark", Data.Name(oServer));
 			Assert.False((bool)oServer.Seek("Aaron"));
 			Assert.True((bool)oServer.Seek("Miller"));
 			oServer.RecordPut(aRecord);
@@ -349,6 +359,20 @@ namespace bServer.Tests
 			oServer.RecordRestore(uSaved);
 			Assert.Equal(3, (int)oServer.RecNo);
 			Assert.Equal(3, (int)oChild.RecNo);
+
+			oServer.CreateOrder("Server:LASTNAME");
+			oServer.Seek("Adams");
+			Assert.Equal("B", ((string)oChild.FIELDGET("ITEM")).TrimEnd());
+			// a relation that fails is reported and not kept; SetRelation() clears them all
+			Client oClient = new Client();
+			oServer.RegisterClient(oClient);
+			Assert.False((bool)oServer.SetRelation(oChild, "Server:NOSUCH"));
+			Assert.Single(oClient.Errors);
+			Assert.True((bool)oServer.Skip(1));
+			Assert.Equal("D", ((string)oChild.FIELDGET("ITEM")).TrimEnd());
+			Assert.True((bool)oServer.SetRelation());
+			oServer.Skip(1);
+			Assert.Equal("D", ((string)oChild.FIELDGET("ITEM")).TrimEnd());
 		}
 
 		[Fact]
@@ -374,6 +398,9 @@ namespace bServer.Tests
 
 			oServer.Skip(1);
 			Assert.Equal(new List<string> { "B" }, Items(oChild));
+			oChild.GoTop();
+			oChild.Skip(-1);
+			Assert.True((bool)oChild.BoF);
 			oServer.GoBottom();
 			Assert.Empty(Items(oChild));
 			Assert.True((bool)oChild.BoF);
@@ -411,6 +438,9 @@ namespace bServer.Tests
 			Assert.True((bool)oServer.__Locate("Server:CITY = 'Rome'"));
 			Assert.Equal("Clark", Data.Name(oServer));
 			Assert.False((bool)oServer.__Locate("Server:CITY = 'Oslo'"));
+			oServer.GoTo(1);
+			Assert.False((bool)oServer.__Locate("Server:CITY = 'Rome'", "Server:ACTIVE"));
+			Assert.False((bool)oServer.__Locate("Server:CUSTNO > 60", NIL, 2));
 
 			oServer.CreateOrder("Server:LASTNAME");
 			__Array aTable = (__Array)oServer.GetLookupTable(3, "LASTNAME", "CITY");

@@ -269,15 +269,35 @@ namespace solreTor.bServer
 			__Usual lSelective = nArgs >= 4 ? args[3] : __Usual._NIL;
 			__Usual cbRelation = uRelation;
 			string cExpression = IsString(cRelation) ? (string)cRelation : "";
-			if (IsString(uRelation))
+			__Usual uValue;
+			if (Empty(oChild))
 			{
-				cExpression = (string)uRelation;
-				cbRelation = Evaluate("{|Server| " + cExpression + "}");
+				// SetRelation() without a child clears the relations
+				iRelationCount = 0;
+				auRelation = new __Array();
+				return true;
 			}
-			else if (IsSymbol(uRelation))
+			try
 			{
-				cExpression = AsString(uRelation);
-				cbRelation = Evaluate("{|Server| Server:" + cExpression + "}");
+				if (IsString(uRelation))
+				{
+					cExpression = (string)uRelation;
+					cbRelation = Evaluate("{|Server| " + cExpression + "}");
+				}
+				else if (IsSymbol(uRelation))
+				{
+					cExpression = AsString(uRelation);
+					cbRelation = Evaluate("{|Server| Server:" + cExpression + "}");
+				}
+				uValue = XSharp.RT.Functions.Eval(cbRelation, new __Usual(this));
+			}
+			catch (System.Exception e)
+			{
+				// a relation that fails is reported to the clients and not kept
+				__Usual oErr = e is WrappedException ? ((WrappedException)e).Value : new __Usual(e is XSharp.Error ? e : XSharp.Error.WrapRawException(e));
+				__CreateErrorInfo(oErr);
+				Error(oErr, new __Symbol("SetRelation"));
+				return false;
 			}
 			iRelationCount += 1;
 			AAdd(auRelation, new __Array(new __Usual[] { oChild, cExpression, cbRelation, false }));
@@ -285,7 +305,7 @@ namespace solreTor.bServer
 			{
 				Send(oChild, "__AcceptSelectiveRelation", new __Usual(this), 0, cbRelation);
 			}
-			Send(oChild, "Seek", XSharp.RT.Functions.Eval(cbRelation, new __Usual(this)));
+			Send(oChild, "Seek", uValue);
 			return true;
 		}
 

@@ -46,7 +46,7 @@ namespace solreTor.bServer
                 bool isBoundary;
                 if (oSelection != null)
                 {
-                    isBoundary = InList((__Usual)oSelection.Status, - 1, - 2);
+                    isBoundary = InList((__Usual)oSelection.Status, - 1, - 2) || AtBof;
                 }
                 else
                 {
@@ -518,7 +518,13 @@ namespace solreTor.bServer
                 }
                 else if (__Usual.__InexactNotEquals(auOrder[(int)iOrderNo-1,10], __Usual._NIL))
                 {
-                    __Seek(auOrder[(int)iOrderNo-1,10],true, true);
+                    if (!(bool) __Seek(auOrder[(int)iOrderNo-1,10],true, true) && (!AtEof || !(auOrder[(int)iOrderNo-1,7,(int)auOrder[(int)iOrderNo-1,6]-1,1] > auOrder[(int)iOrderNo-1,10])))
+                    {
+                        // the soft seek stopped on the first key past the bottom scope, or at EOF with every key below it:
+                        // step back in the order from there (a record number in range, so that __Skip does not come back here)
+                        iRecNo = Math.Min(iRecNo, iLastRec);
+                        __Skip(-1);
+                    }
                 }
                 else
                 {
