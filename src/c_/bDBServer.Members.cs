@@ -407,10 +407,10 @@ namespace solreTor.bServer
 
         //{{{Moves handed over to the RecordFilter* twins======================
         public override __Usual GoTop(params __Usual[] args) =>
-            aiRecordFilter == null ? base.GoTop(args) : __RecordFilterMove(() => RecordFilterGoTop(false, true), 5);
+            aiRecordFilter == null ? oSelection == null ? base.GoTop(args) : Seek(oSelection.SelectionValue, false, false) : __RecordFilterMove(() => RecordFilterGoTop(false, true), 5);
 
         public override __Usual GoBottom(params __Usual[] args) =>
-            aiRecordFilter == null ? base.GoBottom(args) : __RecordFilterMove(() => RecordFilterGoBottom(false, true), 4);
+            aiRecordFilter == null ? oSelection == null ? base.GoBottom(args) : Seek(oSelection.SelectionValue, false, true) : __RecordFilterMove(() => RecordFilterGoBottom(false, true), 4);
 
         public override __Usual GoTo(params __Usual[] args) =>
             aiRecordFilter == null ? base.GoTo(args) : __RecordFilterMove(() => RecordFilterGoTo(Arg(args, 0), false, true), 3);
@@ -439,7 +439,7 @@ namespace solreTor.bServer
         public override __Usual FIELDPUT(params __Usual[] args)
         {
             __Usual uResult = base.FIELDPUT(args);
-            RecordInfo(DBRI_CHANGED, __Usual._NIL, true);
+            if (!IsNil(uResult)) RecordInfo(DBRI_CHANGED, __Usual._NIL, true);
             if (aiRecordFilter != null)
             {
                 RecordFilterFieldPut(Arg(args, 0), Arg(args, 1), false);

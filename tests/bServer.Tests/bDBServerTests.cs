@@ -246,6 +246,8 @@ namespace bServer.Tests
 			Assert.Equal(5, Rec(oCustomers));
 			oCustomers.Skip(1);
 			Assert.True((bool)oCustomers.EoF);
+			Assert.Equal(new[] { 2, 5 }, Recs(oCustomers));
+			Assert.Equal(new[] { 5, 2 }, RecsBack(oCustomers));
 
 			oCities.GoBottom();
 			Assert.True((bool)oCustomers.EoF && (bool)oCustomers.BoF);
@@ -328,6 +330,8 @@ namespace bServer.Tests
 			oServer.FIELDPUT("CITY", "Lyon");
 			Assert.True((bool)oServer.RecordInfo(DBRI_CHANGED));
 			oServer.Refresh();
+			Assert.False((bool)oServer.RecordInfo(DBRI_CHANGED));
+			Assert.True(IsNil(oServer.FIELDPUT("COLOR", 1)));
 			Assert.False((bool)oServer.RecordInfo(DBRI_CHANGED));
 			Assert.False((bool)oServer.RecordInfo(1));
 			Assert.True((bool)oServer.RecordInfo(DBRI_BDBSERVER));
@@ -421,6 +425,8 @@ namespace bServer.Tests
 			oServer.RecordFilterSet(Row(1, 2, 3, 4, 5), DBRFM_EXCLUDE);
 			Assert.True((bool)oServer.EoF);
 			Assert.Empty(Recs(oServer));
+			oServer.GoBottom();
+			Assert.True((bool)oServer.EoF);
 		}
 
 		[Fact]

@@ -324,6 +324,7 @@ namespace solreTor.bServer
 					{
 						lAnswer = RT.VoDbSkip(-1);
 					}
+					if (RT.VoDbBof()) lAnswer = RT.VoDbGoBottom() && RT.VoDbSkip(1);
 					if (lAnswer)
 					{
 						if (!RT.VoDbEof() && (int)RT.DbOrderInfo(6) > 0)
