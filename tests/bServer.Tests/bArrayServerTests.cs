@@ -440,6 +440,8 @@ namespace bServer.Tests
 			Assert.False((bool)oServer.__Locate("Server:CITY = 'Oslo'"));
 			oServer.GoTo(1);
 			Assert.False((bool)oServer.__Locate("Server:CITY = 'Rome'", "Server:ACTIVE"));
+			oServer.GoTo(1);
+			Assert.False((bool)oServer.__Locate("Server:CITY = 'Paris'", "Server:ACTIVE"));
 			Assert.False((bool)oServer.__Locate("Server:CUSTNO > 60", NIL, 2));
 
 			oServer.CreateOrder("Server:LASTNAME");

@@ -91,7 +91,7 @@ namespace solreTor.bServer {
 				__Skip(1);
 			}
 			__Eval(new __Usual(new CodeBlock2(() => true, "{|| True}")), __uForBlock, __uWhileBlock, __uScope, lLogicallyScoped, true, false);
-			if (!(bool)EoF && (bool)XSharp.RT.Functions.Eval(__uForBlock, new __Usual(this))) {
+			if (!(bool)EoF && (bool)XSharp.RT.Functions.Eval(__uWhileBlock, new __Usual(this)) && (bool)XSharp.RT.Functions.Eval(__uForBlock, new __Usual(this))) {
 				lReturn = true;
 			}
 			return lReturn;
