@@ -345,7 +345,11 @@ namespace solreTor.bServer
         [ClipperCallingConvention(new string[] { "uIndexFileName", "lSelectAreaActive", "lProcessConcurrency" })]
         public virtual __Usual RecordFilterSetIndex(params __Usual[] args)
         {
-            return __RecordFilterOrderChange(() => base.SetIndex(Arg(args, 0)), Arg(args, 1), Arg(args, 2));
+            return __RecordFilterOrderChange(() =>
+            {
+                iRecordFilterLastRecNo = (int)VoDbRecno();
+                return base.SetIndex(Arg(args, 0));
+            }, Arg(args, 1), Arg(args, 2));
         } //}}}RecordFilterSetIndex()
 
         //{{{RecordFilterSetOrder()=============================================

@@ -243,7 +243,14 @@ namespace XSharp.RT
         public static int __StringCompare(string a, string b) => Math.Sign(string.CompareOrdinal(a ?? "", 0, b ?? "", 0, (b ?? "").Length));
 
         // ---------------- codeblocks and errors ----------------
-        private static Codeblock oErrorBlock;
+        [ThreadStatic] private static Codeblock oErrorBlock;
+
+        /// <summary>The default error block raises the error, as the runtime's DefError does.</summary>
+        private sealed class DefErrorBlock : Codeblock
+        {
+            public DefErrorBlock() : base(1) { }
+            public override __Usual Eval(params __Usual[] args) => throw (args[0].Value as Exception ?? new Internal.WrappedException(args[0]));
+        }
 
         /// <summary>Evaluates a codeblock (args padded with NIL / trimmed to its parameter count) or an object's Eval method.</summary>
         public static __Usual Eval(__Usual block, params __Usual[] args)
@@ -258,6 +265,8 @@ namespace XSharp.RT
             if (block.Type == __UsualType.Object) return Send(block.Value, "Eval", args);
             throw new Error("Eval: codeblock expected, got " + ValType(block)) { GenCode = 33, FuncSym = "EVAL" };
         }
+
+        public static __Usual ErrorBlock() => oErrorBlock ?? new DefErrorBlock();
 
         public static __Usual ErrorBlock(Codeblock cbNew)
         {

@@ -16,6 +16,7 @@ namespace bServer.Tests
 		public List<__Usual> Descriptions = new List<__Usual>();
 		public List<__Usual> Errors = new List<__Usual>();
 		public bool lRefuseMove;
+		public bool lThrowOnError;
 
 		public __Usual Notify(params __Usual[] args)
 		{
@@ -27,6 +28,7 @@ namespace bServer.Tests
 		public __Usual Error(params __Usual[] args)
 		{
 			Errors.Add(args[0]);
+			if (lThrowOnError) throw new InvalidOperationException("client");
 			return __Usual._NIL;
 		}
 	}
@@ -517,7 +519,9 @@ namespace bServer.Tests
 			bArrayServer oServer = Data.Customers();
 			Client oClient = new Client();
 			oServer.RegisterClient(oClient);
+			oServer.GoTo(3);
 			Assert.False((bool)oServer.CreateOrder("Server:NOSUCHFIELD + 1"));
+			Assert.Equal(3, (int)oServer.RecNo);
 			Assert.Single(oClient.Errors);
 			XSharp.Error oError = (XSharp.Error)__Usual.ToObject(oServer.ErrInfo);
 			Assert.Equal("CREATEORDER", oError.FuncSym);
@@ -525,6 +529,14 @@ namespace bServer.Tests
 			Assert.Equal(0, (int)oServer.OrderInfo(44));
 			Assert.Equal(0, (int)oServer.SuspendNotificationCount);
 			Assert.StartsWith("BARRAYSERVER: ", (string)((HyperLabel)__Usual.ToObject(oServer.Status)).Description);
+
+			// with no client the error is raised; a client whose handler throws does not silence later errors
+			Assert.Throws<XSharp.Error>(() => Data.Customers().CreateOrder("Server:NOSUCHFIELD + 1"));
+			oClient.lThrowOnError = true;
+			Assert.Throws<InvalidOperationException>(() => oServer.CreateOrder("Server:NOSUCHFIELD + 1"));
+			oClient.lThrowOnError = false;
+			Assert.False((bool)oServer.CreateOrder("Server:NOSUCHFIELD + 1"));
+			Assert.Equal(3, oClient.Errors.Count);
 
 			// a filter that fails leaves the notifications on
 			Assert.False((bool)oServer.SetFilter("Server:ISBN = 'x'"));

@@ -199,6 +199,9 @@ namespace bServer.Tests
 			Assert.True((bool)oServer.SetIndex("CNAME"));
 			Assert.True((bool)oServer.SetOrder(2));
 			Assert.Equal(new[] { 3, 5, 1 }, Recs(oServer));
+			oServer.GoTo(5);
+			Assert.True((bool)oServer.RecordFilterSetIndex("CCITY"));
+			Assert.Equal(5, Rec(oServer));
 		}
 
 		[Fact]

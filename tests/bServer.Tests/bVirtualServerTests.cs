@@ -220,6 +220,11 @@ namespace bServer.Tests
             XSharp.Error oError = (XSharp.Error)__Usual.ToObject(Assert.Single(oClient.Errors));
             Assert.Equal("GOTOP", (string)oError.FuncSym);
             Assert.StartsWith("BVIRTUALSERVER: ", (string)((HyperLabel)__Usual.ToObject(oServer.Status)).Description);
+            oClient.lThrowOnError = true;
+            Assert.Throws<InvalidOperationException>(() => oServer.GoTop());
+            oClient.lThrowOnError = false;
+            Assert.False((bool)oServer.GoTop());
+            Assert.Equal(3, oClient.Errors.Count);
             Assert.Equal(0, oServer.SuspendNotificationCount);
             Assert.Equal(0, (int)((bArrayServer)oServer.DataSourceGet(2).Server).SuspendNotificationCount);
             oClient.Notifications.Clear();
@@ -227,6 +232,8 @@ namespace bServer.Tests
             Assert.Equal(new List<int> { 2, 3 }, oClient.Notifications);
 
             bVirtualServer oOther = VData.Join(VData.RELATION_1_N);
+            oOther.DataSourceGet(2).Info(7, "Server:NoSuchMethod(uJoinKey)");
+            Assert.Throws<XSharp.Error>(() => oOther.GoTop());
             bArrayServer oCustomers = (bArrayServer)oOther.DataSourceGet(1).Server;
             oOther.SuspendNotification();
             Assert.Equal(1, oOther.SuspendNotificationCount);

@@ -67,6 +67,8 @@ namespace solreTor.bServer
 									uRetVal = 0;
 
 									__Usual cRecBackUp = RecordSave();
+									uint iCurrentOrderNo = this.iOrderNo;
+									this.iOrderNo = (uint)iOrderNo;
 
 									__GoTop();
 
@@ -84,6 +86,7 @@ namespace solreTor.bServer
 										}
 									}
 
+									this.iOrderNo = iCurrentOrderNo;
 									RecordRestore(cRecBackUp);
 								}
 							}
@@ -284,7 +287,7 @@ namespace solreTor.bServer
 					}
 					else if (iInfoType == (int)DbOrder_Info.DBOI_SCOPETOPCLEAR)
 					{
-						uRetVal = OrderInfo((int)DbOrder_Info.DBOI_SCOPETOP, __Usual._NIL, __Usual._NIL, __Usual._NIL);
+						uRetVal = OrderInfo((int)DbOrder_Info.DBOI_SCOPETOP, __Usual._NIL, iOrderNo, __Usual._NIL);
 					}
 					else if (iInfoType == (int)DbOrder_Info.DBOI_SCOPEBOTTOM)
 					{
@@ -308,7 +311,7 @@ namespace solreTor.bServer
 					}
 					else if (iInfoType == (int)DbOrder_Info.DBOI_SCOPEBOTTOMCLEAR)
 					{
-						uRetVal = OrderInfo((int)DbOrder_Info.DBOI_SCOPEBOTTOM, __Usual._NIL, __Usual._NIL, __Usual._NIL);
+						uRetVal = OrderInfo((int)DbOrder_Info.DBOI_SCOPEBOTTOM, __Usual._NIL, iOrderNo, __Usual._NIL);
 					}
 					else if (iInfoType == (int)DbOrder_Info.DBOI_CUSTOM)
 					{

@@ -1162,7 +1162,19 @@ namespace solreTor.bServer
                 RT.IVarPut(__Usual.ToObject(oError), "MethodSelf", new __Usual(this));
                 if (nClients > 0u && RT.IsMethod(__Usual.ToObject(aClients[0]), (string)RddSymbols._error))
                 {
-                    RT.Send(aClients[0], "Error", oError);
+                    try
+                    {
+                        RT.Send(aClients[0], "Error", oError);
+                    }
+                    finally
+                    {
+                        ErrorActive = false;
+                    }
+                }
+                else
+                {
+                    ErrorActive = false;
+                    RT.Eval(RT.ErrorBlock(), oError);
                 }
                 ErrorActive = false;
             }

@@ -329,7 +329,7 @@ namespace solreTor.bServer
 					{
 						if (!RT.VoDbEof() && (int)RT.DbOrderInfo(6) > 0)
 						{
-							lAnswer = (bool)RecordFilterOrderScopeSync(1, true, false);
+							lAnswer = (bool)RecordFilterOrderScopeSync(-1, true, false);
 						}
 					}
 				}

@@ -27,7 +27,7 @@ namespace solreTor.bServer
 			__Usual uOldEB;
 			__Usual oError;
 			uint iOrder;
-			int iOldRecNo;
+			int iOldRecNo = iRecNo;
 			int iOldLastRec;
 			__Array uKeyList;
 			int i;
@@ -230,6 +230,7 @@ namespace solreTor.bServer
 				auOrder[(int)iOrderCount - 1, 6] = iOrder;
 				auOrder[(int)iOrderCount - 1, 7] = uKeyList;
 				iRecNo = iOldRecNo;
+				AtEof = iRecNo > iLastRec;
 				__UpdateRelations(String2Symbol("SYNCHRONIZE"));
 				auOrder[(int)iOrderCount - 1, 5] = OrderKeyNoToRecord(iOrderCount, iRecNo);
 				if (iOrderCount == 1 && auOrder[(int)iOrderCount - 1, 5] == 0)
@@ -269,6 +270,9 @@ namespace solreTor.bServer
 				{
 					iOrderNo = iOrderCount;
 				}
+				iRecNo = iOldRecNo;
+				AtEof = iRecNo > iLastRec;
+				__UpdateRelations(String2Symbol("SYNCHRONIZE"));
 				if (iSuspendNotification > iSuspended)
 				{
 					ResetNotification();
@@ -455,11 +459,19 @@ namespace solreTor.bServer
 
 				if (nClients > 0 && IsMethod(__Usual.ToObject(aClients[0]), "Error"))
 				{
-					Send(aClients[0], "Error", oError);
+					try
+					{
+						Send(aClients[0], "Error", oError);
+					}
+					finally
+					{
+						IsHandlingError = false;
+					}
 				}
 				else
 				{
 					IsHandlingError = false;
+					XSharp.RT.Functions.Eval(ErrorBlock(), oError);
 				}
 				IsHandlingError = false;
 			}

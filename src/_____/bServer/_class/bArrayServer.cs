@@ -17,6 +17,7 @@ namespace solreTor.bServer
 		private static readonly __Symbol symSimple = new __Symbol("SIMPLE");
 		private static readonly __Symbol symDouble = new __Symbol("DOUBLE");
 		private static readonly __Symbol symCopyStructure = new __Symbol("COPYSTRUCTURE");
+		private static readonly __Symbol symCopyToFile = new __Symbol("COPYTOFILE");
 
 		private sealed class UsualBlock : Codeblock
 		{
@@ -74,6 +75,7 @@ namespace solreTor.bServer
 			__Usual xValue;
 			__Usual cType;
 			bool lDeleted;
+			bool lTargetSuspended = false;
 			__Usual uRetVal;
 
 			try
@@ -343,6 +345,7 @@ namespace solreTor.bServer
 					else if (__Usual.__InexactEquals(symFormat, symDbf))
 					{
 						Rt.__InternalSend(new __Usual(oServer), "SuspendNotification", new __Usual[0]);
+						lTargetSuspended = true;
 
 						uFields = Rt.ArrayCreate(uFieldCount);
 
@@ -385,6 +388,7 @@ namespace solreTor.bServer
 						}
 
 						Rt.__InternalSend(new __Usual(oServer), "ResetNotification", new __Usual[0]);
+						lTargetSuspended = false;
 
 						Rt.__InternalSend(new __Usual(oServer), "Notify", new __Usual[] { 10 });
 					}
@@ -408,13 +412,18 @@ namespace solreTor.bServer
 						oErrorInfo = new __Usual(XSharp.Error.WrapRawException(ex));
 					}
 
+					if (lTargetSuspended)
+					{
+						Rt.__InternalSend(new __Usual(oServer), "ResetNotification", new __Usual[0]);
+					}
+
 					Rt.ErrorBlock((Codeblock)__Usual.ToObject(oErrorBlock));
 
 					if (!Rt.Empty(oErrorInfo))
 					{
 						__CreateErrorInfo(oErrorInfo);
 
-						Error(oErrorInfo, symCopyStructure);
+						Error(oErrorInfo, symCopyToFile);
 					}
 
 					lOk = false;
