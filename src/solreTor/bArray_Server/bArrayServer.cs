@@ -230,7 +230,6 @@ namespace solreTor.bServer
 				auOrder[(int)iOrderCount - 1, 6] = iOrder;
 				auOrder[(int)iOrderCount - 1, 7] = uKeyList;
 				iRecNo = iOldRecNo;
-				AtEof = iRecNo > iLastRec;
 				__UpdateRelations(String2Symbol("SYNCHRONIZE"));
 				auOrder[(int)iOrderCount - 1, 5] = OrderKeyNoToRecord(iOrderCount, iRecNo);
 				if (iOrderCount == 1 && auOrder[(int)iOrderCount - 1, 5] == 0)
