@@ -1,13 +1,14 @@
 #pragma warning disable 1591
+using System;
 using XSharp;
 
-// Code blocks made from the delegates of Functions.cs, each keeping its X# source text (the model is bArrayServer's UsualBlock).
+// Code blocks made from Func delegates, each keeping its X# source text (the model is bArrayServer's UsualBlock).
 internal sealed class CodeBlock : Codeblock
 {
-	private readonly ValueMapper<__Usual, __Usual> body;
+	private readonly Func<__Usual, __Usual> body;
 	private readonly string source;
 
-	internal CodeBlock(ValueMapper<__Usual, __Usual> body, string source) : base(1)
+	internal CodeBlock(Func<__Usual, __Usual> body, string source) : base(1)
 	{
 		this.body = body;
 		this.source = source;
@@ -26,10 +27,10 @@ internal sealed class CodeBlock : Codeblock
 
 internal sealed class CodeBlock2 : Codeblock
 {
-	private readonly ResultProducer<__Usual> body;
+	private readonly Func<__Usual> body;
 	private readonly string source;
 
-	internal CodeBlock2(ResultProducer<__Usual> body, string source) : base(0)
+	internal CodeBlock2(Func<__Usual> body, string source) : base(0)
 	{
 		this.body = body;
 		this.source = source;
@@ -48,10 +49,10 @@ internal sealed class CodeBlock2 : Codeblock
 
 internal sealed class SortBlock : Codeblock
 {
-	private readonly ValuePairComparison<__Usual, __Usual, __Usual> body;
+	private readonly Func<__Usual, __Usual, __Usual> body;
 	private readonly string source;
 
-	internal SortBlock(ValuePairComparison<__Usual, __Usual, __Usual> body, string source) : base(2)
+	internal SortBlock(Func<__Usual, __Usual, __Usual> body, string source) : base(2)
 	{
 		this.body = body;
 		this.source = source;

@@ -466,10 +466,10 @@ namespace solreTor_bServer
 			{
 				Functions.AsciiTableCache = ArrayCreate(256);
 				iASCII = 0;
-				AEvalA(Functions.AsciiTableCache, new CodeBlock(new ValueMapper<__Usual, __Usual>((x) =>
+				AEvalA(Functions.AsciiTableCache, new CodeBlock(new Func<__Usual, __Usual>((x) =>
 					iASCII++), "{|x| iASCII++}")
 				);
-				ASort(Functions.AsciiTableCache, __Usual._NIL, __Usual._NIL, new SortBlock(new ValuePairComparison<__Usual, __Usual, __Usual>((x, y) =>
+				ASort(Functions.AsciiTableCache, __Usual._NIL, __Usual._NIL, new SortBlock(new Func<__Usual, __Usual, __Usual>((x, y) =>
 					__StringCompare(Chr((uint)x), Chr((uint)y)) <= 0), "{|x,y| Chr(x)<=Chr(y)}")
 				);
 			}
@@ -477,9 +477,3 @@ namespace solreTor_bServer
 		}
 	}
 }
-
-internal delegate TResult ResultProducer<TResult>();
-
-internal delegate TResult ValueMapper<T1, TResult>(T1 p0);
-
-internal delegate TResult ValuePairComparison<T1, T2, TResult>(T1 p0, T2 p1);

@@ -428,12 +428,12 @@ namespace solreTor.bServer
             else if (XSharp.RT.Functions.IsSymbol(uField))
             {
                 lookup.symField = ((XSharp.__Symbol)(uField));
-                fieldNo = XSharp.RT.Functions.AScan(this.aDataFields, ((XSharp.__Usual)(new CodeBlock(new ValueMapper<XSharp.__Usual, XSharp.__Usual>(lookup.MatchesNameSymbol), "{|oDataField| oDataField:HyperLabel:NameSym=symField}"))));
+                fieldNo = XSharp.RT.Functions.AScan(this.aDataFields, ((XSharp.__Usual)(new CodeBlock(new Func<XSharp.__Usual, XSharp.__Usual>(lookup.MatchesNameSymbol), "{|oDataField| oDataField:HyperLabel:NameSym=symField}"))));
             }
             else if (XSharp.RT.Functions.IsString(uField))
             {
                 lookup.symField = XSharp.RT.Functions.String2Symbol(((string)(uField)));
-                fieldNo = XSharp.RT.Functions.AScan(this.aDataFields, ((XSharp.__Usual)(new CodeBlock(new ValueMapper<XSharp.__Usual, XSharp.__Usual>(lookup.MatchesNameSymbolExact), "{|oDataField| oDataField:HyperLabel:NameSym==symField}"))));
+                fieldNo = XSharp.RT.Functions.AScan(this.aDataFields, ((XSharp.__Usual)(new CodeBlock(new Func<XSharp.__Usual, XSharp.__Usual>(lookup.MatchesNameSymbolExact), "{|oDataField| oDataField:HyperLabel:NameSym==symField}"))));
             }
             return ((XSharp.__Usual)(fieldNo));
         }
@@ -774,7 +774,7 @@ namespace solreTor.bServer
                             this.Notify(3);
                             throw new XSharp.Internal.WrappedException(XSharp.__Usual.ToObject(XSharp.__Usual._NIL));
                         }
-                        XSharp.__Usual appendBlock = ((XSharp.__Usual)(new CodeBlock(new ValueMapper<XSharp.__Usual, XSharp.__Usual>(state.AppendFieldValues), "{|Server| AAdd(auResult, {Server:FieldGet(uField1), Server:FieldGet(uField2)})}")));
+                        XSharp.__Usual appendBlock = ((XSharp.__Usual)(new CodeBlock(new Func<XSharp.__Usual, XSharp.__Usual>(state.AppendFieldValues), "{|Server| AAdd(auResult, {Server:FieldGet(uField1), Server:FieldGet(uField2)})}")));
                         this.__Eval(appendBlock, XSharp.__Usual._NIL, XSharp.__Usual._NIL, iMaxRows, true, false, false);
                         this.Notify(3);
                     }

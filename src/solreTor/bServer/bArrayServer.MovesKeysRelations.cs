@@ -1,3 +1,4 @@
+using System;
 using XSharp;
 using XSharp.Internal;
 using VO;
@@ -87,7 +88,7 @@ namespace solreTor.bServer
 		}
 
 		// Notify(2) may refuse the move; then Commit, the move, the relations and the selection, and the clients hear auNotification
-		private __Usual __Move(ResultProducer<__Usual> oMove, params __Usual[] auNotification)
+		private __Usual __Move(Func<__Usual> oMove, params __Usual[] auNotification)
 		{
 			__Usual lOk = false;
 			if ((bool)Notify(NotifyIntentToMove))
@@ -149,7 +150,7 @@ namespace solreTor.bServer
 			RecordLookup oLookup = new RecordLookup();
 			__Usual iOrder = args[0];
 			oLookup.iRecNo = args[1];
-			return AScan((__Array)auOrder[(int)iOrder - 1, 7], new CodeBlock(new ValueMapper<__Usual, __Usual>(oLookup.MatchRecordNumber), "{|auKey| auKey[1]=iRecNo}"));
+			return AScan((__Array)auOrder[(int)iOrder - 1, 7], new CodeBlock(new Func<__Usual, __Usual>(oLookup.MatchRecordNumber), "{|auKey| auKey[1]=iRecNo}"));
 		}
 
 		[ClipperCallingConvention(new string[] { "iKeyNo" })]
@@ -190,7 +191,7 @@ namespace solreTor.bServer
 			{
 				return false;
 			}
-			dwPos = AScan(auKeys, new CodeBlock(new ValueMapper<__Usual, __Usual>(uItem => KeyBefore(uEntry, uItem, lDescend)), "{|uItem| uEntry sorts before uItem}"));
+			dwPos = AScan(auKeys, new CodeBlock(new Func<__Usual, __Usual>(uItem => KeyBefore(uEntry, uItem, lDescend)), "{|uItem| uEntry sorts before uItem}"));
 			if (dwPos == 0)
 			{
 				AAdd(auKeys, uEntry);

@@ -18,7 +18,7 @@ namespace solreTor.bServer
         {
             bool lReturn = false;
 
-            if (AScan(auProperty, new __Usual((object)new CodeBlock(new ValueMapper<__Usual, __Usual>(auProperty => __Usual.__InexactEquals(((IIndexer)auProperty)[0], symProperty)), "{|auProperty| auProperty[1] = symProperty}"))) != 0)
+            if (AScan(auProperty, new __Usual((object)new CodeBlock(new Func<__Usual, __Usual>(auProperty => __Usual.__InexactEquals(((IIndexer)auProperty)[0], symProperty)), "{|auProperty| auProperty[1] = symProperty}"))) != 0)
             {
                 lReturn = true;
             }
@@ -39,7 +39,7 @@ namespace solreTor.bServer
             symProperty = nArgCount >= 1 ? args[0] : __Usual._NIL;
             uDefault = nArgCount >= 2 ? args[1] : __Usual._NIL;
 
-            dwIndex = AScan(auProperty, new __Usual((object)new CodeBlock(new ValueMapper<__Usual, __Usual>(auProperty => __Usual.__InexactEquals(((IIndexer)auProperty)[0], symProperty)), "{|auProperty| auProperty[1]=symProperty}")));
+            dwIndex = AScan(auProperty, new __Usual((object)new CodeBlock(new Func<__Usual, __Usual>(auProperty => __Usual.__InexactEquals(((IIndexer)auProperty)[0], symProperty)), "{|auProperty| auProperty[1]=symProperty}")));
             if (dwIndex != 0)
             {
                 uReturn = auProperty[(int)dwIndex - 1, 1];
@@ -65,7 +65,7 @@ namespace solreTor.bServer
             uProperty = nArgCount >= 2 ? args[1] : __Usual._NIL;
 
             // set
-            dwIndex = AScan(auProperty, new __Usual((object)new CodeBlock(new ValueMapper<__Usual, __Usual>(auProperty => __Usual.__InexactEquals(((IIndexer)auProperty)[0], symProperty)), "{|auProperty| auProperty[1]=symProperty}")));
+            dwIndex = AScan(auProperty, new __Usual((object)new CodeBlock(new Func<__Usual, __Usual>(auProperty => __Usual.__InexactEquals(((IIndexer)auProperty)[0], symProperty)), "{|auProperty| auProperty[1]=symProperty}")));
             if (dwIndex == 0)
             {
                 AAdd(auProperty, new __Array(new __Usual[] { symProperty, uProperty }));
@@ -377,7 +377,7 @@ namespace solreTor.bServer
                 Commit();
                 lErrorFlag = false;
                 __Usual oErr;
-                __Usual uOldBlock = ErrorBlock(new CodeBlock(new ValueMapper<__Usual, __Usual>(oError => { _Break(oError); return __Usual._NIL; }), "{|oError| _Break(oError)}"));
+                __Usual uOldBlock = ErrorBlock(new CodeBlock(new Func<__Usual, __Usual>(oError => { _Break(oError); return __Usual._NIL; }), "{|oError| _Break(oError)}"));
                 try
                 {
                     try
@@ -471,7 +471,7 @@ namespace solreTor.bServer
                 lErrorFlag = false;
                 __Usual oErr;
                 int iSuspended = iSuspendNotification;
-                __Usual uOldBlock = ErrorBlock(new CodeBlock(new ValueMapper<__Usual, __Usual>(oError => { _Break(oError); return __Usual._NIL; }), "{|oError| _Break(oError)}"));
+                __Usual uOldBlock = ErrorBlock(new CodeBlock(new Func<__Usual, __Usual>(oError => { _Break(oError); return __Usual._NIL; }), "{|oError| _Break(oError)}"));
                 try
                 {
                     try

@@ -385,7 +385,7 @@ namespace solreTor.bServer
                     iStartRecord = (uint)RecNo;
                 }
                 lErrorFlag = false;
-                oldError = ErrorBlock((Codeblock)new CodeBlock(new ValueMapper<__Usual, __Usual>(oError => _Break(oError)), "{|oError| _Break(oError)}"));
+                oldError = ErrorBlock((Codeblock)new CodeBlock(new Func<__Usual, __Usual>(oError => _Break(oError)), "{|oError| _Break(oError)}"));
                 try
                 {
                     try

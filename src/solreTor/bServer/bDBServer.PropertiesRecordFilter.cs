@@ -1,5 +1,6 @@
 namespace solreTor.bServer
 {
+	using System;
 	using XSharp;
 	using XSharp.Internal;
 	using RT = XSharp.RT.Functions;
@@ -14,7 +15,7 @@ namespace solreTor.bServer
 			__Usual symProperty = count >= 1 ? args[0] : __Usual._NIL;
 			__Usual uDefault = count >= 2 ? args[1] : __Usual._NIL;
 			__Usual uAnswer = default(__Usual);
-			uint dwRec = RT.AScan(auProperty, (__Usual)new CodeBlock(new ValueMapper<__Usual, __Usual>(row => row[0] == symProperty), "{|auProperty| auProperty[1]=symProperty}"));
+			uint dwRec = RT.AScan(auProperty, (__Usual)new CodeBlock(new Func<__Usual, __Usual>(row => row[0] == symProperty), "{|auProperty| auProperty[1]=symProperty}"));
 			if (dwRec > 0u)
 			{
 				uAnswer = auProperty[(int)dwRec - 1, 1];
@@ -32,7 +33,7 @@ namespace solreTor.bServer
 			int count = args == null ? 0 : args.Length;
 			__Usual symProperty = count >= 1 ? args[0] : __Usual._NIL;
 			__Usual uProperty = count >= 2 ? args[1] : __Usual._NIL;
-			uint dwRow = RT.AScan(auProperty, (__Usual)new CodeBlock(new ValueMapper<__Usual, __Usual>(row => row[0] == symProperty), "{|auProperty| auProperty[1]=symProperty}"));
+			uint dwRow = RT.AScan(auProperty, (__Usual)new CodeBlock(new Func<__Usual, __Usual>(row => row[0] == symProperty), "{|auProperty| auProperty[1]=symProperty}"));
 			if (dwRow == 0u)
 			{
 				RT.AAdd(auProperty, (__Usual)new __Array(new __Usual[] { symProperty, uProperty }));
@@ -210,7 +211,7 @@ namespace solreTor.bServer
 									{
 										if (dw == 1u)
 										{
-											dwAt = RT.AScan((__Array)auRecordFilterOrder[iOrder - 1], (__Usual)new CodeBlock(new ValueMapper<__Usual, __Usual>(row => row[0] == iRecNo), "{|auRecord| auRecord[1]=iRecNo}"));
+											dwAt = RT.AScan((__Array)auRecordFilterOrder[iOrder - 1], (__Usual)new CodeBlock(new Func<__Usual, __Usual>(row => row[0] == iRecNo), "{|auRecord| auRecord[1]=iRecNo}"));
 											if (dwAt != 0u)
 											{
 												if (lChkRec)
@@ -221,7 +222,7 @@ namespace solreTor.bServer
 													}
 													else
 													{
-														dwAt = RT.AScan(auRecordFilterOrderChange, (__Usual)new CodeBlock(new ValueMapper<__Usual, __Usual>(row => row[0] == iOrder), "{|auOrder| auOrder[1]=iOrder}"));
+														dwAt = RT.AScan(auRecordFilterOrderChange, (__Usual)new CodeBlock(new Func<__Usual, __Usual>(row => row[0] == iOrder), "{|auOrder| auOrder[1]=iOrder}"));
 														if (dwAt == 0u)
 														{
 															RT.AAdd(auRecordFilterOrderChange, (__Usual)new __Array(new __Usual[] { iOrder, iRecNo, (__Usual)RddSymbols._update }));
@@ -234,12 +235,12 @@ namespace solreTor.bServer
 													if (RT.Empty(RT.DbOrderInfo(22, __Usual._NIL, iOrder)))
 													{
 														aField = (__Array)auRecordFilterOrder[iOrder - 1];
-														RT.ASort(aField, __Usual._NIL, __Usual._NIL, (__Usual)new SortBlock(new ValuePairComparison<__Usual, __Usual, __Usual>((x, y) => x[1] < y[1]), "{|x, y| x[2]<y[2]}"));
+														RT.ASort(aField, __Usual._NIL, __Usual._NIL, (__Usual)new SortBlock(new Func<__Usual, __Usual, __Usual>((x, y) => x[1] < y[1]), "{|x, y| x[2]<y[2]}"));
 													}
 													else
 													{
 														aField = (__Array)auRecordFilterOrder[iOrder - 1];
-														RT.ASort(aField, __Usual._NIL, __Usual._NIL, (__Usual)new SortBlock(new ValuePairComparison<__Usual, __Usual, __Usual>((x, y) => x[1] > y[1]), "{|x, y| x[2]>y[2]}"));
+														RT.ASort(aField, __Usual._NIL, __Usual._NIL, (__Usual)new SortBlock(new Func<__Usual, __Usual, __Usual>((x, y) => x[1] > y[1]), "{|x, y| x[2]>y[2]}"));
 													}
 													if (iOrder == iOrderActive)
 													{
@@ -258,7 +259,7 @@ namespace solreTor.bServer
 												}
 												else
 												{
-													dwAt = RT.AScan(auRecordFilterOrderChange, (__Usual)new CodeBlock(new ValueMapper<__Usual, __Usual>(row => row[0] == iOrder), "{|auOrder| auOrder[1]=iOrder}"));
+													dwAt = RT.AScan(auRecordFilterOrderChange, (__Usual)new CodeBlock(new Func<__Usual, __Usual>(row => row[0] == iOrder), "{|auOrder| auOrder[1]=iOrder}"));
 													if (dwAt == 0u)
 													{
 														RT.AAdd(auRecordFilterOrderChange, (__Usual)new __Array(new __Usual[] { iOrder, iRecNo, (__Usual)RddSymbols._create }));
@@ -443,7 +444,7 @@ namespace solreTor.bServer
 					}
 					if (!RT.Empty(auRecordFilterOrder[iOrder - 1]))
 					{
-						dwAt = (int)RT.AScan((__Array)auRecordFilterOrder[iOrder - 1], (__Usual)new CodeBlock(new ValueMapper<__Usual, __Usual>(row => row[0] == iRecNo), "{|auRecord| auRecord[1]=iRecNo}"));
+						dwAt = (int)RT.AScan((__Array)auRecordFilterOrder[iOrder - 1], (__Usual)new CodeBlock(new Func<__Usual, __Usual>(row => row[0] == iRecNo), "{|auRecord| auRecord[1]=iRecNo}"));
 					}
 					if (dwAt > 0)
 					{

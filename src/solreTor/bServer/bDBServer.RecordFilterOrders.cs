@@ -1,3 +1,4 @@
+using System;
 using XSharp;
 using RT = XSharp.RT.Functions;
 
@@ -150,7 +151,7 @@ namespace solreTor.bServer
                 {
                     if (RT.Empty(luForBlock))
                     {
-                        luForBlock = new __Usual((object)new CodeBlock2(new ResultProducer<__Usual>(() => true), "{|| True}"));
+                        luForBlock = new __Usual((object)new CodeBlock2(new Func<__Usual>(() => true), "{|| True}"));
                     }
                     else if (RT.IsString(luForBlock))
                     {
@@ -158,7 +159,7 @@ namespace solreTor.bServer
                     }
                     if (RT.Empty(luWhileBlock))
                     {
-                        luWhileBlock = new __Usual((object)new CodeBlock2(new ResultProducer<__Usual>(() => true), "{|| True}"));
+                        luWhileBlock = new __Usual((object)new CodeBlock2(new Func<__Usual>(() => true), "{|| True}"));
                     }
                     else
                     {
@@ -188,7 +189,7 @@ namespace solreTor.bServer
                         llScope = lStoredRestOfFile;
                         if (RT.IsNil(cbStoredWhileBlock))
                         {
-                            luWhileBlock = new __Usual((object)new CodeBlock2(new ResultProducer<__Usual>(() => true), "{|| True}"));
+                            luWhileBlock = new __Usual((object)new CodeBlock2(new Func<__Usual>(() => true), "{|| True}"));
                         }
                         else
                         {
@@ -199,8 +200,8 @@ namespace solreTor.bServer
                     }
                     else
                     {
-                        luForBlock = new __Usual((object)new CodeBlock2(new ResultProducer<__Usual>(() => true), "{|| True}"));
-                        luWhileBlock = new __Usual((object)new CodeBlock2(new ResultProducer<__Usual>(() => true), "{|| True}"));
+                        luForBlock = new __Usual((object)new CodeBlock2(new Func<__Usual>(() => true), "{|| True}"));
+                        luWhileBlock = new __Usual((object)new CodeBlock2(new Func<__Usual>(() => true), "{|| True}"));
                     }
                 }
 
@@ -310,7 +311,7 @@ namespace solreTor.bServer
                             else
                             {
                                 n = RT.AScan((__Array)__Usual.ToObject(auRecordFilterOrder[(int)liOrder - 1]),
-                                    new __Usual((object)new CodeBlock(new ValueMapper<__Usual, __Usual>(uKey => ((__Array)__Usual.ToObject(uKey))[1] > luKeyValue), "{|uKey| uKey[2]>uValue}")),
+                                    new __Usual((object)new CodeBlock(new Func<__Usual, __Usual>(uKey => ((__Array)__Usual.ToObject(uKey))[1] > luKeyValue), "{|uKey| uKey[2]>uValue}")),
                                     (__Usual)1, (__Usual)liCount);
                                 if (n == 0u)
                                 {
@@ -347,7 +348,7 @@ namespace solreTor.bServer
                             else
                             {
                                 n = RT.AScan((__Array)__Usual.ToObject(auRecordFilterOrder[(int)liOrder - 1]),
-                                    new __Usual((object)new CodeBlock(new ValueMapper<__Usual, __Usual>(uKey => ((__Array)__Usual.ToObject(uKey))[1] < luKeyValue), "{|uKey| uKey[2]<uValue}")),
+                                    new __Usual((object)new CodeBlock(new Func<__Usual, __Usual>(uKey => ((__Array)__Usual.ToObject(uKey))[1] < luKeyValue), "{|uKey| uKey[2]<uValue}")),
                                     (__Usual)1, (__Usual)liCount);
                                 if (n == 0u)
                                 {
@@ -452,7 +453,7 @@ namespace solreTor.bServer
                     {
                         uint iRecNo = RT.VoDbRecno();
                         nResult = (int)RT.AScan((__Array)__Usual.ToObject(auRecordFilterOrder[(int)liOrder - 1]),
-                            new __Usual((object)new CodeBlock(new ValueMapper<__Usual, __Usual>(auRecordEntry => __Usual.__InexactEquals(((__Array)__Usual.ToObject(auRecordEntry))[0], (__Usual)iRecNo)), "{|auRecord| auRecord[1]=iRecNo}")));
+                            new __Usual((object)new CodeBlock(new Func<__Usual, __Usual>(auRecordEntry => __Usual.__InexactEquals(((__Array)__Usual.ToObject(auRecordEntry))[0], (__Usual)iRecNo)), "{|auRecord| auRecord[1]=iRecNo}")));
                     }
                 }
 

@@ -56,7 +56,7 @@ namespace solreTor.bServer
         {
             if (lRelationsActive)
             {
-                AEval(aRelationChildren, new CodeBlock(new ValueMapper<__Usual, __Usual>(oServer => Send(oServer, "ResetNotification")), "{|oServer| oServer:ResetNotification()}"));
+                AEval(aRelationChildren, new CodeBlock(new Func<__Usual, __Usual>(oServer => Send(oServer, "ResetNotification")), "{|oServer| oServer:ResetNotification()}"));
             }
             base.ResetNotification();
             return siSuspendNotification;
@@ -237,7 +237,7 @@ namespace solreTor.bServer
                 }
                 else
                 {
-                    xRetVal = ErrorBlock(new CodeBlock(new ValueMapper<__Usual, __Usual>(oErr => { throw new XSharp.Internal.WrappedException(__Usual.ToObject(oErr)); }), "{|oError| _Break(oError)}"));
+                    xRetVal = ErrorBlock(new CodeBlock(new Func<__Usual, __Usual>(oErr => { throw new XSharp.Internal.WrappedException(__Usual.ToObject(oErr)); }), "{|oError| _Break(oError)}"));
                     lErrorFlag = false;
 
                     try
@@ -294,7 +294,7 @@ namespace solreTor.bServer
                                 AAdd(aRelationChildren, oChild);
                             }
 
-                            wTempWA = AScan(auRelation, new CodeBlock(new ValueMapper<__Usual, __Usual>(uItem => __Usual.__InexactEquals(((__Array)uItem)[0], oChild)), "{|auRelation| auRelation[1]=oChild}"));
+                            wTempWA = AScan(auRelation, new CodeBlock(new Func<__Usual, __Usual>(uItem => __Usual.__InexactEquals(((__Array)uItem)[0], oChild)), "{|auRelation| auRelation[1]=oChild}"));
                             if (wTempWA == 0)
                             {
                                 AAdd(auRelation, ArrayCreate(3));
@@ -568,7 +568,7 @@ namespace solreTor.bServer
         {
             if (lRelationsActive)
             {
-                AEval(aRelationChildren, new CodeBlock(new ValueMapper<__Usual, __Usual>(oServer => Send(oServer, "SuspendNotification")), "{|oServer| oServer:SuspendNotification()}"));
+                AEval(aRelationChildren, new CodeBlock(new Func<__Usual, __Usual>(oServer => Send(oServer, "SuspendNotification")), "{|oServer| oServer:SuspendNotification()}"));
             }
             base.SuspendNotification();
             return siSuspendNotification;

@@ -66,7 +66,7 @@ namespace solreTor.bServer
                     dwFlags = IsNil(iFlags) ? DBRFF_NONE : (uint)iFlags;
                     if ((dwFlags & DBRFF_SORTRECORDS) != 0u)
                     {
-                        ASort(aiList, __Usual._NIL, __Usual._NIL, (__Usual)new SortBlock(new ValuePairComparison<__Usual, __Usual, __Usual>((x, y) => x <= y), "{|x, y| x<=y}"));
+                        ASort(aiList, __Usual._NIL, __Usual._NIL, (__Usual)new SortBlock(new Func<__Usual, __Usual, __Usual>((x, y) => x <= y), "{|x, y| x<=y}"));
                     }
                     if ((dwFlags & DBRFF_REMOVEDUPLICATERECNO) != 0u)
                     {
@@ -191,7 +191,7 @@ namespace solreTor.bServer
                 }
                 else
                 {
-                    iPos = (int)AScan(auList, (__Usual)new CodeBlock(new ValueMapper<__Usual, __Usual>(row => row[0] == iRecNo), "{|auRecord| auRecord[1]=iRecNo}"));
+                    iPos = (int)AScan(auList, (__Usual)new CodeBlock(new Func<__Usual, __Usual>(row => row[0] == iRecNo), "{|auRecord| auRecord[1]=iRecNo}"));
                 }
                 if (iPos == 0)
                 {
@@ -364,7 +364,7 @@ namespace solreTor.bServer
         } //}}}RecordFilterSetOrder()
 
         // opens or selects orders (oChange, in this server's area), then stands on iRecordFilterLastRecNo if it is visible
-        private __Usual __RecordFilterOrderChange(ResultProducer<__Usual> oChange, __Usual lSelectAreaActive, __Usual lProcessConcurrency)
+        private __Usual __RecordFilterOrderChange(Func<__Usual> oChange, __Usual lSelectAreaActive, __Usual lProcessConcurrency)
         {
             bool lAnswer;
             uint dwSelect = 0u;
@@ -426,7 +426,7 @@ namespace solreTor.bServer
             aiRecordFilter == null ? base.ClearIndex(args) : __RecordFilterMove(() => RecordFilterClearIndex(Arg(args, 0), Arg(args, 1), false, true), 10);
 
         // Notify(2) may refuse the move; afterwards the clients hear kNotification
-        private __Usual __RecordFilterMove(ResultProducer<__Usual> oMove, int kNotification)
+        private __Usual __RecordFilterMove(Func<__Usual> oMove, int kNotification)
         {
             bool lOk = false;
             lErrorFlag = false;
@@ -492,7 +492,7 @@ namespace solreTor.bServer
 
             if (wParentWorkArea != 0u)
             {
-                cbSelection = new CodeBlock(new ValueMapper<__Usual, __Usual>(oParent =>
+                cbSelection = new CodeBlock(new Func<__Usual, __Usual>(oParent =>
                 {
                     uint dwArea;
                     VoDbSelect(wParentWorkArea, out dwArea);
