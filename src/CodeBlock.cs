@@ -74,7 +74,7 @@ internal static class RddSymbols
 {
 	internal static readonly __Symbol _synchronize = new __Symbol("SYNCHRONIZE");
 	internal static readonly __Symbol _filespec = new __Symbol("FILESPEC");
-	internal static readonly __Symbol Eval2 = new __Symbol("EVAL");
+	internal static readonly __Symbol _eval = new __Symbol("EVAL");
 	internal static readonly __Symbol ___eval = new __Symbol("__EVAL");
 	internal static readonly __Symbol _update = new __Symbol("UPDATE");
 	internal static readonly __Symbol _create = new __Symbol("CREATE");

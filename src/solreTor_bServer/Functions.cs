@@ -263,7 +263,7 @@ namespace solreTor_bServer
 			{
 				if (IsObject(uValue))
 				{
-					if (IsMethod(__Usual.ToObject(uValue), (string)RddSymbols.Eval2))
+					if (IsMethod(__Usual.ToObject(uValue), (string)RddSymbols._eval))
 					{
 						o = true;
 					}
