@@ -20,7 +20,7 @@ namespace VO
         protected int nStoredNextCount;
         protected uint nEffectiveCCMode;
         protected bool lCCOptimisticRecChg;
-        protected XSharp.Error oErrorInfo;
+        protected Error oErrorInfo;
         protected bool lErrorFlag;
         private FileSpec oFileSpec;
         private readonly List<KeyValuePair<DbServer, __Usual>> aRelations = new List<KeyValuePair<DbServer, __Usual>>();
@@ -43,7 +43,7 @@ namespace VO
             }
             catch (Exception e)
             {
-                oErrorInfo = XSharp.Error.WrapRawException(e);
+                oErrorInfo = Error.WrapRawException(e);
                 lErrorFlag = true;
             }
         }
@@ -80,7 +80,7 @@ namespace VO
         }
 
         // ---- notification ----
-        public override __Usual Notify(params __Usual[] args) => siSuspendNotification > 0 ? (__Usual)true : base.Notify(args);
+        public override __Usual Notify(params __Usual[] args) => siSuspendNotification > 0 ? true : base.Notify(args);
         public override __Usual SuspendNotification(params __Usual[] args) => ++siSuspendNotification;
 
         public override __Usual ResetNotification(params __Usual[] args)
@@ -160,7 +160,7 @@ namespace VO
         }
 
         /// <summary>RecordInfo(kind): 1 deleted; other kinds give NIL.</summary>
-        public virtual __Usual RecordInfo(params __Usual[] args) => (int)Arg(args, 0) == 1 ? (__Usual)(Area?.Deleted ?? false) : __Usual._NIL;
+        public virtual __Usual RecordInfo(params __Usual[] args) => (int)Arg(args, 0) == 1 ? (Area?.Deleted ?? false) : __Usual._NIL;
 
         /// <summary>Locate(for, while, scope): blocks or expression strings; scope TRUE = rest of file, a number = next n.
         /// A WHILE or scope starts at the current record, otherwise at the top. With no arguments the stored ones
@@ -310,7 +310,7 @@ namespace VO
         /// <summary>No concurrency control in the stand-in.</summary>
         public bool __ProcessConcurrency(bool lBreak) => true;
 
-        public HyperLabel __GenerateStatusHL(XSharp.Error oError) =>
+        public HyperLabel __GenerateStatusHL(Error oError) =>
             new HyperLabel(string.IsNullOrEmpty(oError?.FuncSym) ? "Unknown" : oError.FuncSym, oError?.Description ?? "", oError?.Description ?? "");
     }
 }

@@ -8,6 +8,7 @@ using System.Globalization;
 using System.IO;
 using System.Text;
 using XSharp;
+using XSharp.RDD.Enums;
 using RT = XSharp.RT.Functions;
 
 namespace VO
@@ -387,30 +388,30 @@ namespace VO
         {
             DbOrder o = FindOrder(uOrder);
             if (kInfo == 44) return Orders.Count;
-            if (kInfo == 6) return Orders.IndexOf(o) + 1;
+            if (kInfo == (uint)DbOrder_Info.DBOI_NUMBER) return Orders.IndexOf(o) + 1;
             if (o == null) return __Usual._NIL;
             __Usual uOld;
             switch (kInfo)
             {
-                case 1: return o.ForExpr;
-                case 2: return o.KeyExpr;
-                case 5: return o.Name;
+                case (uint)DbOrder_Info.DBOI_CONDITION: return o.ForExpr;
+                case (uint)DbOrder_Info.DBOI_EXPRESSION: return o.KeyExpr;
+                case (uint)DbOrder_Info.DBOI_NAME: return o.Name;
                 case 22: return o.Descend;
-                case 38: return Eof ? __Usual._NIL : Eval(o.KeyBlock);
-                case 3:
-                case 26:
+                case (uint)DbOrder_Info.DBOI_KEYVAL: return Eof ? __Usual._NIL : Eval(o.KeyBlock);
+                case (uint)DbOrder_Info.DBOI_POSITION:
+                case (uint)DbOrder_Info.DBOI_KEYCOUNT:
                     int n = 0;
                     foreach (var k in o.Keys)
                     {
                         if (!Shown(o, k)) continue;
                         n++;
-                        if (kInfo == 3 && !Eof && k.Value == RecNo) return n;
+                        if (kInfo == (uint)DbOrder_Info.DBOI_POSITION && !Eof && k.Value == RecNo) return n;
                     }
-                    return kInfo == 3 ? 0 : n;
-                case 39: uOld = o.ScopeTop; if (!uValue.IsNil) o.ScopeTop = uValue; return uOld;
-                case 40: uOld = o.ScopeBottom; if (!uValue.IsNil) o.ScopeBottom = uValue; return uOld;
-                case 41: uOld = o.ScopeTop; o.ScopeTop = __Usual._NIL; return uOld;
-                case 42: uOld = o.ScopeBottom; o.ScopeBottom = __Usual._NIL; return uOld;
+                    return kInfo == (uint)DbOrder_Info.DBOI_POSITION ? 0 : n;
+                case (uint)DbOrder_Info.DBOI_SCOPETOP: uOld = o.ScopeTop; if (!uValue.IsNil) o.ScopeTop = uValue; return uOld;
+                case (uint)DbOrder_Info.DBOI_SCOPEBOTTOM: uOld = o.ScopeBottom; if (!uValue.IsNil) o.ScopeBottom = uValue; return uOld;
+                case (uint)DbOrder_Info.DBOI_SCOPETOPCLEAR: uOld = o.ScopeTop; o.ScopeTop = __Usual._NIL; return uOld;
+                case (uint)DbOrder_Info.DBOI_SCOPEBOTTOMCLEAR: uOld = o.ScopeBottom; o.ScopeBottom = __Usual._NIL; return uOld;
                 default: return __Usual._NIL;
             }
         }

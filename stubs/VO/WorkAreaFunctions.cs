@@ -1,6 +1,7 @@
 // Stand-in for the X# runtime's work-area functions (VoDb*, DbSeek, DbOrderInfo, OrdKeyVal, IndexOrd, RddName,
 // DbCreate): each acts on the currently selected work area (see WorkArea.cs).
 using VO;
+using XSharp.RDD.Enums;
 
 namespace XSharp.RT
 {
@@ -61,7 +62,7 @@ namespace XSharp.RT
             return uValue;
         }
 
-        public static __Usual OrdKeyVal() => CurrentArea == null ? __Usual._NIL : CurrentArea.OrderInfo(38, __Usual._NIL, __Usual._NIL);
+        public static __Usual OrdKeyVal() => CurrentArea == null ? __Usual._NIL : CurrentArea.OrderInfo((uint)DbOrder_Info.DBOI_KEYVAL, __Usual._NIL, __Usual._NIL);
         public static uint IndexOrd() => CurrentArea == null ? 0u : (uint)CurrentArea.Order;
         public static string RddName() => CurrentArea?.Driver ?? "DBFNTX";
 

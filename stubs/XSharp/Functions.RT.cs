@@ -12,7 +12,7 @@ namespace XSharp.RT
         public static __Usual AAdd(__Array a, __Usual value) { a.Items.Add(value); return value; }
 
         public static __Array AClone(__Array a) =>
-            a == null ? null : new __Array(a.Items.Select(u => u.Type == __UsualType.Array ? (__Usual)AClone((__Array)u) : u));
+            a == null ? null : new __Array(a.Items.Select(u => u.Type == __UsualType.Array ? AClone((__Array)u) : u));
 
         public static __Array ACloneShallow(__Array a) => a == null ? null : new __Array(a.Items);
 
@@ -219,7 +219,7 @@ namespace XSharp.RT
 
         public static string DToS(__Date d) => d.IsEmpty ? "        " : d.Value.ToString("yyyyMMdd", CultureInfo.InvariantCulture);
 
-        public static __Usual Integer(__Usual n) => n.Type == __UsualType.Long ? n : (__Usual)(long)Math.Truncate(n.ToDouble());
+        public static __Usual Integer(__Usual n) => n.Type == __UsualType.Long ? n : (long)Math.Truncate(n.ToDouble());
 
         public static __Float FloatFormat(__Float f, int nLen, int nDec) => new __Float(f.Value, nLen, nDec);
 

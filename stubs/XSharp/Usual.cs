@@ -65,7 +65,7 @@ namespace XSharp
 
         public static object ToObject(__Usual u) => u._value;
 
-        public override string ToString() => XSharp.RT.Functions.AsString(this);
+        public override string ToString() => RT.Functions.AsString(this);
         public override bool Equals(object obj) => obj is __Usual u ? ExactEquals(this, u) : ExactEquals(this, new __Usual(obj));
         public override int GetHashCode() => _value == null ? 0 : IsNumeric ? ToDouble().GetHashCode() : _value.GetHashCode();
 
@@ -158,7 +158,7 @@ namespace XSharp
             return Num(a, b, a.ToDouble() % b.ToDouble(), a._type == __UsualType.Long && b._type == __UsualType.Long ? (long)a._value % (long)b._value : null);
         }
 
-        public static __Usual operator -(__Usual a) => a._type == __UsualType.Long ? (__Usual)(-(long)a._value) : Num(a, a, -a.ToDouble(), null);
+        public static __Usual operator -(__Usual a) => a._type == __UsualType.Long ? -(long)a._value : Num(a, a, -a.ToDouble(), null);
         public static __Usual operator +(__Usual a) => a;
         public static __Usual operator ++(__Usual a) => a + 1;
         public static __Usual operator --(__Usual a) => a - 1;

@@ -6,6 +6,7 @@ using VO;
 using Xunit;
 using XSharp;
 using static XSharp.RT.Functions;
+using static solreTor_bServer.Functions;
 
 namespace bServer.Tests
 {
@@ -151,12 +152,12 @@ namespace bServer.Tests
 				Assert.Equal(new List<string> { "Miller", "Brown", "Clark" }, Data.Names(oServer));
 				XSharp.Core.Functions.SetDeleted(false);
 				Assert.Equal(4, Data.Names(oServer).Count);
-				oServer.DeletedScope = 1;      // BACTIVE: hidden whatever SetDeleted says
+				oServer.DeletedScope = BACTIVE;      // hidden whatever SetDeleted says
 				Assert.Equal(3, Data.Names(oServer).Count);
 				oServer.GoBottom();
 				oServer.Skip(-2);
 				Assert.Equal("Miller", Data.Name(oServer));
-				oServer.DeletedScope = 2;      // BINACTIVE: visible, and a Delete removes the row
+				oServer.DeletedScope = BINACTIVE;    // visible, and a Delete removes the row
 				Assert.Equal(4, Data.Names(oServer).Count);
 			}
 			finally
@@ -182,7 +183,7 @@ namespace bServer.Tests
 			Assert.False((bool)oServer.Deleted);
 
 			oServer.CreateOrder("Server:LASTNAME");
-			oServer.DeletedScope = 2;
+			oServer.DeletedScope = BINACTIVE;
 			oServer.Seek("Brown");
 			Assert.True((bool)oServer.Delete());
 			Assert.Equal(3, (int)oServer.LastRec);
@@ -261,7 +262,7 @@ namespace bServer.Tests
 		{
 			bArrayServer oServer = Data.Customers();
 			oServer.CreateOrder("Server:CITY");
-			oServer.DeletedScope = 1;
+			oServer.DeletedScope = BACTIVE;
 			oServer.GoTo(3);
 			oServer.Delete();
 			Assert.True((bool)oServer.Seek("Berlin", false, true));
@@ -523,7 +524,7 @@ namespace bServer.Tests
 			Assert.False((bool)oServer.CreateOrder("Server:NOSUCHFIELD + 1"));
 			Assert.Equal(3, (int)oServer.RecNo);
 			Assert.Single(oClient.Errors);
-			XSharp.Error oError = (XSharp.Error)__Usual.ToObject(oServer.ErrInfo);
+			Error oError = (Error)__Usual.ToObject(oServer.ErrInfo);
 			Assert.Equal("CREATEORDER", oError.FuncSym);
 			Assert.Same(oError, __Usual.ToObject(oClient.Errors[0]));
 			Assert.Equal(0, (int)oServer.OrderInfo(44));
@@ -531,7 +532,7 @@ namespace bServer.Tests
 			Assert.StartsWith("BARRAYSERVER: ", (string)((HyperLabel)__Usual.ToObject(oServer.Status)).Description);
 
 			// with no client the error is raised; a client whose handler throws does not silence later errors
-			Assert.Throws<XSharp.Error>(() => Data.Customers().CreateOrder("Server:NOSUCHFIELD + 1"));
+			Assert.Throws<Error>(() => Data.Customers().CreateOrder("Server:NOSUCHFIELD + 1"));
 			oClient.lThrowOnError = true;
 			Assert.Throws<InvalidOperationException>(() => oServer.CreateOrder("Server:NOSUCHFIELD + 1"));
 			oClient.lThrowOnError = false;
@@ -576,28 +577,27 @@ namespace bServer.Tests
 		[Fact]
 		public void FunctionsStepKeysAndSeekInAWorkArea()
 		{
-			Assert.Equal("Brown", (string)solreTor_bServer.Functions.bValueIncrease("Browm"));
-			Assert.Equal("C", (string)solreTor_bServer.Functions.bValueIncrease("B\u00ff"));
-			Assert.Equal("Browl", (string)solreTor_bServer.Functions.bValueDecrease("Browm"));
-			Assert.Equal(11, (int)solreTor_bServer.Functions.bValueIncrease(10));
-			Assert.Equal(new __Date(2000, 1, 1), (__Date)solreTor_bServer.Functions.bValueIncrease(new __Date(1999, 12, 31)));
-			Assert.True(solreTor_bServer.Functions.bIsCodeblock(Evaluate("{|| 1}")));
-			Assert.False(solreTor_bServer.Functions.bIsCodeblock("{|| 1}"));
-			Assert.Equal(7u, solreTor_bServer.Functions.bUsualTypeFromValType("m"));
-			Assert.Equal(3u, solreTor_bServer.Functions.bUsualTypeFromValType("N"));
+			Assert.Equal("Brown", (string)bValueIncrease("Browm"));
+			Assert.Equal("C", (string)bValueIncrease("B\u00ff"));
+			Assert.Equal("Browl", (string)bValueDecrease("Browm"));
+			Assert.Equal(11, (int)bValueIncrease(10));
+			Assert.Equal(new __Date(2000, 1, 1), (__Date)bValueIncrease(new __Date(1999, 12, 31)));
+			Assert.True(bIsCodeblock(Evaluate("{|| 1}")));
+			Assert.False(bIsCodeblock("{|| 1}"));
+			Assert.Equal(7u, bUsualTypeFromValType("m"));
+			Assert.Equal(3u, bUsualTypeFromValType("N"));
 
 			string cDir = Data.TempDir();
 			string cDbf = Path.Combine(cDir, "seek.dbf");
 			Data.Customers().CopyToFile(cDbf, NIL, NIL, NIL, NIL, new __Symbol("DBF"));
 			AreaServer oDbf = new AreaServer(cDbf);
 			oDbf.CreateIndex(Path.Combine(cDir, "seekcity"), "CITY");
-			uint dwOld;
-			VoDbSelect(oDbf.Area, out dwOld);
-			Assert.True(solreTor_bServer.Functions.bdbSeek("Berlin", false, true));
+			VoDbSelect(oDbf.Area, out uint dwOld);
+			Assert.True(bdbSeek("Berlin", false, true));
 			Assert.Equal(3u, VoDbRecno());
-			Assert.Equal("CITY", ((string)solreTor_bServer.Functions.bdbOrderInfo(2)).Trim());
-			Assert.Equal(4, (int)solreTor_bServer.Functions.bdbOrderInfo(26));
-			solreTor_bServer.Functions.bdbRestoreSelect(dwOld);
+			Assert.Equal("CITY", ((string)bdbOrderInfo(2)).Trim());
+			Assert.Equal(4, (int)bdbOrderInfo(26));
+			bdbRestoreSelect(dwOld);
 			oDbf.Close();
 			Directory.Delete(cDir, true);
 		}

@@ -96,7 +96,7 @@ namespace bServer.Tests
 			return aRecs.ToArray();
 		}
 
-		// ---- 1. a .dbf with an index: SetIndex, SetOrder, Seek, Skip ----
+		// ---- a .dbf with an index: SetIndex, SetOrder, Seek, Skip ----
 		[Fact]
 		public void OpenSetIndexSeekAndSkip()
 		{
@@ -115,7 +115,7 @@ namespace bServer.Tests
 			Assert.True((bool)oServer.EoF);
 		}
 
-		// ---- 2. record filter ----
+		// ---- record filter ----
 		[Fact]
 		public void RecordFilterIncludeWithoutOrder()
 		{
@@ -219,7 +219,7 @@ namespace bServer.Tests
 			Assert.Equal(3, (int)oServer.RecordFilterOrderKeyNo(1));
 		}
 
-		// ---- 3. selection ----
+		// ---- selection ----
 		[Fact]
 		public void SelectiveChildSeesOnlyTheParentsRows()
 		{
@@ -257,7 +257,7 @@ namespace bServer.Tests
 			Assert.False((bool)oCustomers.Seek("Oslo"));
 		}
 
-		// ---- 4. skip block ----
+		// ---- skip block ----
 		[Fact]
 		public void SkipBlockDrivesSkip()
 		{
@@ -281,7 +281,7 @@ namespace bServer.Tests
 			Assert.Equal(3, Rec(oServer));
 		}
 
-		// ---- 5. a bArrayServer child ----
+		// ---- a bArrayServer child ----
 		[Fact]
 		public void ArrayServerChildFollowsTheParent()
 		{
@@ -325,7 +325,7 @@ namespace bServer.Tests
 			Assert.Equal("B", ((string)oOrders.FIELDGET("ITEM")).Trim());
 		}
 
-		// ---- 6. record state: RecordInfo, Refresh, UnLock/RecordFlush, RecordSave ----
+		// ---- record state: RecordInfo, Refresh, UnLock/RecordFlush, RecordSave ----
 		[Fact]
 		public void RecordInfoRefreshFlushAndSave()
 		{
@@ -367,7 +367,7 @@ namespace bServer.Tests
 			Assert.Equal(2, (int)oServer.RecordInfo(DBRI_SAVED));
 		}
 
-		// ---- 7. properties ----
+		// ---- properties ----
 		[Fact]
 		public void PropertyGetAndPut()
 		{
@@ -379,7 +379,7 @@ namespace bServer.Tests
 			Assert.True(IsNil(oServer.PropertyGet(String2Symbol("SIZE"))));
 		}
 
-		// ---- rules the jobs rest on ----
+		// ---- edge cases ----
 		[Fact]
 		public void RecordFilterListOrderDeletedAndClearing()
 		{

@@ -5,14 +5,14 @@ using solreTor.bServer;
 using VO;
 using Xunit;
 using XSharp;
+using static XSharp.RT.Functions;
+using static solreTor_bServer.Functions;
 
 namespace bServer.Tests
 {
     // Joins of customers (1 Anna, 2 Bert, 3 Carl) with their orders (10 and 11 of Anna, 12 of Carl).
     internal static class VData
     {
-        internal const uint RELATION_1_1 = 1u, RELATION_1_N = 2u, RELATION_1_NP = 4u, SERVER_SEEK = 16u, SERVER_SEEK_LAST = 32u;
-
         internal static __Array R(params __Usual[] aValues) => new __Array(aValues);
 
         internal static bArrayServer Customers() => new bArrayServer(R(R(1, "Anna"), R(2, "Bert"), R(3, "Carl")),
@@ -27,8 +27,8 @@ namespace bServer.Tests
 
         internal static bVirtualDataSource Parent(object oServer)
         {
-            bVirtualDataSource oSource = new bVirtualDataSource(oServer, 0u);
-            oSource.Info(3, "Server:CUSTNO");
+            bVirtualDataSource oSource = new bVirtualDataSource(oServer, BVDSO_NONE);
+            oSource.Info(BVDSI_JOINKEYEXPRESSION, "Server:CUSTNO");
             return oSource;
         }
 
@@ -36,11 +36,11 @@ namespace bServer.Tests
         internal static bVirtualDataSource Child(object oServer, uint dwOptions)
         {
             bVirtualDataSource oSource = new bVirtualDataSource(oServer, dwOptions);
-            oSource.Info(5, "Server:CUSTNO");
-            oSource.Info(7, "Server:Seek(uJoinKey)");
-            oSource.Info(9, "Server:Seek(uJoinKey, .F., .T.)");
-            oSource.Info(11, "Server:Seek(uJoinKey)");
-            oSource.Info(17, "O_");
+            oSource.Info(BVDSI_JOINVALUEEXPRESSION, "Server:CUSTNO");
+            oSource.Info(BVDSI_JOINGOTOPEXPRESSION, "Server:Seek(uJoinKey)");
+            oSource.Info(BVDSI_JOINGOBOTTOMEXPRESSION, "Server:Seek(uJoinKey, .F., .T.)");
+            oSource.Info(BVDSI_JOINSEARCHEXPRESSION, "Server:Seek(uJoinKey)");
+            oSource.Info(BVDSI_FIELDPREFIX, "O_");
             return oSource;
         }
 
@@ -71,26 +71,24 @@ namespace bServer.Tests
         internal static List<string> Names(__Usual aStruct)
         {
             List<string> aNames = new List<string>();
-            for (int i = 0; i < XSharp.RT.Functions.ALen((__Array)aStruct); i++) aNames.Add((string)((__Array)aStruct)[i, 0]);
+            for (int i = 0; i < ALen((__Array)aStruct); i++) aNames.Add((string)((__Array)aStruct)[i, 0]);
             return aNames;
         }
     }
 
     public class bVirtualServerTests
     {
-        // ---- one test per job ----
-
         [Fact]
         public void SourcesAreJoinedWithPrefixesAndFieldLists()
         {
             bVirtualServer oServer = new bVirtualServer();
             bArrayServer oCustomers = VData.Customers();
             bVirtualDataSource oParent = VData.Parent(oCustomers);
-            oParent.Info(17, "C_");
-            oParent.Info(18, VData.R("name"));
-            bVirtualDataSource oChild = VData.Child(VData.Orders(), VData.RELATION_1_N | 64u);
-            oChild.Info(18, VData.R("CUSTNO"));
-            bVirtualDataSource oAuto = new bVirtualDataSource(VData.Orders(), VData.RELATION_1_1 | 128u);
+            oParent.Info(BVDSI_FIELDPREFIX, "C_");
+            oParent.Info(BVDSI_FIELDLIST, VData.R("name"));
+            bVirtualDataSource oChild = VData.Child(VData.Orders(), BVDSO_RELATION_1_N | BVDSO_EXCLUDEFIELDLIST);
+            oChild.Info(BVDSI_FIELDLIST, VData.R("CUSTNO"));
+            bVirtualDataSource oAuto = new bVirtualDataSource(VData.Orders(), BVDSO_RELATION_1_1 | BVDSO_AUTOFIELDPREFIX);
             Assert.True(oServer.DataSourceAdd(oParent));
             Assert.True(oServer.DataSourceAdd(oChild));
             Assert.True(oServer.DataSourceAdd(oAuto));
@@ -101,7 +99,7 @@ namespace bServer.Tests
             Assert.Equal(3, (int)((__Array)oServer.DBStruct)[1, 2]);
             Assert.Equal("O_ORDNO", (string)((__Array)oServer.DBStruct)[1, 4]);
             Assert.Equal(3u, oServer.DataSourceCount);
-            Assert.Same(oServer, __Usual.ToObject(oChild.Info(1)));
+            Assert.Same(oServer, __Usual.ToObject(oChild.Info(BVDSI_OWNER)));
             Assert.Same(oChild, oServer.DataSourceGet(2));
             Assert.Equal(1u, oServer.DataSourceGetPos(new __Usual(oCustomers)));
             Assert.Equal(3u, oServer.DataSourceGetPos(new __Usual(oAuto)));
@@ -111,16 +109,16 @@ namespace bServer.Tests
             Assert.False(oServer.DataSourceRemove(oChild));
             Assert.Equal(2u, oServer.DataSourceCount);
             Assert.Same(oAuto, oServer.DataSourceGet(2));
-            Assert.True(oChild.Info(1).IsNil);
+            Assert.True(oChild.Info(BVDSI_OWNER).IsNil);
             Assert.True(oServer.DataSourceClear());
             Assert.Equal(0u, oServer.DataSourceCount);
-            Assert.True(oParent.Info(1).IsNil);
+            Assert.True(oParent.Info(BVDSI_OWNER).IsNil);
         }
 
         [Theory]
-        [InlineData(VData.RELATION_1_1, "Anna/10 Bert/0 Carl/12", 3)]
-        [InlineData(VData.RELATION_1_NP, "Anna/0 Anna/10 Anna/11 Bert/0 Carl/0 Carl/12", 6)]
-        [InlineData(VData.RELATION_1_N, "Anna/10 Anna/11 Bert/0 Carl/12", -1)]
+        [InlineData(BVDSO_RELATION_1_1, "Anna/10 Bert/0 Carl/12", 3)]
+        [InlineData(BVDSO_RELATION_1_NP, "Anna/0 Anna/10 Anna/11 Bert/0 Carl/0 Carl/12", 6)]
+        [InlineData(BVDSO_RELATION_1_N, "Anna/10 Anna/11 Bert/0 Carl/12", -1)]
         public void JoinedRowsAreNavigatedBothWays(uint dwOptions, string cRows, int iRecCount)
         {
             bVirtualServer oServer = VData.Join(dwOptions);
@@ -139,7 +137,7 @@ namespace bServer.Tests
             Assert.True((bool)oServer.EoF);
             oServer.GoTo(1001);
             Assert.Equal("Anna/10", VData.Row(oServer));
-            if (dwOptions == VData.RELATION_1_NP)
+            if (dwOptions == BVDSO_RELATION_1_NP)
             {
                 oServer.Skip(-1);
                 Assert.False((bool)oServer.BoF);
@@ -154,7 +152,7 @@ namespace bServer.Tests
         [Fact]
         public void FieldsAreReadAndWrittenThroughTheirSources()
         {
-            bVirtualServer oServer = VData.Join(VData.RELATION_1_N);
+            bVirtualServer oServer = VData.Join(BVDSO_RELATION_1_N);
             Assert.Equal(3, (int)oServer.FieldPos("O_ORDNO"));
             Assert.Equal(3, (int)oServer.FieldPos(new __Symbol("O_ORDNO")));
             Assert.Equal(0, (int)oServer.FieldPos(5));
@@ -199,7 +197,7 @@ namespace bServer.Tests
         [Fact]
         public void PositionIsSavedRestoredAndReleased()
         {
-            bVirtualServer oServer = VData.Join(VData.RELATION_1_N);
+            bVirtualServer oServer = VData.Join(BVDSO_RELATION_1_N);
             oServer.GoTo(1002);
             __Usual aSaved = oServer.RecordSave();
             oServer.GoBottom();
@@ -212,12 +210,12 @@ namespace bServer.Tests
         [Fact]
         public void MoveErrorsReachTheClientAndNotificationControlReachesTheSources()
         {
-            bVirtualServer oServer = VData.Join(VData.RELATION_1_N);
+            bVirtualServer oServer = VData.Join(BVDSO_RELATION_1_N);
             Client oClient = new Client();
             oServer.RegisterClient(oClient);
-            oServer.DataSourceGet(2).Info(7, "Server:NoSuchMethod(uJoinKey)");
+            oServer.DataSourceGet(2).Info(BVDSI_JOINGOTOPEXPRESSION, "Server:NoSuchMethod(uJoinKey)");
             Assert.False((bool)oServer.GoTop());
-            XSharp.Error oError = (XSharp.Error)__Usual.ToObject(Assert.Single(oClient.Errors));
+            Error oError = (Error)__Usual.ToObject(Assert.Single(oClient.Errors));
             Assert.Equal("GOTOP", (string)oError.FuncSym);
             Assert.StartsWith("BVIRTUALSERVER: ", (string)((HyperLabel)__Usual.ToObject(oServer.Status)).Description);
             oClient.lThrowOnError = true;
@@ -231,9 +229,9 @@ namespace bServer.Tests
             oServer.Skip(1);
             Assert.Equal(new List<int> { 2, 3 }, oClient.Notifications);
 
-            bVirtualServer oOther = VData.Join(VData.RELATION_1_N);
-            oOther.DataSourceGet(2).Info(7, "Server:NoSuchMethod(uJoinKey)");
-            Assert.Throws<XSharp.Error>(() => oOther.GoTop());
+            bVirtualServer oOther = VData.Join(BVDSO_RELATION_1_N);
+            oOther.DataSourceGet(2).Info(BVDSI_JOINGOTOPEXPRESSION, "Server:NoSuchMethod(uJoinKey)");
+            Assert.Throws<Error>(() => oOther.GoTop());
             bArrayServer oCustomers = (bArrayServer)oOther.DataSourceGet(1).Server;
             oOther.SuspendNotification();
             Assert.Equal(1, oOther.SuspendNotificationCount);
@@ -242,27 +240,27 @@ namespace bServer.Tests
             Assert.Equal(0, (int)oCustomers.SuspendNotificationCount);
         }
 
-        // ---- the rules these rest on ----
+        // ---- edge cases ----
 
         [Fact]
         public void InfoItemsAndTheirComputedValues()
         {
-            bVirtualServer oServer = VData.Join(VData.RELATION_1_N);
+            bVirtualServer oServer = VData.Join(BVDSO_RELATION_1_N);
             bVirtualDataSource oParent = oServer.DataSourceGet(1), oChild = oServer.DataSourceGet(2);
-            Assert.True(XSharp.RT.Functions.IsCodeBlock(oChild.Info(4)));
-            Assert.Equal(1000, (int)oParent.Info(16));
-            Assert.Equal(1, (int)oChild.Info(16));
+            Assert.True(IsCodeBlock(oChild.Info(BVDSI_JOINVALUEBLOCK)));
+            Assert.Equal(1000, (int)oParent.Info(BVDSI_RECORDFACTOR));
+            Assert.Equal(1, (int)oChild.Info(BVDSI_RECORDFACTOR));
             oServer.GoTo(3003);
-            Assert.Equal(3, (int)oParent.Info(-2));
-            Assert.Equal(3, (int)oChild.Info(-3));
-            Assert.True(oChild.Info(-2).IsNil);
-            Assert.Equal(0, (int)oChild.Info(-4));
-            oChild.Info(13, "Server:RecNo * 10");
-            oChild.Info(15, "Server:LastRec");
+            Assert.Equal(3, (int)oParent.Info(BVDSI_JOINKEY));
+            Assert.Equal(3, (int)oChild.Info(BVDSI_JOINVALUE));
+            Assert.True(oChild.Info(BVDSI_JOINKEY).IsNil);
+            Assert.Equal(0, (int)oChild.Info(BVDSI_ROWNO));
+            oChild.Info(BVDSI_ROWNOEXPRESSION, "Server:RecNo * 10");
+            oChild.Info(BVDSI_ROWNOLASTEXPRESSION, "Server:LastRec");
             Assert.Equal(33, (int)oServer.RowNo);
             Assert.Equal(6, (int)oServer.LastRow);
-            oChild.Info(13, "");
-            Assert.True(oChild.Info(12).IsNil);
+            oChild.Info(BVDSI_ROWNOEXPRESSION, "");
+            Assert.True(oChild.Info(BVDSI_ROWNOBLOCK).IsNil);
             Assert.True(oChild.Info(19).IsNil);
         }
 
@@ -275,7 +273,7 @@ namespace bServer.Tests
             Assert.True((bool)oServer.BoF && (bool)oServer.EoF);
             Assert.False((bool)oServer.Used);
 
-            oServer = VData.Join(VData.RELATION_1_N);
+            oServer = VData.Join(BVDSO_RELATION_1_N);
             // a parent-only number puts the child on the parent's first row
             oServer.GoTo(1000);
             Assert.Equal("Anna/10", VData.Row(oServer));
@@ -284,13 +282,13 @@ namespace bServer.Tests
 
             // the parent's factor is a power of ten above twice the child's last record
             __Array aRows = new __Array();
-            for (int i = 1; i <= 600; i++) XSharp.RT.Functions.AAdd(aRows, VData.R(i, 1));
+            for (int i = 1; i <= 600; i++) AAdd(aRows, VData.R(i, 1));
             bArrayServer oOrders = new bArrayServer(aRows, VData.R(VData.R("ORDNO", "N", 3, 0), VData.R("CUSTNO", "N", 3, 0)));
             oOrders.CreateOrder("Server:CUSTNO");
             oServer = new bVirtualServer();
             oServer.DataSourceAdd(VData.Parent(VData.Customers()));
-            oServer.DataSourceAdd(VData.Child(oOrders, VData.RELATION_1_N));
-            double rFactor = (double)oServer.DataSourceGet(1).Info(16);
+            oServer.DataSourceAdd(VData.Child(oOrders, BVDSO_RELATION_1_N));
+            double rFactor = (double)oServer.DataSourceGet(1).Info(BVDSI_RECORDFACTOR);
             Assert.True(rFactor >= 10000);
             Assert.Equal(0d, Math.Log10(rFactor) % 1);
             oServer.GoTo(rFactor + 600);
@@ -310,7 +308,7 @@ namespace bServer.Tests
         [Fact]
         public void MovesNotifyTheClientsWhoMayRefuseThem()
         {
-            bVirtualServer oServer = VData.Join(VData.RELATION_1_N);
+            bVirtualServer oServer = VData.Join(BVDSO_RELATION_1_N);
             Client oClient = new Client();
             oServer.RegisterClient(oClient);
             oServer.GoBottom();
@@ -329,15 +327,15 @@ namespace bServer.Tests
         {
             bVirtualServer oServer = new bVirtualServer();
             oServer.DataSourceAdd(VData.Parent(VData.Customers()));
-            bVirtualDataSource oOrders = VData.Child(VData.Orders(), VData.RELATION_1_NP);
-            oOrders.Info(3, "Server:ORDNO");
+            bVirtualDataSource oOrders = VData.Child(VData.Orders(), BVDSO_RELATION_1_NP);
+            oOrders.Info(BVDSI_JOINKEYEXPRESSION, "Server:ORDNO");
             oServer.DataSourceAdd(oOrders);
             bArrayServer oItems = new bArrayServer(VData.R(VData.R(1, "cup"), VData.R(10, "pen"), VData.R(12, "ink")), VData.R(VData.R("ORDNO", "N", 3, 0), VData.R("ITEM", "C", 5, 0)));
             oItems.CreateOrder("Server:ORDNO");
-            bVirtualDataSource oItem = new bVirtualDataSource(oItems, VData.RELATION_1_1);
-            oItem.Info(5, "Server:ORDNO");
-            oItem.Info(7, "Server:Seek(uJoinKey)");
-            oItem.Info(11, "Server:Seek(uJoinKey)");
+            bVirtualDataSource oItem = new bVirtualDataSource(oItems, BVDSO_RELATION_1_1);
+            oItem.Info(BVDSI_JOINVALUEEXPRESSION, "Server:ORDNO");
+            oItem.Info(BVDSI_JOINGOTOPEXPRESSION, "Server:Seek(uJoinKey)");
+            oItem.Info(BVDSI_JOINSEARCHEXPRESSION, "Server:Seek(uJoinKey)");
             oServer.DataSourceAdd(oItem);
             List<string> aRows = new List<string>();
             for (oServer.GoTop(); !(bool)oServer.EoF; oServer.Skip(1)) aRows.Add(VData.Row(oServer) + "/" + ((string)oServer.FIELDGET("ITEM")).TrimEnd());
@@ -351,12 +349,12 @@ namespace bServer.Tests
             oServer.DataSourceAdd(VData.Parent(VData.Orders()));
             bArrayServer oCustomers = VData.Customers();
             oCustomers.CreateOrder("Server:CUSTNO");
-            bVirtualDataSource oChild = VData.Child(oCustomers, VData.RELATION_1_1 | 256u);
-            oChild.Info(17, "");
+            bVirtualDataSource oChild = VData.Child(oCustomers, BVDSO_RELATION_1_1 | BVDSO_EMPTYFIELDVALUE_STRINGWITHSPACE);
+            oChild.Info(BVDSI_FIELDPREFIX, "");
             oServer.DataSourceAdd(oChild);
             oServer.GoTop();
             Assert.Equal("Anna", (string)oServer.FIELDGET("NAME"));
-            oServer.DataSourceGet(1).Info(3, "Server:CUSTNO + 5");
+            oServer.DataSourceGet(1).Info(BVDSI_JOINKEYEXPRESSION, "Server:CUSTNO + 5");
             oServer.GoTop();
             Assert.Equal("        ", (string)oServer.FIELDGET("NAME"));
         }
@@ -379,7 +377,7 @@ namespace bServer.Tests
         {
             Directory.CreateDirectory(cDir);
             string cFile = Path.Combine(cDir, "orders.dbf");
-            XSharp.RT.Functions.DbCreate(cFile, VData.R(VData.R("ORDNO", "N", 3, 0), VData.R("CUSTNO", "N", 3, 0)));
+            DbCreate(cFile, VData.R(VData.R("ORDNO", "N", 3, 0), VData.R("CUSTNO", "N", 3, 0)));
             bDBServer oServer = new bDBServer(cFile);
             aOpen.Add(oServer);
             foreach (int[] aRow in new[] { new[] { 10, 1 }, new[] { 11, 1 }, new[] { 12, 3 } })
@@ -393,14 +391,14 @@ namespace bServer.Tests
         }
 
         [Theory]
-        [InlineData(VData.RELATION_1_N | VData.SERVER_SEEK | VData.SERVER_SEEK_LAST, "Anna/10 Anna/11 Bert/0 Carl/12")]
-        [InlineData(VData.RELATION_1_NP | VData.SERVER_SEEK, "Anna/0 Anna/10 Anna/11 Bert/0 Carl/0 Carl/12")]
+        [InlineData(BVDSO_RELATION_1_N | BVDSO_SERVER_SEEK | BVDSO_SERVER_SEEK_LAST, "Anna/10 Anna/11 Bert/0 Carl/12")]
+        [InlineData(BVDSO_RELATION_1_NP | BVDSO_SERVER_SEEK, "Anna/0 Anna/10 Anna/11 Bert/0 Carl/0 Carl/12")]
         public void ADbfChildIsFoundWithItsIndex(uint dwOptions, string cRows)
         {
             bVirtualServer oServer = new bVirtualServer();
             oServer.DataSourceAdd(VData.Parent(VData.Customers()));
-            bVirtualDataSource oChild = new bVirtualDataSource(Orders(), dwOptions | 128u);
-            oChild.Info(5, "Server:CUSTNO");
+            bVirtualDataSource oChild = new bVirtualDataSource(Orders(), dwOptions | BVDSO_AUTOFIELDPREFIX);
+            oChild.Info(BVDSI_JOINVALUEEXPRESSION, "Server:CUSTNO");
             oServer.DataSourceAdd(oChild);
             Assert.Equal(new List<string> { "CUSTNO", "NAME", "ORDERS_ORDNO", "ORDERS_CUSTNO" }, VData.Names(oServer.DBStruct));
             Assert.Equal(cRows, VData.Forward(oServer));
