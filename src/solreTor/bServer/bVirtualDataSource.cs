@@ -1,6 +1,7 @@
 using XSharp;
 using XSharp.Internal;
 using RT = XSharp.RT.Functions;
+using static solreTor_bServer.Functions;
 
 namespace solreTor.bServer
 {
@@ -19,8 +20,8 @@ namespace solreTor.bServer
         {
             this.oServer = oServer;
             this.dwOptions = dwOptions;
-            auInfo = RT.ArrayNew(18);
-            auInfo[16] = "";
+            auInfo = RT.ArrayNew(BVDSI_ITEMCOUNT);
+            auInfo[BVDSI_FIELDPREFIX - 1] = "";
         }
 
         public virtual uint Flags
@@ -66,13 +67,13 @@ namespace solreTor.bServer
             int iInfo = nArgs >= 1 ? (int)args[0] : 0;
             __Usual uValue = nArgs >= 2 ? args[1] : __Usual._NIL;
             __Usual uBlock;
-            if (iInfo >= 1 && iInfo <= 18)
+            if (iInfo >= 1 && iInfo <= BVDSI_ITEMCOUNT)
             {
                 if (nArgs >= 2)
                 {
                     auInfo[iInfo - 1] = uValue;
                     // An expression (3, 5, ..., 15) also sets the block before it.
-                    if (iInfo >= 3 && iInfo <= 15 && iInfo % 2 == 1)
+                    if (iInfo >= BVDSI_JOINKEYEXPRESSION && iInfo <= BVDSI_ROWNOLASTEXPRESSION && iInfo % 2 == 1)
                     {
                         auInfo[iInfo - 2] = RT.IsString(uValue) && !RT.Empty(uValue) ? RT.Evaluate("{|Server, uJoinKey| " + (string)uValue + "}") : __Usual._NIL;
                     }
@@ -80,23 +81,23 @@ namespace solreTor.bServer
                 return auInfo[iInfo - 1];
             }
             // Computed items: join key (-2) and join value (-3) of the current row, row number (-4) and last row number (-5).
-            if (iInfo == -2 || iInfo == -3)
+            if (iInfo == BVDSI_JOINKEY || iInfo == BVDSI_JOINVALUE)
             {
-                uBlock = auInfo[iInfo == -2 ? 1 : 3];
-                return solreTor_bServer.Functions.bIsCodeblock(uBlock) ? RT.Eval(uBlock, new __Usual(oServer)) : __Usual._NIL;
+                uBlock = auInfo[iInfo == BVDSI_JOINKEY ? BVDSI_JOINKEYBLOCK - 1 : BVDSI_JOINVALUEBLOCK - 1];
+                return bIsCodeblock(uBlock) ? RT.Eval(uBlock, new __Usual(oServer)) : __Usual._NIL;
             }
-            if (iInfo == -4 || iInfo == -5)
+            if (iInfo == BVDSI_ROWNO || iInfo == BVDSI_ROWNOLAST)
             {
-                uBlock = auInfo[iInfo == -4 ? 11 : 13];
-                if (solreTor_bServer.Functions.bIsCodeblock(uBlock))
+                uBlock = auInfo[iInfo == BVDSI_ROWNO ? BVDSI_ROWNOBLOCK - 1 : BVDSI_ROWNOLASTBLOCK - 1];
+                if (bIsCodeblock(uBlock))
                 {
                     return RT.Eval(uBlock, new __Usual(oServer));
                 }
                 // Without a block only the first source counts: its record number and its last record.
-                bVirtualServer oOwner = __Usual.ToObject(auInfo[0]) as bVirtualServer;
+                bVirtualServer oOwner = __Usual.ToObject(auInfo[BVDSI_OWNER - 1]) as bVirtualServer;
                 if (Used && oOwner != null && oOwner.DataSourceGetPos(new __Usual(this)) == 1u)
                 {
-                    return RT.IVarGet(oServer, iInfo == -4 ? "RecNo" : "LastRec");
+                    return RT.IVarGet(oServer, iInfo == BVDSI_ROWNO ? "RecNo" : "LastRec");
                 }
                 return 0;
             }
@@ -118,16 +119,16 @@ namespace solreTor.bServer
         public virtual bool RecordRestore(__Usual uRecord)
         {
             bool lOk = false;
-            if (RT.IsArray(uRecord) && __Usual.ToObject(uRecord[0]) == oServer && Used)
+            if (RT.IsArray(uRecord) && __Usual.ToObject(uRecord[BDSRSC_SERVER - 1]) == oServer && Used)
             {
-                __Usual uCargo = uRecord[1][3];
+                __Usual uCargo = uRecord[BDSRSC_RECORD - 1][BDSRSC_RECORD_CARGO - 1];
                 if (!RT.IsNil(uCargo))
                 {
                     lOk = (bool)RT.Send(new __Usual(oServer), "RecordRestore", uCargo);
                 }
                 else
                 {
-                    lOk = (bool)RT.Send(new __Usual(oServer), "GoTo", uRecord[1][0]);
+                    lOk = (bool)RT.Send(new __Usual(oServer), "GoTo", uRecord[BDSRSC_RECORD - 1][BDSRSC_RECORD_RECNO - 1]);
                 }
                 dwFlags = (uint)uRecord[2];
             }
@@ -137,9 +138,9 @@ namespace solreTor.bServer
         public virtual bool RecordRelease(__Usual uRecord)
         {
             bool lOk = false;
-            if (RT.IsArray(uRecord) && __Usual.ToObject(uRecord[0]) == oServer)
+            if (RT.IsArray(uRecord) && __Usual.ToObject(uRecord[BDSRSC_SERVER - 1]) == oServer)
             {
-                __Usual uCargo = uRecord[1][3];
+                __Usual uCargo = uRecord[BDSRSC_RECORD - 1][BDSRSC_RECORD_CARGO - 1];
                 if (!RT.IsNil(uCargo) && RT.IsMethod(oServer, "RecordRelease"))
                 {
                     RT.Send(new __Usual(oServer), "RecordRelease", uCargo);

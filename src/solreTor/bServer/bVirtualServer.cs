@@ -3,6 +3,7 @@ using XSharp;
 using XSharp.Internal;
 using RT = XSharp.RT.Functions;
 using Core = XSharp.Core.Functions;
+using static solreTor_bServer.Functions;
 
 namespace solreTor.bServer
 {
@@ -20,7 +21,7 @@ namespace solreTor.bServer
         protected object oErrorInfo;
         protected __Array auProperty;
 
-        public bVirtualServer() { aoDataSource = new __Array(); auFieldInfo = new __Array(); auProperty = new __Array(); rRecNo = -1d; }
+        public bVirtualServer() { aoDataSource = new __Array(); auFieldInfo = new __Array(); auProperty = new __Array(); rRecNo = BVSRECNO_UNKNOWN; }
 
         public override __Usual BoF
         {
@@ -56,7 +57,7 @@ namespace solreTor.bServer
                 VO.FieldSpec oFieldSpec;
                 for (uint i = 1u; i <= iFieldCount; i++)
                 {
-                    oField = (VO.DataField)__Usual.ToObject(auFieldInfo[(int)i - 1, 7]);
+                    oField = (VO.DataField)__Usual.ToObject(auFieldInfo[(int)i - 1, BVSFI_DATAFIELD - 1]);
                     oFieldSpec = (VO.FieldSpec)__Usual.ToObject(oField.FieldSpec);
                     aDBStruct[(int)i - 1, 0] = oField.Name;
                     aDBStruct[(int)i - 1, 1] = oFieldSpec.ValType;
@@ -104,7 +105,7 @@ namespace solreTor.bServer
                     bVirtualDataSource oDataSource = (bVirtualDataSource)__Usual.ToObject(aoDataSource[0]);
                     if (oDataSource.Used)
                     {
-                        double rRecordFactor = (double)oDataSource.Info(16);
+                        double rRecordFactor = (double)oDataSource.Info(BVDSI_RECORDFACTOR);
                         rEndOfFileRecNo = (double)(rEndOfFileRecNo + (RT.IVarGet(oDataSource.Server, "LastRec") + 1) * rRecordFactor);
                     }
                 }
@@ -124,7 +125,7 @@ namespace solreTor.bServer
                     oDataSource = (bVirtualDataSource)__Usual.ToObject(aoDataSource[(int)i - 1]);
                     if (oDataSource.Used)
                     {
-                        rRecordFactor = (__Float)oDataSource.Info(16);
+                        rRecordFactor = (__Float)oDataSource.Info(BVDSI_RECORDFACTOR);
                         rLastRec += (__Float)RT.IVarGet(oDataSource.Server, "LastRec") * rRecordFactor;
                     }
                 }
@@ -143,7 +144,7 @@ namespace solreTor.bServer
                     oDataSource = (bVirtualDataSource)__Usual.ToObject(aoDataSource[(int)i - 1]);
                     if (oDataSource.Used)
                     {
-                        rLastRow += (__Float)oDataSource.Info(-5);
+                        rLastRow += (__Float)oDataSource.Info(BVDSI_ROWNOLAST);
                     }
                 }
                 return rLastRow;
@@ -155,7 +156,7 @@ namespace solreTor.bServer
             get
             {
                 bool lReadOnly = false;
-                if ((iOptions & 1u) != 0u)
+                if ((iOptions & BVSO_READONLY) != 0u)
                 {
                     lReadOnly = true;
                 }
@@ -165,11 +166,11 @@ namespace solreTor.bServer
             {
                 if (RT.IsLogic(value) && (bool)value)
                 {
-                    iOptions |= 1u;
+                    iOptions |= BVSO_READONLY;
                 }
                 else
                 {
-                    iOptions &= ~1u;
+                    iOptions &= ~BVSO_READONLY;
                 }
             }
         }
@@ -191,15 +192,15 @@ namespace solreTor.bServer
                         oDataSource = (bVirtualDataSource)__Usual.ToObject(aoDataSource[(int)i - 1]);
                         if (oDataSource.Used)
                         {
-                            if ((oDataSource.Options & 1u) != 0u)
+                            if ((oDataSource.Options & BVDSO_RELATION_1_1) != 0u)
                             {
                                 continue;
                             }
-                            if ((oDataSource.Options & 2u) != 0u)
+                            if ((oDataSource.Options & BVDSO_RELATION_1_N) != 0u)
                             {
                                 iRecCount = (int)(iRecCount + (RT.IVarGet(oDataSource.Server, "RecCount") - 1));
                             }
-                            else if ((oDataSource.Options & 4u) != 0u)
+                            else if ((oDataSource.Options & BVDSO_RELATION_1_NP) != 0u)
                             {
                                 iRecCount = (int)(iRecCount + RT.IVarGet(oDataSource.Server, "RecCount"));
                             }
@@ -214,7 +215,7 @@ namespace solreTor.bServer
         {
             get
             {
-                if (rRecNo == -1d)
+                if (rRecNo == BVSRECNO_UNKNOWN)
                 {
                     rRecNo = 0d;
                     bVirtualDataSource oDataSource;
@@ -224,9 +225,9 @@ namespace solreTor.bServer
                         oDataSource = (bVirtualDataSource)__Usual.ToObject(aoDataSource[(int)i - 1]);
                         if (oDataSource.Used)
                         {
-                            if ((oDataSource.Flags & 1u) == 0u && (oDataSource.Flags & 2u) == 0u)
+                            if ((oDataSource.Flags & BVDSF_RECORDFIRSTNULL) == 0u && (oDataSource.Flags & BVDSF_RECORDLASTNULL) == 0u)
                             {
-                                rRecordFactor = (__Float)oDataSource.Info(16);
+                                rRecordFactor = (__Float)oDataSource.Info(BVDSI_RECORDFACTOR);
                                 rRecNo = (double)((__Float)rRecNo + (__Float)RT.IVarGet(oDataSource.Server, "RecNo") * rRecordFactor);
                             }
                         }
@@ -251,7 +252,7 @@ namespace solreTor.bServer
                     oDataSource = (bVirtualDataSource)__Usual.ToObject(aoDataSource[(int)i - 1]);
                     if (oDataSource.Used)
                     {
-                        rRowNo += (__Float)oDataSource.Info(-4);
+                        rRowNo += (__Float)oDataSource.Info(BVDSI_ROWNO);
                     }
                 }
                 return rRowNo;
@@ -290,8 +291,8 @@ namespace solreTor.bServer
                 for (uint i = 1u; i <= iDataSourceCount; i++)
                 {
                     bVirtualDataSource oDataSource = (bVirtualDataSource)__Usual.ToObject(aoDataSource[(int)i - 1]);
-                    oDataSource.Info(1, new __Usual((object)null));
-                    if ((oDataSource.Options & 8u) != 0u)
+                    oDataSource.Info(BVDSI_OWNER, new __Usual((object)null));
+                    if ((oDataSource.Options & BVDSO_SERVER_AUTOCLOSE) != 0u)
                     {
                         RT.Send(new __Usual(oDataSource.Server), "Close");
                     }
@@ -312,7 +313,7 @@ namespace solreTor.bServer
             if (!RT.Empty(new __Usual(oHyperLabel)))
             {
                 cMsg = (string)oHyperLabel.Caption;
-                if ((cMsg == null ? 0 : cMsg.Length) == 0)
+                if (string.IsNullOrEmpty(cMsg))
                 {
                     cMsg = (string)oHyperLabel.Name;
                 }
@@ -345,15 +346,15 @@ namespace solreTor.bServer
 
         public virtual int __DSSkip1(uint iDataSource, int iDirection, __Usual uJoinKey)
         {
-            int nAction = 0;
+            int nAction = BVSS_UNKNOWN;
             bVirtualDataSource oDataSource = (bVirtualDataSource)__Usual.ToObject(aoDataSource[(int)iDataSource - 1]);
             object oServer;
             __Usual uRecNo;
             __Usual xFilter;
             uint dwFlags = oDataSource.Flags;
-            oDataSource.Flags = oDataSource.Flags & ~1u;
-            oDataSource.Flags = oDataSource.Flags & ~2u;
-            if (iDirection == 1) // backward
+            oDataSource.Flags = oDataSource.Flags & ~BVDSF_RECORDFIRSTNULL;
+            oDataSource.Flags = oDataSource.Flags & ~BVDSF_RECORDLASTNULL;
+            if (iDirection == BVSDSSD_BACKWARDS)
             {
                 oServer = oDataSource.Server;
                 uRecNo = RT.IVarGet(oServer, "RecNo");
@@ -364,28 +365,28 @@ namespace solreTor.bServer
                     if (__Usual.__InexactEquals(uRecNo, 0) || uRecNo > RT.IVarGet(oServer, "LastRec"))
                     {
                         // Datenbank ist leer
-                        nAction = 2;
+                        nAction = BVSS_EOF;
                     }
                     else
                     {
-                        nAction = 1;
+                        nAction = BVSS_SUCCESS;
                     }
-                    __DSSynchronize(iDataSource, 2u);
+                    __DSSynchronize(iDataSource, BVSDSSO_RECORDBOTTOM);
                 }
                 else
                 {
                     if (iDataSource < iDataSourceCount)
                     {
-                        nAction = __DSSkip1(iDataSource + 1u, iDirection, oDataSource.Info(-2));
+                        nAction = __DSSkip1(iDataSource + 1u, iDirection, oDataSource.Info(BVDSI_JOINKEY));
                     }
-                    if (nAction == 0 || nAction == 2 || nAction == 3)
+                    if (nAction == BVSS_UNKNOWN || nAction == BVSS_EOF || nAction == BVSS_BOF)
                     {
                         if (iDataSource == 1u)
                         {
                             oServer = oDataSource.Server;
                             if ((bool)RT.IVarGet(oServer, "BoF"))
                             {
-                                nAction = 3;
+                                nAction = BVSS_BOF;
                             }
                             else
                             {
@@ -393,21 +394,21 @@ namespace solreTor.bServer
                                 RT.Send(new __Usual(oServer), "Skip", -1);
                                 if (__Usual.__InexactEquals(RT.IVarGet(oServer, "RecNo"), uRecNo))
                                 {
-                                    nAction = 3;
+                                    nAction = BVSS_BOF;
                                 }
                                 else
                                 {
-                                    nAction = 1;
+                                    nAction = BVSS_SUCCESS;
                                 }
                             }
-                            __DSSynchronize(iDataSource, nAction == 3 ? 1u : 2u);
+                            __DSSynchronize(iDataSource, nAction == BVSS_BOF ? BVSDSSO_RECORDTOP : BVSDSSO_RECORDBOTTOM);
                         }
-                        else if ((oDataSource.Options & 2u) != 0u)
+                        else if ((oDataSource.Options & BVDSO_RELATION_1_N) != 0u)
                         {
                             oServer = oDataSource.Server;
                             if ((bool)RT.IVarGet(oServer, "BoF"))
                             {
-                                nAction = 3;
+                                nAction = BVSS_BOF;
                             }
                             else
                             {
@@ -415,27 +416,27 @@ namespace solreTor.bServer
                                 RT.Send(new __Usual(oServer), "Skip", -1);
                                 if (__Usual.__InexactEquals(RT.IVarGet(oServer, "RecNo"), uRecNo))
                                 {
-                                    nAction = 3;
+                                    nAction = BVSS_BOF;
                                 }
-                                else if (uJoinKey == oDataSource.Info(-3))
+                                else if (uJoinKey == oDataSource.Info(BVDSI_JOINVALUE))
                                 {
-                                    nAction = 1;
+                                    nAction = BVSS_SUCCESS;
                                 }
                                 else
                                 {
                                     RT.Send(new __Usual(oServer), "GoBottom");
                                     RT.Send(new __Usual(oServer), "Skip", 1);
-                                    nAction = 3;
+                                    nAction = BVSS_BOF;
                                 }
                             }
-                            __DSSynchronize(iDataSource, 2u);
+                            __DSSynchronize(iDataSource, BVSDSSO_RECORDBOTTOM);
                         }
-                        else if ((oDataSource.Options & 4u) != 0u)
+                        else if ((oDataSource.Options & BVDSO_RELATION_1_NP) != 0u)
                         {
                             oServer = oDataSource.Server;
-                            if ((bool)RT.IVarGet(oServer, "BoF") || (dwFlags & 1u) != 0u)
+                            if ((bool)RT.IVarGet(oServer, "BoF") || (dwFlags & BVDSF_RECORDFIRSTNULL) != 0u)
                             {
-                                nAction = 3;
+                                nAction = BVSS_BOF;
                             }
                             else
                             {
@@ -443,40 +444,40 @@ namespace solreTor.bServer
                                 RT.Send(new __Usual(oServer), "Skip", -1);
                                 if (__Usual.__InexactEquals(RT.IVarGet(oServer, "RecNo"), uRecNo))
                                 {
-                                    oDataSource.Flags = oDataSource.Flags | 1u;
-                                    nAction = 1;
+                                    oDataSource.Flags = oDataSource.Flags | BVDSF_RECORDFIRSTNULL;
+                                    nAction = BVSS_SUCCESS;
                                 }
-                                else if (uJoinKey == oDataSource.Info(-3))
+                                else if (uJoinKey == oDataSource.Info(BVDSI_JOINVALUE))
                                 {
-                                    nAction = 1;
+                                    nAction = BVSS_SUCCESS;
                                 }
                                 else
                                 {
-                                    oDataSource.Flags = oDataSource.Flags | 1u;
+                                    oDataSource.Flags = oDataSource.Flags | BVDSF_RECORDFIRSTNULL;
                                     RT.Send(new __Usual(oServer), "Skip", 1);
                                     uRecNo = RT.IVarGet(oServer, "RecNo");
                                     if (__Usual.__InexactEquals(uRecNo, 0) || uRecNo > RT.IVarGet(oServer, "LastRec"))
                                     {
-                                        nAction = 2;
+                                        nAction = BVSS_EOF;
                                     }
                                     else
                                     {
-                                        nAction = 1;
+                                        nAction = BVSS_SUCCESS;
                                     }
                                 }
                             }
-                            __DSSynchronize(iDataSource, 2u);
+                            __DSSynchronize(iDataSource, BVSDSSO_RECORDBOTTOM);
                         }
                     }
                 }
             }
-            else if (iDirection == 2) // forward
+            else if (iDirection == BVSDSSD_FORWARDS)
             {
                 if (iDataSource < iDataSourceCount)
                 {
-                    nAction = __DSSkip1(iDataSource + 1u, iDirection, oDataSource.Info(-2));
+                    nAction = __DSSkip1(iDataSource + 1u, iDirection, oDataSource.Info(BVDSI_JOINKEY));
                 }
-                if (nAction == 0 || nAction == 2 || nAction == 3)
+                if (nAction == BVSS_UNKNOWN || nAction == BVSS_EOF || nAction == BVSS_BOF)
                 {
                     if (iDataSource == 1u)
                     {
@@ -484,7 +485,7 @@ namespace solreTor.bServer
                         uRecNo = RT.IVarGet(oServer, "RecNo");
                         if (__Usual.__InexactEquals(uRecNo, 0) || uRecNo > RT.IVarGet(oServer, "LastRec"))
                         {
-                            nAction = 2;
+                            nAction = BVSS_EOF;
                         }
                         else
                         {
@@ -492,22 +493,22 @@ namespace solreTor.bServer
                             uRecNo = RT.IVarGet(oServer, "RecNo");
                             if (__Usual.__InexactEquals(uRecNo, 0) || uRecNo > RT.IVarGet(oServer, "LastRec"))
                             {
-                                nAction = 2;
+                                nAction = BVSS_EOF;
                             }
                             else
                             {
-                                nAction = 1;
+                                nAction = BVSS_SUCCESS;
                             }
                         }
-                        __DSSynchronize(iDataSource, 1u);
+                        __DSSynchronize(iDataSource, BVSDSSO_RECORDTOP);
                     }
-                    else if ((oDataSource.Options & 2u) != 0u)
+                    else if ((oDataSource.Options & BVDSO_RELATION_1_N) != 0u)
                     {
                         oServer = oDataSource.Server;
                         uRecNo = RT.IVarGet(oServer, "RecNo");
                         if (__Usual.__InexactEquals(uRecNo, 0) || uRecNo > RT.IVarGet(oServer, "LastRec"))
                         {
-                            nAction = 2;
+                            nAction = BVSS_EOF;
                         }
                         else
                         {
@@ -515,33 +516,33 @@ namespace solreTor.bServer
                             uRecNo = RT.IVarGet(oServer, "RecNo");
                             if (__Usual.__InexactEquals(uRecNo, 0) || uRecNo > RT.IVarGet(oServer, "LastRec"))
                             {
-                                nAction = 2;
+                                nAction = BVSS_EOF;
                             }
-                            else if (uJoinKey == oDataSource.Info(-3))
+                            else if (uJoinKey == oDataSource.Info(BVDSI_JOINVALUE))
                             {
-                                nAction = 1;
+                                nAction = BVSS_SUCCESS;
                             }
                             else
                             {
                                 RT.Send(new __Usual(oServer), "GoBottom");
                                 RT.Send(new __Usual(oServer), "Skip", 1);
-                                nAction = 2;
+                                nAction = BVSS_EOF;
                             }
                         }
-                        __DSSynchronize(iDataSource, 1u);
+                        __DSSynchronize(iDataSource, BVSDSSO_RECORDTOP);
                     }
-                    else if ((oDataSource.Options & 4u) != 0u)
+                    else if ((oDataSource.Options & BVDSO_RELATION_1_NP) != 0u)
                     {
                         oServer = oDataSource.Server;
-                        if ((dwFlags & 1u) != 0u)
+                        if ((dwFlags & BVDSF_RECORDFIRSTNULL) != 0u)
                         {
-                            xFilter = oDataSource.Info(6);
-                            if (solreTor_bServer.Functions.bIsCodeblock(xFilter))
+                            xFilter = oDataSource.Info(BVDSI_JOINGOTOPBLOCK);
+                            if (bIsCodeblock(xFilter))
                             {
                                 // Evaluate filter codeblock for parent
                                 RT.Eval(xFilter, new __Usual(oDataSource.Server), uJoinKey);
                             }
-                            else if ((oDataSource.Options & 16u) > 0u && RT.Send(new __Usual(oServer), "IndexOrd") > 0)
+                            else if ((oDataSource.Options & BVDSO_SERVER_SEEK) > 0u && RT.Send(new __Usual(oServer), "IndexOrd") > 0)
                             {
                                 RT.Send(new __Usual(oServer), "Seek", uJoinKey, false);
                             }
@@ -549,11 +550,11 @@ namespace solreTor.bServer
                             if (__Usual.__InexactEquals(uRecNo, 0) || uRecNo > RT.IVarGet(oServer, "LastRec"))
                             {
                                 // No record for join key
-                                nAction = 2;
+                                nAction = BVSS_EOF;
                             }
                             else
                             {
-                                nAction = 1;
+                                nAction = BVSS_SUCCESS;
                             }
                         }
                         else
@@ -562,7 +563,7 @@ namespace solreTor.bServer
                             if (__Usual.__InexactEquals(uRecNo, 0) || uRecNo > RT.IVarGet(oServer, "LastRec"))
                             {
                                 // no record for join key
-                                nAction = 2;
+                                nAction = BVSS_EOF;
                             }
                             else
                             {
@@ -571,28 +572,28 @@ namespace solreTor.bServer
                                 if (__Usual.__InexactEquals(uRecNo, 0) || uRecNo > RT.IVarGet(oServer, "LastRec"))
                                 {
                                     // no further record for join key
-                                    nAction = 2;
+                                    nAction = BVSS_EOF;
                                 }
-                                else if (uJoinKey == oDataSource.Info(-3))
+                                else if (uJoinKey == oDataSource.Info(BVDSI_JOINVALUE))
                                 {
-                                    nAction = 1;
+                                    nAction = BVSS_SUCCESS;
                                 }
                                 else
                                 {
                                     RT.Send(new __Usual(oServer), "GoBottom");
                                     RT.Send(new __Usual(oServer), "Skip", 1);
-                                    nAction = 2;
+                                    nAction = BVSS_EOF;
                                 }
                             }
                         }
-                        __DSSynchronize(iDataSource, 1u);
+                        __DSSynchronize(iDataSource, BVSDSSO_RECORDTOP);
                     }
                 }
             }
             return nAction;
         }
 
-        public virtual bool __DSSynchronize(uint iDataSource, uint iOptions)
+        public virtual bool __DSSynchronize(uint iDataSource, uint iSyncOptions)
         {
             bool lOk = false;
             bVirtualDataSource oDataSource;
@@ -608,7 +609,7 @@ namespace solreTor.bServer
                 {
                     oDataSource = (bVirtualDataSource)__Usual.ToObject(aoDataSource[(int)iDataSource - 1]);
                     // Retrieve parent value.
-                    uParent = oDataSource.Info(-2);
+                    uParent = oDataSource.Info(BVDSI_JOINKEY);
                     uRecNo = RT.IVarGet(oDataSource.Server, "RecNo");
                     lInvalid = __Usual.__InexactEquals(uRecNo, 0) || uRecNo > RT.IVarGet(oDataSource.Server, "LastRec");
                     // Child data servers are synchronized with the underlying dataserver.
@@ -620,110 +621,110 @@ namespace solreTor.bServer
                             lOk = false;
                             break;
                         }
-                        oDataSource.Flags = oDataSource.Flags & ~1u;
-                        oDataSource.Flags = oDataSource.Flags & ~2u;
+                        oDataSource.Flags = oDataSource.Flags & ~BVDSF_RECORDFIRSTNULL;
+                        oDataSource.Flags = oDataSource.Flags & ~BVDSF_RECORDLASTNULL;
                         oServer = oDataSource.Server;
-                        if ((iOptions & 1u) != 0u)
+                        if ((iSyncOptions & BVSDSSO_RECORDTOP) != 0u)
                         {
                             if (lInvalid)
                             {
-                                oDataSource.Flags = oDataSource.Flags | 2u;
+                                oDataSource.Flags = oDataSource.Flags | BVDSF_RECORDLASTNULL;
                                 RT.Send(new __Usual(oServer), "GoBottom");
                                 RT.Send(new __Usual(oServer), "Skip", 1);
                             }
                             else
                             {
-                                xFilter = oDataSource.Info(6);
-                                if (!RT.Empty(xFilter) && solreTor_bServer.Functions.bIsCodeblock(xFilter))
+                                xFilter = oDataSource.Info(BVDSI_JOINGOTOPBLOCK);
+                                if (!RT.Empty(xFilter) && bIsCodeblock(xFilter))
                                 {
                                     // Evaluate filter codeblock for parent
                                     RT.Eval(xFilter, new __Usual(oServer), uParent);
                                 }
-                                else if ((oDataSource.Options & 16u) > 0u && RT.Send(new __Usual(oServer), "IndexOrd") > 0)
+                                else if ((oDataSource.Options & BVDSO_SERVER_SEEK) > 0u && RT.Send(new __Usual(oServer), "IndexOrd") > 0)
                                 {
                                     RT.Send(new __Usual(oServer), "Seek", uParent, false);
                                 }
                                 uRecNo = RT.IVarGet(oServer, "RecNo");
                                 if (__Usual.__InexactEquals(uRecNo, 0) || uRecNo > RT.IVarGet(oServer, "LastRec"))
                                 {
-                                    if ((oDataSource.Options & 4u) != 0u)
+                                    if ((oDataSource.Options & BVDSO_RELATION_1_NP) != 0u)
                                     {
-                                        oDataSource.Flags = oDataSource.Flags | 1u;
-                                        if (RT.Empty(xFilter) && (oDataSource.Options & 16u) > 0u && RT.Send(new __Usual(oServer), "IndexOrd") > 0)
+                                        oDataSource.Flags = oDataSource.Flags | BVDSF_RECORDFIRSTNULL;
+                                        if (RT.Empty(xFilter) && (oDataSource.Options & BVDSO_SERVER_SEEK) > 0u && RT.Send(new __Usual(oServer), "IndexOrd") > 0)
                                         {
                                             RT.Send(new __Usual(oServer), "Seek", uParent, true);
                                         }
                                     }
                                     else
                                     {
-                                        oDataSource.Flags = oDataSource.Flags | 2u;
+                                        oDataSource.Flags = oDataSource.Flags | BVDSF_RECORDLASTNULL;
                                     }
                                 }
-                                else if ((oDataSource.Options & 4u) != 0u)
+                                else if ((oDataSource.Options & BVDSO_RELATION_1_NP) != 0u)
                                 {
-                                    oDataSource.Flags = oDataSource.Flags | 1u;
+                                    oDataSource.Flags = oDataSource.Flags | BVDSF_RECORDFIRSTNULL;
                                 }
                             }
                         }
-                        else if ((iOptions & 2u) != 0u)
+                        else if ((iSyncOptions & BVSDSSO_RECORDBOTTOM) != 0u)
                         {
                             if (lInvalid)
                             {
-                                oDataSource.Flags = oDataSource.Flags | 2u;
+                                oDataSource.Flags = oDataSource.Flags | BVDSF_RECORDLASTNULL;
                                 RT.Send(new __Usual(oServer), "GoBottom");
                                 RT.Send(new __Usual(oServer), "Skip", 1);
                             }
-                            else if ((oDataSource.Options & 1u) != 0u)
+                            else if ((oDataSource.Options & BVDSO_RELATION_1_1) != 0u)
                             {
-                                xFilter = oDataSource.Info(10);
-                                if (!RT.Empty(xFilter) && solreTor_bServer.Functions.bIsCodeblock(xFilter))
+                                xFilter = oDataSource.Info(BVDSI_JOINSEARCHBLOCK);
+                                if (!RT.Empty(xFilter) && bIsCodeblock(xFilter))
                                 {
                                     RT.Eval(xFilter, new __Usual(oDataSource.Server), uParent);
                                 }
-                                else if ((oDataSource.Options & 16u) > 0u && RT.Send(new __Usual(oServer), "IndexOrd") > 0)
+                                else if ((oDataSource.Options & BVDSO_SERVER_SEEK) > 0u && RT.Send(new __Usual(oServer), "IndexOrd") > 0)
                                 {
                                     RT.Send(new __Usual(oServer), "Seek", uParent, false);
                                 }
                                 uRecNo = RT.IVarGet(oServer, "RecNo");
                                 if (__Usual.__InexactEquals(uRecNo, 0) || uRecNo > RT.IVarGet(oServer, "LastRec"))
                                 {
-                                    oDataSource.Flags = oDataSource.Flags | 2u;
+                                    oDataSource.Flags = oDataSource.Flags | BVDSF_RECORDLASTNULL;
                                 }
                             }
-                            else if ((oDataSource.Options & 2u) != 0u || (oDataSource.Options & 4u) != 0u)
+                            else if ((oDataSource.Options & BVDSO_RELATION_1_N) != 0u || (oDataSource.Options & BVDSO_RELATION_1_NP) != 0u)
                             {
-                                xFilter = oDataSource.Info(8);
-                                if (!RT.Empty(xFilter) && solreTor_bServer.Functions.bIsCodeblock(xFilter))
+                                xFilter = oDataSource.Info(BVDSI_JOINGOBOTTOMBLOCK);
+                                if (!RT.Empty(xFilter) && bIsCodeblock(xFilter))
                                 {
                                     RT.Eval(xFilter, new __Usual(oDataSource.Server), uParent);
                                 }
-                                else if ((oDataSource.Options & 32u) > 0u && RT.Send(new __Usual(oServer), "IndexOrd") > 0)
+                                else if ((oDataSource.Options & BVDSO_SERVER_SEEK_LAST) > 0u && RT.Send(new __Usual(oServer), "IndexOrd") > 0)
                                 {
                                     RT.Send(new __Usual(oServer), "Seek", uParent, false, true);
                                 }
-                                else if ((oDataSource.Options & 16u) > 0u && RT.Send(new __Usual(oServer), "IndexOrd") > 0)
+                                else if ((oDataSource.Options & BVDSO_SERVER_SEEK) > 0u && RT.Send(new __Usual(oServer), "IndexOrd") > 0)
                                 {
-                                    __Usual uSeekValue = solreTor_bServer.Functions.bValueIncrease(uParent);
+                                    __Usual uSeekValue = bValueIncrease(uParent);
                                     RT.Send(new __Usual(oServer), "Seek", uSeekValue, true);
                                     RT.Send(new __Usual(oServer), "Skip", -1);
-                                    if (!(oDataSource.Info(-3) == uParent))
+                                    if (!(oDataSource.Info(BVDSI_JOINVALUE) == uParent))
                                     {
                                         // no record for join key
-                                        oDataSource.Flags = oDataSource.Flags | 1u;
+                                        oDataSource.Flags = oDataSource.Flags | BVDSF_RECORDFIRSTNULL;
                                     }
                                 }
                                 uRecNo = RT.IVarGet(oServer, "RecNo");
                                 if (__Usual.__InexactEquals(uRecNo, 0) || uRecNo > RT.IVarGet(oServer, "LastRec"))
                                 {
-                                    oDataSource.Flags = oDataSource.Flags | 2u;
+                                    oDataSource.Flags = oDataSource.Flags | BVDSF_RECORDLASTNULL;
                                 }
-                                else if (!(oDataSource.Info(-3) == uParent))
+                                else if (!(oDataSource.Info(BVDSI_JOINVALUE) == uParent))
                                 {
-                                    oDataSource.Flags = oDataSource.Flags | 2u;
+                                    oDataSource.Flags = oDataSource.Flags | BVDSF_RECORDLASTNULL;
                                 }
                             }
                         }
-                        uParent = oDataSource.Info(-2);
+                        uParent = oDataSource.Info(BVDSI_JOINKEY);
                         lInvalid = oDataSource.Flags != 0u;
                     }
                 }
@@ -743,13 +744,13 @@ namespace solreTor.bServer
                 oDataSource = (bVirtualDataSource)__Usual.ToObject(aoDataSource[0]);
                 if (oDataSource.Used)
                 {
-                    rRecNo = -1d;
+                    rRecNo = BVSRECNO_UNKNOWN;
                     oServer = oDataSource.Server;
                     iRecNo = (int)RT.IVarGet(oServer, "RecNo");
                     lOk = (bool)RT.Send(new __Usual(oServer), "GoBottom");
                     if (lOk || __Usual.__InexactNotEquals(RT.IVarGet(oServer, "RecNo"), iRecNo))
                     {
-                        __DSSynchronize(1u, 2u);
+                        __DSSynchronize(1u, BVSDSSO_RECORDBOTTOM);
                     }
                 }
             }
@@ -773,17 +774,17 @@ namespace solreTor.bServer
             if (iDataSourceCount != 0u)
             {
                 lOk = true;
-                rRecNo = -1d;
+                rRecNo = BVSRECNO_UNKNOWN;
                 oPrevDataSource = null;
                 for (uint i = 1u; i <= iDataSourceCount; i++)
                 {
                     oDataSource = (bVirtualDataSource)__Usual.ToObject(aoDataSource[(int)i - 1]);
                     oServer = oDataSource.Server;
-                    oDataSource.Flags = oDataSource.Flags & ~1u;
-                    oDataSource.Flags = oDataSource.Flags & ~2u;
+                    oDataSource.Flags = oDataSource.Flags & ~BVDSF_RECORDFIRSTNULL;
+                    oDataSource.Flags = oDataSource.Flags & ~BVDSF_RECORDLASTNULL;
                     // Datasource record factor for current datasource
-                    rRecordFactor = (__Float)oDataSource.Info(16);
-                    nGoToIndex = (int)RT.Integer((__Usual)((__Float)uRecNo / rRecordFactor));
+                    rRecordFactor = (__Float)oDataSource.Info(BVDSI_RECORDFACTOR);
+                    nGoToIndex = (int)RT.Integer((__Float)uRecNo / rRecordFactor);
                     if (oDataSource.Used)
                     {
                         if (nGoToIndex > 0)
@@ -795,41 +796,41 @@ namespace solreTor.bServer
                         }
                         else if (!RT.Empty(new __Usual(oPrevDataSource)))
                         {
-                            xParent = oPrevDataSource.Info(-2);
-                            xFilter = oDataSource.Info(6);
-                            if (!RT.Empty(xFilter) && solreTor_bServer.Functions.bIsCodeblock(xFilter))
+                            xParent = oPrevDataSource.Info(BVDSI_JOINKEY);
+                            xFilter = oDataSource.Info(BVDSI_JOINGOTOPBLOCK);
+                            if (!RT.Empty(xFilter) && bIsCodeblock(xFilter))
                             {
                                 RT.Eval(xFilter, new __Usual(oServer), xParent);
                             }
-                            else if ((oDataSource.Options & 16u) > 0u && RT.Send(new __Usual(oServer), "IndexOrd") > 0)
+                            else if ((oDataSource.Options & BVDSO_SERVER_SEEK) > 0u && RT.Send(new __Usual(oServer), "IndexOrd") > 0)
                             {
                                 RT.Send(new __Usual(oServer), "Seek", xParent, false);
                             }
                             uCurrentRecNo = RT.IVarGet(oServer, "RecNo");
                             if (__Usual.__InexactEquals(uCurrentRecNo, 0) || uCurrentRecNo > RT.IVarGet(oServer, "LastRec"))
                             {
-                                if ((oDataSource.Options & 4u) != 0u)
+                                if ((oDataSource.Options & BVDSO_RELATION_1_NP) != 0u)
                                 {
-                                    oDataSource.Flags = oDataSource.Flags | 1u;
+                                    oDataSource.Flags = oDataSource.Flags | BVDSF_RECORDFIRSTNULL;
                                 }
                                 else
                                 {
-                                    oDataSource.Flags = oDataSource.Flags | 2u;
+                                    oDataSource.Flags = oDataSource.Flags | BVDSF_RECORDLASTNULL;
                                 }
                             }
-                            else if ((oDataSource.Options & 4u) != 0u)
+                            else if ((oDataSource.Options & BVDSO_RELATION_1_NP) != 0u)
                             {
-                                oDataSource.Flags = oDataSource.Flags | 1u;
+                                oDataSource.Flags = oDataSource.Flags | BVDSF_RECORDFIRSTNULL;
                             }
                         }
                         else
                         {
-                            oDataSource.Flags = oDataSource.Flags | 1u;
+                            oDataSource.Flags = oDataSource.Flags | BVDSF_RECORDFIRSTNULL;
                             RT.Send(new __Usual(oDataSource.Server), "GoBottom");
                             RT.Send(new __Usual(oDataSource.Server), "Skip", 1);
                         }
                     }
-                    uRecNo = (__Usual)((__Float)uRecNo - (__Float)nGoToIndex * rRecordFactor);
+                    uRecNo = (__Float)uRecNo - (__Float)nGoToIndex * rRecordFactor;
                     oPrevDataSource = oDataSource;
                 }
             }
@@ -848,13 +849,13 @@ namespace solreTor.bServer
                 oDataSource = (bVirtualDataSource)__Usual.ToObject(aoDataSource[0]);
                 if (oDataSource.Used)
                 {
-                    rRecNo = -1d;
+                    rRecNo = BVSRECNO_UNKNOWN;
                     oServer = oDataSource.Server;
                     iRecNo = (uint)RT.IVarGet(oServer, "RecNo");
                     lOk = (bool)RT.Send(new __Usual(oServer), "GoTop");
                     if (lOk || __Usual.__InexactNotEquals(RT.IVarGet(oServer, "RecNo"), iRecNo))
                     {
-                        __DSSynchronize(1u, 1u);
+                        __DSSynchronize(1u, BVSDSSO_RECORDTOP);
                     }
                 }
             }
@@ -872,32 +873,32 @@ namespace solreTor.bServer
             {
                 if (iRecCount < 0)
                 {
-                    rRecNo = -1d;
+                    rRecNo = BVSRECNO_UNKNOWN;
                     iRecCount = RT.Abs(iRecCount);
-                    nAction = 1;
-                    while (nAction == 1 && iRecCount > 0)
+                    nAction = BVSS_SUCCESS;
+                    while (nAction == BVSS_SUCCESS && iRecCount > 0)
                     {
-                        nAction = __DSSkip1(1u, 1, __Usual._NIL);
-                        if (nAction == 1)
+                        nAction = __DSSkip1(1u, BVSDSSD_BACKWARDS, __Usual._NIL);
+                        if (nAction == BVSS_SUCCESS)
                         {
                             iRecCount -= 1;
                         }
                     }
-                    lOk = RT.InList(nAction, 1, 2, 3);
+                    lOk = RT.InList(nAction, BVSS_SUCCESS, BVSS_EOF, BVSS_BOF);
                 }
                 else if (iRecCount > 0)
                 {
-                    rRecNo = -1d;
-                    nAction = 1;
-                    while (nAction == 1 && iRecCount > 0)
+                    rRecNo = BVSRECNO_UNKNOWN;
+                    nAction = BVSS_SUCCESS;
+                    while (nAction == BVSS_SUCCESS && iRecCount > 0)
                     {
-                        nAction = __DSSkip1(1u, 2, __Usual._NIL);
-                        if (nAction == 1)
+                        nAction = __DSSkip1(1u, BVSDSSD_FORWARDS, __Usual._NIL);
+                        if (nAction == BVSS_SUCCESS)
                         {
                             iRecCount -= 1;
                         }
                     }
-                    lOk = RT.InList(nAction, 1, 2);
+                    lOk = RT.InList(nAction, BVSS_SUCCESS, BVSS_EOF);
                 }
             }
             return lOk;
@@ -906,10 +907,10 @@ namespace solreTor.bServer
         public virtual bool DataSourceAdd(bVirtualDataSource oDataSource)
         {
             bool lOk = false;
-            bool lUseOnlyAliasBasedAccess = false;
+            bool lExcludeFieldList = false;
             object oServer;
             __Array aDBStruct;
-            __Array aCFields;
+            __Array aFieldList;
             string cPrefix = "";
             string cFieldName = "";
             string cShortName = "";
@@ -924,12 +925,12 @@ namespace solreTor.bServer
             {
                 RT.AAdd(aoDataSource, new __Usual(oDataSource));
                 iDataSourceCount += 1u;
-                oDataSource.Info(1, new __Usual(this));
+                oDataSource.Info(BVDSI_OWNER, new __Usual(this));
                 oServer = oDataSource.Server;
                 aDBStruct = (__Array)__Usual.ToObject(RT.IVarGet(oServer, "DBStruct"));
-                if ((oDataSource.Options & 128u) == 0u)
+                if ((oDataSource.Options & BVDSO_AUTOFIELDPREFIX) == 0u)
                 {
-                    cPrefix = (string)oDataSource.Info(17);
+                    cPrefix = (string)oDataSource.Info(BVDSI_FIELDPREFIX);
                 }
                 else if (!RT.Empty(RT.IVarGet(oServer, "HyperLabel")))
                 {
@@ -939,26 +940,26 @@ namespace solreTor.bServer
                 {
                     cPrefix = (string)(RT.IVarGet(oServer, "Name") + "_");
                 }
-                aCFields = (__Array)__Usual.ToObject(oDataSource.Info(18));
-                if (!RT.Empty(aCFields) && (oDataSource.Options & 64u) != 0u)
+                aFieldList = (__Array)__Usual.ToObject(oDataSource.Info(BVDSI_FIELDLIST));
+                if (!RT.Empty(aFieldList) && (oDataSource.Options & BVDSO_EXCLUDEFIELDLIST) != 0u)
                 {
-                    lUseOnlyAliasBasedAccess = true;
+                    lExcludeFieldList = true;
                 }
                 dwCount = RT.ALen(aDBStruct);
                 for (uint i = 1u; i <= dwCount; i++)
                 {
                     cFieldName = Core.Upper((string)aDBStruct[(int)i - 1, 0]);
-                    if (RT.Empty(aCFields))
+                    if (RT.Empty(aFieldList))
                     {
                         lAddField = true;
                     }
-                    else if (lUseOnlyAliasBasedAccess)
+                    else if (lExcludeFieldList)
                     {
-                        lAddField = RT.AScan(aCFields, new __Usual(new CodeBlock(x => (__Usual)(Core.Upper((string)x) == cFieldName), "{|x| Upper(x) == cFieldName}"))) == 0u;
+                        lAddField = RT.AScan(aFieldList, new __Usual(new CodeBlock(x => (__Usual)(Core.Upper((string)x) == cFieldName), "{|x| Upper(x) == cFieldName}"))) == 0u;
                     }
                     else
                     {
-                        lAddField = RT.AScan(aCFields, new __Usual(new CodeBlock(x => (__Usual)(Core.Upper((string)x) == cFieldName), "{|x| Upper(x) == cFieldName}"))) != 0u;
+                        lAddField = RT.AScan(aFieldList, new __Usual(new CodeBlock(x => (__Usual)(Core.Upper((string)x) == cFieldName), "{|x| Upper(x) == cFieldName}"))) != 0u;
                     }
                     if (lAddField)
                     {
@@ -991,16 +992,16 @@ namespace solreTor.bServer
                             RT.IVarPut(__Usual.ToObject(oFieldSpec.HyperLabel), "Caption", cCaption);
                             RT.IVarPut(__Usual.ToObject(oField.HyperLabel), "Caption", cCaption);
                         }
-                        aFieldInfo = RT.ArrayCreate(9u);
-                        aFieldInfo[0] = cShortName;
-                        aFieldInfo[1] = aDBStruct[(int)i - 1, 1];
-                        aFieldInfo[2] = aDBStruct[(int)i - 1, 2];
-                        aFieldInfo[3] = aDBStruct[(int)i - 1, 3];
-                        aFieldInfo[4] = cLongName;
-                        aFieldInfo[5] = new __Usual(oServer);
-                        aFieldInfo[6] = RT.String2Symbol((string)aDBStruct[(int)i - 1, 0]);
-                        aFieldInfo[7] = new __Usual(oField);
-                        aFieldInfo[8] = new __Usual(oDataSource);
+                        aFieldInfo = RT.ArrayCreate(BVSFI_ITEMCOUNT);
+                        aFieldInfo[BVSFI_NAME - 1] = cShortName;
+                        aFieldInfo[BVSFI_TYPE - 1] = aDBStruct[(int)i - 1, 1];
+                        aFieldInfo[BVSFI_LEN - 1] = aDBStruct[(int)i - 1, 2];
+                        aFieldInfo[BVSFI_DEC - 1] = aDBStruct[(int)i - 1, 3];
+                        aFieldInfo[BVSFI_ALIAS - 1] = cLongName;
+                        aFieldInfo[BVSFI_SERVER - 1] = new __Usual(oServer);
+                        aFieldInfo[BVSFI_SERVERFIELDSYM - 1] = RT.String2Symbol((string)aDBStruct[(int)i - 1, 0]);
+                        aFieldInfo[BVSFI_DATAFIELD - 1] = new __Usual(oField);
+                        aFieldInfo[BVSFI_DATASOURCE - 1] = new __Usual(oDataSource);
                         RT.AAdd(auFieldInfo, aFieldInfo);
                         iFieldCount += 1u;
                         RT.AAdd(aDataFields, new __Usual(oField));
@@ -1012,7 +1013,7 @@ namespace solreTor.bServer
                 {
                     // Nachdem die neue Datenquelle hinzugefuegt wurde, sollte der Record-Buffer
                     // der vorherigen Datenquelle synchronisiert werden!
-                    __DSSynchronize(iDataSourceCount - 1u, 1u);
+                    __DSSynchronize(iDataSourceCount - 1u, BVSDSSO_RECORDTOP);
                 }
                 lOk = true;
             }
@@ -1024,7 +1025,7 @@ namespace solreTor.bServer
             for (uint i = 1u; i <= iDataSourceCount; i++)
             {
                 bVirtualDataSource oDataSource = (bVirtualDataSource)__Usual.ToObject(aoDataSource[(int)i - 1]);
-                oDataSource.Info(1, new __Usual((object)null));
+                oDataSource.Info(BVDSI_OWNER, new __Usual((object)null));
             }
             aoDataSource = new __Array(new __Usual[0]);
             iDataSourceCount = 0u;
@@ -1089,7 +1090,7 @@ namespace solreTor.bServer
                 }
                 rFactor = RT.FloatFormat(rFactor * rPowerOfTen, -1, 0);
                 // Record-Faktor aktualisieren
-                oDataSource.Info(16, rFactor);
+                oDataSource.Info(BVDSI_RECORDFACTOR, rFactor);
                 if (!oDataSource.Used)
                 {
                     rRecCount = (__Float)1000;
@@ -1124,7 +1125,7 @@ namespace solreTor.bServer
             uint dwPos = DataSourceGetPos(new __Usual(oDataSource));
             if (dwPos != 0u)
             {
-                oDataSource.Info(1, new __Usual((object)null));
+                oDataSource.Info(BVDSI_OWNER, new __Usual((object)null));
                 iDataSourceCount -= 1u;
                 RT.ADel(aoDataSource, dwPos);
                 RT.ASize(aoDataSource, iDataSourceCount);
@@ -1194,25 +1195,25 @@ namespace solreTor.bServer
             uint dwFieldPos = (uint)FieldPos(uField);
             if (dwFieldPos != 0u)
             {
-                oDataSource = (bVirtualDataSource)__Usual.ToObject(auFieldInfo[(int)dwFieldPos - 1, 8]);
-                if (!RT.Empty(new __Usual(oDataSource)) && ((oDataSource.Flags & 1u) > 0u || (oDataSource.Flags & 2u) != 0u))
+                oDataSource = (bVirtualDataSource)__Usual.ToObject(auFieldInfo[(int)dwFieldPos - 1, BVSFI_DATASOURCE - 1]);
+                if (!RT.Empty(new __Usual(oDataSource)) && ((oDataSource.Flags & BVDSF_RECORDFIRSTNULL) > 0u || (oDataSource.Flags & BVDSF_RECORDLASTNULL) != 0u))
                 {
-                    cType = (string)auFieldInfo[(int)dwFieldPos - 1, 1];
-                    if (cType == "C" && (oDataSource.Options & 256u) != 0u)
+                    cType = (string)auFieldInfo[(int)dwFieldPos - 1, BVSFI_TYPE - 1];
+                    if (cType == "C" && (oDataSource.Options & BVDSO_EMPTYFIELDVALUE_STRINGWITHSPACE) != 0u)
                     {
-                        uint dwLen = (uint)auFieldInfo[(int)dwFieldPos - 1, 2];
+                        uint dwLen = (uint)auFieldInfo[(int)dwFieldPos - 1, BVSFI_LEN - 1];
                         uValue = Core.Space(dwLen);
                     }
                     else
                     {
-                        uint dwType = solreTor_bServer.Functions.bUsualTypeFromValType(cType);
+                        uint dwType = bUsualTypeFromValType(cType);
                         uValue = RT.EmptyUsual(dwType);
                     }
                 }
                 else
                 {
-                    oServer = __Usual.ToObject(auFieldInfo[(int)dwFieldPos - 1, 5]);
-                    symField = (__Symbol)auFieldInfo[(int)dwFieldPos - 1, 6];
+                    oServer = __Usual.ToObject(auFieldInfo[(int)dwFieldPos - 1, BVSFI_SERVER - 1]);
+                    symField = (__Symbol)auFieldInfo[(int)dwFieldPos - 1, BVSFI_SERVERFIELDSYM - 1];
                     uValue = RT.Send(new __Usual(oServer), "FieldGet", symField);
                 }
             }
@@ -1228,7 +1229,7 @@ namespace solreTor.bServer
             VO.HyperLabel oHyperLabel = null;
             if (dwFieldPos != 0u)
             {
-                oHyperLabel = (VO.HyperLabel)__Usual.ToObject(RT.IVarGet(__Usual.ToObject(auFieldInfo[(int)dwFieldPos - 1, 7]), "HyperLabel"));
+                oHyperLabel = (VO.HyperLabel)__Usual.ToObject(RT.IVarGet(__Usual.ToObject(auFieldInfo[(int)dwFieldPos - 1, BVSFI_DATAFIELD - 1]), "HyperLabel"));
             }
             return new __Usual(oHyperLabel);
         }
@@ -1244,7 +1245,7 @@ namespace solreTor.bServer
             __Usual uOk = default(__Usual);
             if (dwPos != 0u)
             {
-                object oField = __Usual.ToObject(auFieldInfo[(int)dwPos - 1, 7]);
+                object oField = __Usual.ToObject(auFieldInfo[(int)dwPos - 1, BVSFI_DATAFIELD - 1]);
                 if (__Usual.__InexactEquals(iInfoType, 5))
                 {
                     uOk = RT.IVarGet(__Usual.ToObject(RT.IVarGet(oField, "HyperLabel")), "Caption");
@@ -1286,12 +1287,12 @@ namespace solreTor.bServer
             else if (RT.IsSymbol(uField))
             {
                 symField = (__Symbol)uField;
-                dwField = RT.AScan(auFieldInfo, new __Usual(new CodeBlock(x => (__Usual)__Usual.__InexactEquals(RT.IVarGet(__Usual.ToObject(((__Array)__Usual.ToObject(x))[7]), "NameSym"), symField), "{|x| x[BVSFI_DATAFIELD]:NameSym = symField}")));
+                dwField = RT.AScan(auFieldInfo, new __Usual(new CodeBlock(x => (__Usual)__Usual.__InexactEquals(RT.IVarGet(__Usual.ToObject(((__Array)__Usual.ToObject(x))[BVSFI_DATAFIELD - 1]), "NameSym"), symField), "{|x| x[BVSFI_DATAFIELD]:NameSym = symField}")));
             }
             else if (RT.IsString(uField))
             {
                 symField = RT.String2Symbol((string)uField);
-                dwField = RT.AScan(auFieldInfo, new __Usual(new CodeBlock(x => (__Usual)__Usual.__InexactEquals(RT.IVarGet(__Usual.ToObject(((__Array)__Usual.ToObject(x))[7]), "NameSym"), symField), "{|x| x[BVSFI_DATAFIELD]:NameSym = symField}")));
+                dwField = RT.AScan(auFieldInfo, new __Usual(new CodeBlock(x => (__Usual)__Usual.__InexactEquals(RT.IVarGet(__Usual.ToObject(((__Array)__Usual.ToObject(x))[BVSFI_DATAFIELD - 1]), "NameSym"), symField), "{|x| x[BVSFI_DATAFIELD]:NameSym = symField}")));
             }
             return dwField;
         }
@@ -1310,8 +1311,8 @@ namespace solreTor.bServer
                 dwFieldPos = (uint)FieldPos(uField);
                 if (dwFieldPos != 0u)
                 {
-                    oServer = __Usual.ToObject(auFieldInfo[(int)dwFieldPos - 1, 5]);
-                    symField = (__Symbol)auFieldInfo[(int)dwFieldPos - 1, 6];
+                    oServer = __Usual.ToObject(auFieldInfo[(int)dwFieldPos - 1, BVSFI_SERVER - 1]);
+                    symField = (__Symbol)auFieldInfo[(int)dwFieldPos - 1, BVSFI_SERVERFIELDSYM - 1];
                     uValue = RT.Send(new __Usual(oServer), "FieldPut", symField, uValue);
                 }
             }
@@ -1327,7 +1328,7 @@ namespace solreTor.bServer
             VO.FieldSpec oFieldSpec = null;
             if (dwFieldPos != 0u)
             {
-                oFieldSpec = (VO.FieldSpec)__Usual.ToObject(RT.IVarGet(__Usual.ToObject(auFieldInfo[(int)dwFieldPos - 1, 7]), "FieldSpec"));
+                oFieldSpec = (VO.FieldSpec)__Usual.ToObject(RT.IVarGet(__Usual.ToObject(auFieldInfo[(int)dwFieldPos - 1, BVSFI_DATAFIELD - 1]), "FieldSpec"));
             }
             return new __Usual(oFieldSpec);
         }
@@ -1341,7 +1342,7 @@ namespace solreTor.bServer
             __Symbol symField = default(__Symbol);
             if (dwFieldPos != 0u)
             {
-                symField = (__Symbol)RT.IVarGet(__Usual.ToObject(auFieldInfo[(int)dwFieldPos - 1, 7]), "NameSym");
+                symField = (__Symbol)RT.IVarGet(__Usual.ToObject(auFieldInfo[(int)dwFieldPos - 1, BVSFI_DATAFIELD - 1]), "NameSym");
             }
             return symField;
         }
@@ -1367,7 +1368,7 @@ namespace solreTor.bServer
                     lOk = __GoBottom();
                     ResetNotification();
                     Notify(4);
-                    RT.ErrorBlock((XSharp.Codeblock)__Usual.ToObject(oldErrorHandler));
+                    RT.ErrorBlock((Codeblock)__Usual.ToObject(oldErrorHandler));
                 }
                 finally
                 {
@@ -1392,7 +1393,7 @@ namespace solreTor.bServer
                 {
                     ResetNotification();
                 }
-                RT.ErrorBlock((XSharp.Codeblock)__Usual.ToObject(oldErrorHandler));
+                RT.ErrorBlock((Codeblock)__Usual.ToObject(oldErrorHandler));
                 if (RT.IsLogic(uError))
                 {
                     lOk = uError;
@@ -1433,7 +1434,7 @@ namespace solreTor.bServer
                     lOk = GoToCore(uRecNo);
                     ResetNotification();
                     Notify(3);
-                    RT.ErrorBlock((XSharp.Codeblock)__Usual.ToObject(oldErrorHandler));
+                    RT.ErrorBlock((Codeblock)__Usual.ToObject(oldErrorHandler));
                 }
                 finally
                 {
@@ -1458,7 +1459,7 @@ namespace solreTor.bServer
                 {
                     ResetNotification();
                 }
-                RT.ErrorBlock((XSharp.Codeblock)__Usual.ToObject(oldErrorHandler));
+                RT.ErrorBlock((Codeblock)__Usual.ToObject(oldErrorHandler));
                 if (RT.IsLogic(uError))
                 {
                     lOk = uError;
@@ -1497,7 +1498,7 @@ namespace solreTor.bServer
                     lOk = __GoTop();
                     ResetNotification();
                     Notify(5);
-                    RT.ErrorBlock((XSharp.Codeblock)__Usual.ToObject(oldErrorHandler));
+                    RT.ErrorBlock((Codeblock)__Usual.ToObject(oldErrorHandler));
                 }
                 finally
                 {
@@ -1522,7 +1523,7 @@ namespace solreTor.bServer
                 {
                     ResetNotification();
                 }
-                RT.ErrorBlock((XSharp.Codeblock)__Usual.ToObject(oldErrorHandler));
+                RT.ErrorBlock((Codeblock)__Usual.ToObject(oldErrorHandler));
                 if (RT.IsLogic(uError))
                 {
                     lOk = uError;
@@ -1651,7 +1652,7 @@ namespace solreTor.bServer
             __Usual uRecord = nArgs >= 1 ? args[0] : __Usual._NIL;
             bool lOk = true;
             bVirtualDataSource oDataSource;
-            rRecNo = -1d;
+            rRecNo = BVSRECNO_UNKNOWN;
             __Array aRecord = (__Array)__Usual.ToObject(uRecord);
             uint dwLen = RT.ALen(aRecord);
             for (uint i = 1u; i <= dwLen; i++)
@@ -1672,7 +1673,7 @@ namespace solreTor.bServer
             __Usual uRecord = nArgs >= 1 ? args[0] : __Usual._NIL;
             bool lOk = true;
             bVirtualDataSource oDataSource;
-            rRecNo = -1d;
+            rRecNo = BVSRECNO_UNKNOWN;
             SuspendNotification();
             __Array aRecord = (__Array)__Usual.ToObject(uRecord);
             uint dwLen = RT.ALen(aRecord);
@@ -1691,14 +1692,14 @@ namespace solreTor.bServer
         [ClipperCallingConvention(new string[] { })]
         public virtual __Usual RecordSave(params __Usual[] args)
         {
-            __Array uRecord = new __Array(new __Usual[0]);
+            __Array aRecord = new __Array(new __Usual[0]);
             bVirtualDataSource oDataSource;
             for (uint i = 1u; i <= iDataSourceCount; i++)
             {
                 oDataSource = (bVirtualDataSource)__Usual.ToObject(aoDataSource[(int)i - 1]);
-                RT.AAdd(uRecord, oDataSource.RecordSave());
+                RT.AAdd(aRecord, oDataSource.RecordSave());
             }
-            return uRecord;
+            return aRecord;
         }
 
         [ClipperCallingConvention(new string[] { })]
@@ -1744,7 +1745,7 @@ namespace solreTor.bServer
                     lOk = __Skip(iRecCount);
                     ResetNotification();
                     Notify(3, iRecCount);
-                    RT.ErrorBlock((XSharp.Codeblock)__Usual.ToObject(oldErrorHandler));
+                    RT.ErrorBlock((Codeblock)__Usual.ToObject(oldErrorHandler));
                 }
                 finally
                 {
@@ -1769,7 +1770,7 @@ namespace solreTor.bServer
                 {
                     ResetNotification();
                 }
-                RT.ErrorBlock((XSharp.Codeblock)__Usual.ToObject(oldErrorHandler));
+                RT.ErrorBlock((Codeblock)__Usual.ToObject(oldErrorHandler));
                 if (RT.IsLogic(uError))
                 {
                     lOk = uError;
