@@ -1,5 +1,6 @@
-using System;
 using XSharp;
+using static XSharp.RT.Functions;
+using static solreTor_bServer.Functions;
 
 namespace solreTor.bServer {
 	public partial class bArrayServer {
@@ -16,34 +17,34 @@ namespace solreTor.bServer {
 					if (!(bool)IsDeletedInScope() && (bool)alDeleted[iRecNo - 1]) {
 						__Skip(1);
 					} else {
-						if (!XSharp.RT.Functions.Empty(uFilter)) {
+						if (!Empty(uFilter)) {
 							__UpdateRelations(RddSymbols._synchronize);
-							if (!(bool)XSharp.RT.Functions.Eval(uFilter, new __Usual(this), auFilterArg[0], auFilterArg[1], auFilterArg[2], auFilterArg[3], auFilterArg[4])) {
+							if (!(bool)XSharp.RT.Functions.Eval(uFilter, this, auFilterArg[0], auFilterArg[1], auFilterArg[2], auFilterArg[3], auFilterArg[4])) {
 								__Skip(1);
 							}
 						}
 					}
 				}
 			} else {
-				if (auOrder[(int)iOrderNo - 1, 6] == 0) {
-					auOrder[(int)iOrderNo - 1, 5] = 1;
-					iRecNo = (int)iLastRec + 1;
+				if (auOrder[(int)iOrderNo - 1, BASOI_KEYCOUNT - 1] == 0) {
+					auOrder[(int)iOrderNo - 1, BASOI_KEYNO - 1] = 1;
+					iRecNo = iLastRec + 1;
 					AtBof = true;
 					AtEof = true;
 				} else {
-					if (auOrder[(int)iOrderNo - 1, 9] != __Usual._NIL) {
-						__Seek(auOrder[(int)iOrderNo - 1, 9], true);
+					if (auOrder[(int)iOrderNo - 1, BASOI_SCOPETOP - 1] != __Usual._NIL) {
+						__Seek(auOrder[(int)iOrderNo - 1, BASOI_SCOPETOP - 1], true);
 					} else {
-						auOrder[(int)iOrderNo - 1, 5] = 1;
-						iRecNo = (int)auOrder[(int)iOrderNo - 1, 7, 0, 0];
+						auOrder[(int)iOrderNo - 1, BASOI_KEYNO - 1] = 1;
+						iRecNo = (int)auOrder[(int)iOrderNo - 1, BASOI_KEYLIST - 1, 0, BASOI_KEYLIST_RECNO - 1];
 						AtBof = false;
 						AtEof = false;
 						if (!(bool)IsDeletedInScope() && (bool)alDeleted[iRecNo - 1]) {
 							__Skip(1);
 						} else {
-							if (!XSharp.RT.Functions.Empty(uFilter)) {
+							if (!Empty(uFilter)) {
 								__UpdateRelations(RddSymbols._synchronize);
-								if (!(bool)XSharp.RT.Functions.Eval(uFilter, new __Usual(this), auFilterArg[0], auFilterArg[1], auFilterArg[2], auFilterArg[3], auFilterArg[4])) {
+								if (!(bool)XSharp.RT.Functions.Eval(uFilter, this, auFilterArg[0], auFilterArg[1], auFilterArg[2], auFilterArg[3], auFilterArg[4])) {
 									__Skip(1);
 								}
 							}
@@ -60,29 +61,29 @@ namespace solreTor.bServer {
 			var uWhileBlock = nArgs>=2 ? o[1] : __Usual._NIL;				// %2, expression, block to evalutate while processing records
 			var uScope = nArgs>=3 ? o[2] : __Usual._NIL;					// +3, integer,scope
 			var lReturn = false;
-			__Usual __uForBlock, __uWhileBlock;
-			uint __uScope = 0;
+			__Usual cbFor, cbWhile;
+			uint dwNext = 0;
 			var lLogicallyScoped = false;
-			if (XSharp.RT.Functions.IsNil(uForBlock)) {
-				__uForBlock = new __Usual(new CodeBlock2(() => true, "{|| True}"));
-			} else if (XSharp.RT.Functions.IsString(uForBlock)) {
-				__uForBlock = XSharp.RT.Functions.Evaluate("{|Server|" + (string)uForBlock + "}");
+			if (IsNil(uForBlock)) {
+				cbFor = new CodeBlock2(() => true, "{|| True}");
+			} else if (IsString(uForBlock)) {
+				cbFor = Evaluate("{|Server|" + (string)uForBlock + "}");
 			} else {
-				__uForBlock = uForBlock;
+				cbFor = uForBlock;
 			}
-			if (XSharp.RT.Functions.IsNil(uWhileBlock)) {
-				__uWhileBlock = new __Usual(new CodeBlock2(() => true, "{|| True}"));
+			if (IsNil(uWhileBlock)) {
+				cbWhile = new CodeBlock2(() => true, "{|| True}");
 			} else {
 				lLogicallyScoped = true;
-				if (XSharp.RT.Functions.IsString(uWhileBlock)) {
-					__uWhileBlock = XSharp.RT.Functions.Evaluate("{|Server|" + (string)uWhileBlock + "}");
+				if (IsString(uWhileBlock)) {
+					cbWhile = Evaluate("{|Server|" + (string)uWhileBlock + "}");
 				} else {
-					__uWhileBlock = uWhileBlock;
+					cbWhile = uWhileBlock;
 				}
 			}
-			if (!XSharp.RT.Functions.IsNil(uScope)) {
-				if (XSharp.RT.Functions.IsNumeric(uScope)) {
-					__uScope = (uint)uScope;
+			if (!IsNil(uScope)) {
+				if (IsNumeric(uScope)) {
+					dwNext = (uint)uScope;
 				} else {
 					lLogicallyScoped = (bool)uScope;
 				}
@@ -90,15 +91,15 @@ namespace solreTor.bServer {
 			if (lLogicallyScoped) {
 				__Skip(1);
 			}
-			__Eval(new __Usual(new CodeBlock2(() => true, "{|| True}")), __uForBlock, __uWhileBlock, __uScope, lLogicallyScoped, true, false);
-			if (!(bool)EoF && (bool)XSharp.RT.Functions.Eval(__uWhileBlock, new __Usual(this)) && (bool)XSharp.RT.Functions.Eval(__uForBlock, new __Usual(this))) {
+			__Eval(new CodeBlock2(() => true, "{|| True}"), cbFor, cbWhile, dwNext, lLogicallyScoped, true, false);
+			if (!(bool)EoF && (bool)XSharp.RT.Functions.Eval(cbWhile, this) && (bool)XSharp.RT.Functions.Eval(cbFor, this)) {
 				lReturn = true;
 			}
 			return lReturn;
 		}
 
 		public virtual __Usual __NotifyBufferFlush(params __Usual[] o) {
-			return new __Usual(this);
+			return this;
 		}
 
 		public virtual __Usual __Seek(params __Usual[] o) {
@@ -107,67 +108,67 @@ namespace solreTor.bServer {
 			var uSoft = nArgs>=2 ? o[1] : __Usual._NIL;				// %2, softseek
 			var uLast = nArgs>=3 ? o[2] : __Usual._NIL;				// +3, last
 			bool lFound = false;
-			bool lBreak = false;
+			bool lInScope = false;
 
 			try {
 				if (iOrderNo == 0) {
 					return false;										// No active order, unable to seek
 				}
-				if (XSharp.RT.Functions.IsNil(uSoft)) {
+				if (IsNil(uSoft)) {
 					uSoft = XSharp.Core.Functions.SetSoftSeek();		// old behaviour
 				}
-				if (XSharp.RT.Functions.IsNil(uLast)) {
+				if (IsNil(uLast)) {
 					uLast = false;
 				}
 				AtBof = false;
 				AtEof = false;
-				var lNoDeleted = (bool)IsDeletedInScope();
-				var lAscending = (bool)auOrder[(int)iOrderNo - 1, 4];		// is Asc or Desc
-				var uSeekSkipL = auOrder[(int)iOrderNo - 1, 9];				// Lower Limit
-				var uSeekSkipU = auOrder[(int)iOrderNo - 1, 10];			// Upper Limit
-				var iOldRecNo = (int)iLastRec + 1;
-				var iOrderLast = (int)auOrder[(int)iOrderNo - 1, 6];		// last Rec in Index
+				var lDeletedInScope = (bool)IsDeletedInScope();
+				var lDescend = (bool)auOrder[(int)iOrderNo - 1, BASOI_DESCEND - 1];		// descending order
+				var uScopeTop = auOrder[(int)iOrderNo - 1, BASOI_SCOPETOP - 1];				// Lower Limit
+				var uScopeBottom = auOrder[(int)iOrderNo - 1, BASOI_SCOPEBOTTOM - 1];			// Upper Limit
+				var iFoundRecNo = iLastRec + 1;
+				var iOrderLast = (int)auOrder[(int)iOrderNo - 1, BASOI_KEYCOUNT - 1];		// last Rec in Index
 
 				int i;
 				for (i = 1; i <= iOrderLast; i++) {
-					iRecNo = (int)auOrder[(int)iOrderNo - 1, 7, i - 1, 0];		// iRecNo per Index
-					if (!(bool)alDeleted[iRecNo - 1] || lNoDeleted) {
-						var uRecordValue = auOrder[(int)iOrderNo - 1, 7, i - 1, 1];	// key value for this rec
-						if (uSeekSkipL != __Usual._NIL && uSeekSkipL > uRecordValue) {
-							lBreak = false;
-						} else if (uSeekSkipU != __Usual._NIL && uRecordValue > uSeekSkipU) {
+					iRecNo = (int)auOrder[(int)iOrderNo - 1, BASOI_KEYLIST - 1, i - 1, BASOI_KEYLIST_RECNO - 1];		// iRecNo per Index
+					if (!(bool)alDeleted[iRecNo - 1] || lDeletedInScope) {
+						var uRecordValue = auOrder[(int)iOrderNo - 1, BASOI_KEYLIST - 1, i - 1, BASOI_KEYLIST_VALUE - 1];	// key value for this rec
+						if (uScopeTop != __Usual._NIL && uScopeTop > uRecordValue) {
+							lInScope = false;
+						} else if (uScopeBottom != __Usual._NIL && uRecordValue > uScopeBottom) {
 							if ((bool)uLast && lFound) {
-								iRecNo = iOldRecNo;
-							} else if (!(bool)uSoft || !lBreak) {
-								iRecNo = (int)iLastRec + 1;
+								iRecNo = iFoundRecNo;
+							} else if (!(bool)uSoft || !lInScope) {
+								iRecNo = iLastRec + 1;
 							}
 							break;
 						} else {
-							lBreak = true;
+							lInScope = true;
 						}
-						if (lBreak) {
-							if (!XSharp.RT.Functions.Empty(uFilter)) {
+						if (lInScope) {
+							if (!Empty(uFilter)) {
 								__UpdateRelations(RddSymbols._synchronize);
 							}
-							if (XSharp.RT.Functions.Empty(uFilter) || (bool)XSharp.RT.Functions.Eval(uFilter, new __Usual(this), auFilterArg[0], auFilterArg[1], auFilterArg[2], auFilterArg[3], auFilterArg[4])) {		// Filter
+							if (Empty(uFilter) || (bool)XSharp.RT.Functions.Eval(uFilter, this, auFilterArg[0], auFilterArg[1], auFilterArg[2], auFilterArg[3], auFilterArg[4])) {		// Filter
 								if (__Usual.__InexactEquals(uRecordValue, uValue)) {
 									lFound = true;
-									iOldRecNo = iRecNo;
+									iFoundRecNo = iRecNo;
 									if (!(bool)uLast || i == iOrderLast) {
 										break;
 									}
-								} else if (!lAscending && uRecordValue > uValue) {
+								} else if (!lDescend && uRecordValue > uValue) {
 									if ((bool)uLast && lFound) {
-										iRecNo = iOldRecNo;
+										iRecNo = iFoundRecNo;
 									} else if (!(bool)uSoft) {
-										iRecNo = (int)iLastRec + 1;
+										iRecNo = iLastRec + 1;
 									}
 									break;
-								} else if (lAscending && uRecordValue < uValue) {
+								} else if (lDescend && uRecordValue < uValue) {
 									if ((bool)uLast && lFound) {
-										iRecNo = iOldRecNo;
+										iRecNo = iFoundRecNo;
 									} else if (!(bool)uSoft) {
-										iRecNo = (int)iLastRec + 1;
+										iRecNo = iLastRec + 1;
 									}
 									break;
 								}
@@ -176,12 +177,12 @@ namespace solreTor.bServer {
 					}
 				}
 				if (i > iOrderLast) {  // not found
-					iRecNo = (bool)uLast && lFound ? iOldRecNo : (int)iLastRec + 1;
+					iRecNo = (bool)uLast && lFound ? iFoundRecNo : iLastRec + 1;
 				}
-				auOrder[(int)iOrderNo - 1, 5] = OrderKeyNoToRecord(iOrderNo, iRecNo);
-				if (auOrder[(int)iOrderNo - 1, 5] == 0) {							// Eof, _BOF
-					auOrder[(int)iOrderNo - 1, 5] = auOrder[(int)iOrderNo - 1, 6] + 1;
-					iRecNo = (int)iLastRec + 1;
+				auOrder[(int)iOrderNo - 1, BASOI_KEYNO - 1] = OrderKeyNoToRecord(iOrderNo, iRecNo);
+				if (auOrder[(int)iOrderNo - 1, BASOI_KEYNO - 1] == 0) {							// Eof, _BOF
+					auOrder[(int)iOrderNo - 1, BASOI_KEYNO - 1] = auOrder[(int)iOrderNo - 1, BASOI_KEYCOUNT - 1] + 1;
+					iRecNo = iLastRec + 1;
 					AtEof = true;
 				}
 				return lFound;

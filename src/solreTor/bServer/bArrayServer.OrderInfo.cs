@@ -3,6 +3,7 @@ using XSharp;
 using XSharp.Internal;
 using XSharp.RDD.Enums;
 using static XSharp.RT.Functions;
+using static solreTor_bServer.Functions;
 
 namespace solreTor.bServer
 {
@@ -26,7 +27,7 @@ namespace solreTor.bServer
 			__Usual iOrderNo = pCount < 3 ? __Usual._NIL : args[2];
 			__Usual uValueNew = pCount < 4 ? __Usual._NIL : args[3];
 			__Usual uRetVal = __Usual._NIL;
-			__Usual uError;
+			__Usual uOldErrorBlock;
 			__Usual uErrorValue;
 			try
 			{
@@ -36,7 +37,7 @@ namespace solreTor.bServer
 				}
 				lErrorFlag = false;
 
-				uError = ErrorBlock(new BreakErrorBlock());
+				uOldErrorBlock = ErrorBlock(new BreakErrorBlock());
 				try
 				{
 					if (iInfoType == InfoOrderCount)
@@ -58,15 +59,15 @@ namespace solreTor.bServer
 							// Old Version without filter support
 							if (oSelection == null)
 							{
-								if (IsNil(auOrder[(int)iOrderNo - 1, 9]) && IsNil(auOrder[(int)iOrderNo - 1, 10]))
+								if (IsNil(auOrder[(int)iOrderNo - 1, BASOI_SCOPETOP - 1]) && IsNil(auOrder[(int)iOrderNo - 1, BASOI_SCOPEBOTTOM - 1]))
 								{
-									uRetVal = auOrder[(int)iOrderNo - 1, 6];
+									uRetVal = auOrder[(int)iOrderNo - 1, BASOI_KEYCOUNT - 1];
 								}
 								else
 								{
 									uRetVal = 0;
 
-									__Usual cRecBackUp = RecordSave();
+									__Usual uRecBackUp = RecordSave();
 									uint iCurrentOrderNo = this.iOrderNo;
 									this.iOrderNo = (uint)iOrderNo;
 
@@ -74,20 +75,20 @@ namespace solreTor.bServer
 
 									if (!EoF)
 									{
-										int _nMin = (int)OrderInfo((int)DbOrder_Info.DBOI_POSITION, __Usual._NIL, 0);
+										int nMin = (int)OrderInfo((int)DbOrder_Info.DBOI_POSITION, __Usual._NIL, 0);
 
 										__GoBottom();
 
-										int _nMax = (int)OrderInfo((int)DbOrder_Info.DBOI_POSITION, __Usual._NIL, 0);
+										int nMax = (int)OrderInfo((int)DbOrder_Info.DBOI_POSITION, __Usual._NIL, 0);
 
-										if (_nMin <= _nMax)
+										if (nMin <= nMax)
 										{
-											uRetVal = Max(0, _nMax - _nMin + 1);
+											uRetVal = Max(0, nMax - nMin + 1);
 										}
 									}
 
 									this.iOrderNo = iCurrentOrderNo;
-									RecordRestore(cRecBackUp);
+									RecordRestore(uRecBackUp);
 								}
 							}
 							// New version with filter support
@@ -95,7 +96,7 @@ namespace solreTor.bServer
 							{
 								uRetVal = 0;
 
-								__Usual cRecBackUp = RecordSave();
+								__Usual uRecBackUp = RecordSave();
 
 								if (__Seek(oSelection.SelectionValue, true))
 								{
@@ -110,7 +111,7 @@ namespace solreTor.bServer
 										uRetVal = Max(0, nMax - nMin + 1);
 									}
 								}
-								RecordRestore(cRecBackUp);
+								RecordRestore(uRecBackUp);
 							}
 						}
 					}
@@ -122,7 +123,7 @@ namespace solreTor.bServer
 						}
 						else
 						{
-							uRetVal = auOrder[(int)iOrderNo - 1, 6];
+							uRetVal = auOrder[(int)iOrderNo - 1, BASOI_KEYCOUNT - 1];
 						}
 					}
 					else if (iInfoType == (int)DbOrder_Info.DBOI_POSITION)
@@ -135,7 +136,7 @@ namespace solreTor.bServer
 						{
 							if (iOrderNo == this.iOrderNo)
 							{
-								uRetVal = auOrder[(int)iOrderNo - 1, 5];
+								uRetVal = auOrder[(int)iOrderNo - 1, BASOI_KEYNO - 1];
 							}
 							else
 							{
@@ -160,7 +161,7 @@ namespace solreTor.bServer
 						}
 						else
 						{
-							uRetVal = auOrder[(int)iOrderNo - 1, 0];
+							uRetVal = auOrder[(int)iOrderNo - 1, BASOI_EXPRESSION - 1];
 						}
 					}
 					else if (iInfoType == InfoConditionEmpty)
@@ -171,7 +172,7 @@ namespace solreTor.bServer
 						}
 						else
 						{
-							uRetVal = Empty(auOrder[(int)iOrderNo - 1, 3]);
+							uRetVal = Empty(auOrder[(int)iOrderNo - 1, BASOI_CONDITIONBLOCK - 1]);
 						}
 					}
 					else if (iInfoType == (int)DbOrder_Info.DBOI_CONDITION)
@@ -182,7 +183,7 @@ namespace solreTor.bServer
 						}
 						else
 						{
-							uRetVal = auOrder[(int)iOrderNo - 1, 2];
+							uRetVal = auOrder[(int)iOrderNo - 1, BASOI_CONDITION - 1];
 						}
 					}
 					else if (iInfoType == InfoOrderFlag)
@@ -193,7 +194,7 @@ namespace solreTor.bServer
 						}
 						else
 						{
-							uRetVal = auOrder[(int)iOrderNo - 1, 4];
+							uRetVal = auOrder[(int)iOrderNo - 1, BASOI_DESCEND - 1];
 						}
 					}
 					else if (iInfoType == (int)DbOrder_Info.DBOI_KEYTYPE)
@@ -201,7 +202,7 @@ namespace solreTor.bServer
 						uRetVal = "U";
 						if (Between(iOrderNo, 1, iOrderCount))
 						{
-							uRetVal = ValType(XSharp.RT.Functions.Eval(auOrder[(int)iOrderNo - 1, 1], new __Usual(this)));
+							uRetVal = ValType(XSharp.RT.Functions.Eval(auOrder[(int)iOrderNo - 1, BASOI_EXPRESSIONBLOCK - 1], this));
 						}
 					}
 					else if (iInfoType == (int)DbOrder_Info.DBOI_KEYSIZE)
@@ -209,7 +210,7 @@ namespace solreTor.bServer
 						uRetVal = 0;
 						if (Between(iOrderNo, 1, iOrderCount))
 						{
-							__Usual uKey = XSharp.RT.Functions.Eval(auOrder[(int)iOrderNo - 1, 1], new __Usual(this));
+							__Usual uKey = XSharp.RT.Functions.Eval(auOrder[(int)iOrderNo - 1, BASOI_EXPRESSIONBLOCK - 1], this);
 							if (IsString(uKey))
 							{
 								uRetVal = (uint)(((string)uKey)?.Length ?? 0);
@@ -233,7 +234,7 @@ namespace solreTor.bServer
 						uRetVal = 0;
 						if (Between(iOrderNo, 1, iOrderCount))
 						{
-							__Usual uKey = XSharp.RT.Functions.Eval(auOrder[(int)iOrderNo - 1, 1], new __Usual(this));
+							__Usual uKey = XSharp.RT.Functions.Eval(auOrder[(int)iOrderNo - 1, BASOI_EXPRESSIONBLOCK - 1], this);
 							if (IsNumeric(uKey))
 							{
 								uKey = Str(uKey);
@@ -249,7 +250,7 @@ namespace solreTor.bServer
 					{
 						if (Between(iOrderNo, 1, iOrderCount))
 						{
-							uRetVal = XSharp.RT.Functions.Eval(auOrder[(int)iOrderNo - 1, 1], new __Usual(this));
+							uRetVal = XSharp.RT.Functions.Eval(auOrder[(int)iOrderNo - 1, BASOI_EXPRESSIONBLOCK - 1], this);
 						}
 					}
 					else if (iInfoType == (int)DbOrder_Info.DBOI_NAME)
@@ -257,11 +258,11 @@ namespace solreTor.bServer
 						uRetVal = "";
 						if (Between(iOrderNo, 1, iOrderCount))
 						{
-							uRetVal = auOrder[(int)iOrderNo - 1, 8];
+							uRetVal = auOrder[(int)iOrderNo - 1, BASOI_NAME - 1];
 
 							if (IsString(uValueNew))
 							{
-								auOrder[(int)iOrderNo - 1, 8] = uValueNew;
+								auOrder[(int)iOrderNo - 1, BASOI_NAME - 1] = uValueNew;
 							}
 						}
 					}
@@ -269,14 +270,14 @@ namespace solreTor.bServer
 					{
 						if (Between(iOrderNo, 1, iOrderCount))
 						{
-							uRetVal = auOrder[(int)iOrderNo - 1, 9];
+							uRetVal = auOrder[(int)iOrderNo - 1, BASOI_SCOPETOP - 1];
 
 							if (pCount >= 4)
 							{
 								if (Notify(NotifyIntentToMove))
 								{
 									Commit();
-									auOrder[(int)iOrderNo - 1, 9] = uValueNew;
+									auOrder[(int)iOrderNo - 1, BASOI_SCOPETOP - 1] = uValueNew;
 									SuspendNotification();
 									__GoTop();
 									ResetNotification();
@@ -293,14 +294,14 @@ namespace solreTor.bServer
 					{
 						if (Between(iOrderNo, 1, iOrderCount))
 						{
-							uRetVal = auOrder[(int)iOrderNo - 1, 10];
+							uRetVal = auOrder[(int)iOrderNo - 1, BASOI_SCOPEBOTTOM - 1];
 
 							if (pCount >= 4)
 							{
 								if (Notify(NotifyIntentToMove))
 								{
 									Commit();
-									auOrder[(int)iOrderNo - 1, 10] = uValueNew;
+									auOrder[(int)iOrderNo - 1, BASOI_SCOPEBOTTOM - 1] = uValueNew;
 									SuspendNotification();
 									__GoTop();
 									ResetNotification();
@@ -345,11 +346,11 @@ namespace solreTor.bServer
 					{
 						if (!Between(iOrderNo, 1, iOrderCount))
 						{
-							uRetVal = new __Usual((object)null);
+							uRetVal = __Usual._NIL;
 						}
 						else
 						{
-							uRetVal = auOrder[(int)iOrderNo - 1, 1];
+							uRetVal = auOrder[(int)iOrderNo - 1, BASOI_EXPRESSIONBLOCK - 1];
 						}
 					}
 					else if (iInfoType == InfoFilterOff)
@@ -357,7 +358,7 @@ namespace solreTor.bServer
 						uRetVal = false;
 					}
 
-					ErrorBlock((Codeblock)__Usual.ToObject(uError));
+					ErrorBlock((Codeblock)__Usual.ToObject(uOldErrorBlock));
 				}
 				catch (Exception exc)
 				{
@@ -369,15 +370,11 @@ namespace solreTor.bServer
 					{
 						uErrorValue = new __Usual((object)exc);
 					}
-					else if (exc != null)
+					else
 					{
 						uErrorValue = new __Usual((object)XSharp.Error.WrapRawException(exc));
 					}
-					else
-					{
-						uErrorValue = new __Usual((object)exc);
-					}
-					ErrorBlock((Codeblock)__Usual.ToObject(uError));
+					ErrorBlock((Codeblock)__Usual.ToObject(uOldErrorBlock));
 					__CreateErrorInfo(uErrorValue);
 					Error(uErrorValue, new __Symbol("ORDERINFO"));
 				}

@@ -2,6 +2,7 @@ using XSharp;
 using XSharp.Internal;
 using VO;
 using RT = XSharp.RT.Functions;
+using static solreTor_bServer.Functions;
 
 namespace solreTor.bServer
 {
@@ -11,11 +12,11 @@ namespace solreTor.bServer
         public virtual __Usual __Skip(params __Usual[] o)
         {
             // zero-based positions inside an order entry of auOrder
-            const int orderAt = 5;
-            const int orderSize = 6;
-            const int orderKeys = 7;
-            const int orderTopScope = 9;
-            const int orderBottomScope = 10;
+            const int orderAt = BASOI_KEYNO - 1;
+            const int orderSize = BASOI_KEYCOUNT - 1;
+            const int orderKeys = BASOI_KEYLIST - 1;
+            const int orderTopScope = BASOI_SCOPETOP - 1;
+            const int orderBottomScope = BASOI_SCOPEBOTTOM - 1;
 
             int argCount = o == null ? 0 : o.Length;
             __Usual iSkip = argCount < 1 ? __Usual._NIL : o[0];
@@ -26,18 +27,18 @@ namespace solreTor.bServer
 
             bool FilterRejects()
             {
-                return (bool)!RT.Eval(uFilter, new __Usual((object)this), auFilterArg[0], auFilterArg[1], auFilterArg[2],
+                return !RT.Eval(uFilter, this, auFilterArg[0], auFilterArg[1], auFilterArg[2],
                     auFilterArg[3], auFilterArg[4]);
             }
 
             __Usual KeyAt(int orderIndex)
             {
-                return auOrder[orderIndex, orderKeys, (int)auOrder[orderIndex, orderAt] - 1, 1];
+                return auOrder[orderIndex, orderKeys, (int)auOrder[orderIndex, orderAt] - 1, BASOI_KEYLIST_VALUE - 1];
             }
 
             int RecordAt(int orderIndex)
             {
-                return (int)auOrder[orderIndex, orderKeys, (int)auOrder[orderIndex, orderAt] - 1, 0];
+                return (int)auOrder[orderIndex, orderKeys, (int)auOrder[orderIndex, orderAt] - 1, BASOI_KEYLIST_RECNO - 1];
             }
 
             try
@@ -56,7 +57,7 @@ namespace solreTor.bServer
                         || (iOrderNo > 0 && RT.Between(auOrder[order, orderAt], 1, auOrder[order, orderSize]));
                     if (inRange)
                     {
-                        if ((bool)!IsDeletedInScope() && (bool)alDeleted[iRecNo - 1])
+                        if (!IsDeletedInScope() && (bool)alDeleted[iRecNo - 1])
                         {
                             __Skip(1);
                         }
@@ -86,11 +87,11 @@ namespace solreTor.bServer
                 }
                 else if (iSkip > 0)
                 {
-                    if ((bool)!IsDeletedInScope())
+                    if (!IsDeletedInScope())
                     {
                         if (iOrderNo == 0)
                         {
-                            for (uint i = 1; (__Usual)i <= iSkip; i++)
+                            for (uint i = 1; i <= iSkip; i++)
                             {
                                 iRecNo++;
                                 while (iRecNo <= iLastRec)
@@ -121,7 +122,7 @@ namespace solreTor.bServer
                         else
                         {
                             bound = auOrder[order, orderBottomScope];
-                            for (uint i = 1; (__Usual)i <= iSkip; i++)
+                            for (uint i = 1; i <= iSkip; i++)
                             {
                                 auOrder[order, orderAt] = auOrder[order, orderAt] + 1;
                                 while (auOrder[order, orderAt] <= auOrder[order, orderSize])
@@ -167,7 +168,7 @@ namespace solreTor.bServer
                         {
                             if (RT.Empty(uFilter))
                             {
-                                iRecNo = (int)((__Usual)iRecNo + iSkip);
+                                iRecNo = (int)(iRecNo + iSkip);
                                 if (iRecNo > iLastRec)
                                 {
                                     iRecNo = iLastRec + 1;
@@ -178,7 +179,7 @@ namespace solreTor.bServer
                             }
                             else
                             {
-                                for (uint i = 1; (__Usual)i <= iSkip; i++)
+                                for (uint i = 1; i <= iSkip; i++)
                                 {
                                     iRecNo++;
                                     while (iRecNo <= iLastRec)
@@ -236,7 +237,7 @@ namespace solreTor.bServer
                             else
                             {
                                 bound = auOrder[order, orderBottomScope];
-                                for (uint i = 1; (__Usual)i <= iSkip; i++)
+                                for (uint i = 1; i <= iSkip; i++)
                                 {
                                     auOrder[order, orderAt] = auOrder[order, orderAt] + 1;
                                     while (auOrder[order, orderAt] <= auOrder[order, orderSize])
@@ -280,7 +281,7 @@ namespace solreTor.bServer
                         __GoBottom();
                         iSkip = iSkip + 1;
                     }
-                    if ((bool)!IsDeletedInScope())
+                    if (!IsDeletedInScope())
                     {
                         if (iOrderNo == 0)
                         {
@@ -358,7 +359,7 @@ namespace solreTor.bServer
                         {
                             if (RT.Empty(uFilter))
                             {
-                                iRecNo = (int)((__Usual)iRecNo + iSkip);
+                                iRecNo = (int)(iRecNo + iSkip);
                                 if (iRecNo < 1)
                                 {
                                     __GoTop();

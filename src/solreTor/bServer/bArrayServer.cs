@@ -1,7 +1,10 @@
 using XSharp;
 using System;
 using VO;
+using XSharp.Internal;
 using static XSharp.RT.Functions;
+using static solreTor_bServer.Functions;
+using XSharp.RDD.Enums;
 namespace solreTor.bServer
 {
     public partial class bArrayServer : DataServer
@@ -46,7 +49,7 @@ namespace solreTor.bServer
                 bool isBoundary;
                 if (oSelection != null)
                 {
-                    isBoundary = InList((__Usual)oSelection.Status, - 1, - 2) || AtBof;
+                    isBoundary = InList(oSelection.Status, -1, -2) || AtBof;
                 }
                 else
                 {
@@ -60,15 +63,15 @@ namespace solreTor.bServer
         {
             get
             {
-                var res = new __Array(new __Usual[0]);
+                var aChildren = new __Array(new __Usual[0]);
                 for (var x = 1; x <= iRelationCount; x++)
                 {
-                    if (!Empty(auRelation[x-1,0]))
+                    if (!Empty(auRelation[x-1,BASRELI_CHILDSERVER - 1]))
                     {
-                        AAdd(res, auRelation[x-1,0]);
+                        AAdd(aChildren, auRelation[x-1,BASRELI_CHILDSERVER - 1]);
                     }
                 }
-                return res;
+                return aChildren;
             }
         }
 
@@ -78,20 +81,20 @@ namespace solreTor.bServer
         {
             get
             {
-                __Array arrRecord = ArrayNew(new __Usual[] { wFieldCount, 4 });
+                __Array aStruct = ArrayNew(new __Usual[] { wFieldCount, 4 });
                 DataField oField;
                 FieldSpec oFieldSpec;
                 for (var x = 1u; x <= wFieldCount; x += 1)
                 {
                     oField = (DataField)__Usual.ToObject(aDataFields[(int)x-1]);
                     oFieldSpec = (FieldSpec)__Usual.ToObject(oField.FieldSpec);
-                    arrRecord[(int)x-1,0] = oField.Name;
-                    arrRecord[(int)x-1,1] = oFieldSpec.ValType;
-                    arrRecord[(int)x-1,2] = oFieldSpec.Length;
-                    arrRecord[(int)x-1,3] = oFieldSpec.Decimals;
+                    aStruct[(int)x-1,0] = oField.Name;
+                    aStruct[(int)x-1,1] = oFieldSpec.ValType;
+                    aStruct[(int)x-1,2] = oFieldSpec.Length;
+                    aStruct[(int)x-1,3] = oFieldSpec.Decimals;
                 }
 
-                return arrRecord;
+                return aStruct;
             }
         }
 
@@ -120,7 +123,7 @@ namespace solreTor.bServer
                 if (__Usual.__InexactNotEquals(iDeletedScope, uScope))
                 {
                     iDeletedScope = (int) uScope;
-                    Notify(10);
+                    Notify(NotifyFileChange);
                 }
             }
         }
@@ -132,7 +135,7 @@ namespace solreTor.bServer
                 bool isBoundary;
                 if (oSelection != null)
                 {
-                    isBoundary = InList((__Usual)oSelection.Status, 1, - 2);
+                    isBoundary = InList(oSelection.Status, 1, -2);
                 }
                 else
                 {
@@ -145,8 +148,7 @@ namespace solreTor.bServer
         public virtual __Usual ErrInfo{ 
             get {
                 object errorObject = default;
-                bool hasError = lErrorFlag;
-                if (hasError)
+                if (lErrorFlag)
                 {
                     errorObject = oErrorInfo;
                 }
@@ -162,8 +164,7 @@ namespace solreTor.bServer
             }
             set
             {
-                __Usual cFilter = value;
-                SetFilter(cFilter);
+                SetFilter(value);
             }
         }
 
@@ -179,12 +180,11 @@ namespace solreTor.bServer
         {
             get
             {
-                return OrderInfo(40);
+                return OrderInfo((int)DbOrder_Info.DBOI_SCOPEBOTTOM);
             }
             set
             {
-                __Usual cnScope = value;
-                OrderInfo(40, __Usual._NIL, __Usual._NIL, cnScope);
+                OrderInfo((int)DbOrder_Info.DBOI_SCOPEBOTTOM, __Usual._NIL, __Usual._NIL, value);
             }
         }
 
@@ -192,7 +192,7 @@ namespace solreTor.bServer
         {
             get
             {
-                return OrderInfo(38);
+                return OrderInfo(OrderInfoKeyValue);
             }
         }
 
@@ -200,12 +200,11 @@ namespace solreTor.bServer
         {
             get
             {
-                return OrderInfo(39);
+                return OrderInfo((int)DbOrder_Info.DBOI_SCOPETOP);
             }
             set
             {
-                __Usual cnScope = value;
-                OrderInfo(39, __Usual._NIL, __Usual._NIL, cnScope);
+                OrderInfo((int)DbOrder_Info.DBOI_SCOPETOP, __Usual._NIL, __Usual._NIL, value);
             }
         }
 
@@ -217,8 +216,7 @@ namespace solreTor.bServer
             }
             set
             {
-                __Usual ro = value;
-                lReadOnly = (bool) ro;
+                lReadOnly = (bool) value;
             }
         }
 
@@ -226,27 +224,27 @@ namespace solreTor.bServer
         {
             get
             {
-                var r = 0;
+                var iCount = 0;
                 if (oSelection == null)
                 {
-                    r=iLastRec;
+                    iCount=iLastRec;
                 }
                 else
                 {
                     var oldRec = RecordSave();
                     if ((bool) __Seek(oSelection.SelectionValue, true))
                     {
-                        var ndx1=(int) OrderInfo(3, __Usual._NIL, 0);
+                        var iFirstPos=(int) OrderInfo((int)DbOrder_Info.DBOI_POSITION, __Usual._NIL, 0);
                         if ((bool) __Seek(oSelection.SelectionValue, false, true))
                         {
-                            var ndx2 = (int)OrderInfo(3, __Usual._NIL, 0);
-                            r=ndx2-ndx1+1;
+                            var iLastPos = (int)OrderInfo((int)DbOrder_Info.DBOI_POSITION, __Usual._NIL, 0);
+                            iCount=iLastPos-iFirstPos+1;
                         }
                     }
                     RecordRestore(oldRec);
                 }
 
-                return r;
+                return iCount;
             }
         }
 
@@ -258,8 +256,7 @@ namespace solreTor.bServer
             }
             set
             {
-                __Usual iRecNo = value;
-                GoTo(iRecNo);
+                GoTo(value);
             }
         }
 
@@ -293,12 +290,12 @@ namespace solreTor.bServer
             __Usual oDBParent = count < 1 ? __Usual._NIL : p[0];
             __Usual wParentWorkArea = count < 2 ? __Usual._NIL : p[1];
             __Usual cbRelation = count < 3 ? __Usual._NIL : p[2];
-            var oTag = OrderInfo(2);
-            if (Empty(oTag))
+            var uTag = OrderInfo((int)DbOrder_Info.DBOI_EXPRESSION);
+            if (Empty(uTag))
             {
-                oTag=OrderInfo(27);
+                uTag=OrderInfo((int)DbOrder_Info.DBOI_SETCODEBLOCK);
             }
-            oSelection=new bDSSelection(this,oTag,oDBParent,cbRelation);
+            oSelection=new bDSSelection(this,uTag,oDBParent,cbRelation);
 
             return true;
         }
@@ -314,7 +311,7 @@ namespace solreTor.bServer
             if (oHyperLabel != null)
             {
                 cRet = (string) oHyperLabel.Caption;
-                if ((cRet == null ? 0 : cRet.Length) == 0)
+                if (string.IsNullOrEmpty(cRet))
                 {
                     cRet = (string) oHyperLabel.Name;
                 }
@@ -343,24 +340,24 @@ namespace solreTor.bServer
             __Usual symFunction = count < 1 ? __Usual._NIL : p[0];
             __Usual symCallFunction = count < 2 ? __Usual._NIL : p[1];
             __Usual uError = count < 3 ? __Usual._NIL : p[2];
-            var DBServerError=new XSharp.Error{MethodSelf=this};
+            var oError=new XSharp.Error{MethodSelf=this};
             if (IsSymbol(symFunction))
             {
-                DBServerError.FuncSym=(string)symFunction;
+                oError.FuncSym=(string)symFunction;
             }
             if (IsSymbol(symCallFunction))
             {
-                DBServerError.CallFuncSym=(string)symCallFunction;
+                oError.CallFuncSym=(string)symCallFunction;
             }
             if (IsLong(uError))
             {
-                DBServerError.OSCode=(uint)uError;
+                oError.OSCode=(uint)uError;
             }
             else if  (IsString(uError))
             {
-                DBServerError.Description=(string)uError;
+                oError.Description=(string)uError;
             }
-            return DBServerError;
+            return oError;
         }
         public virtual __Usual __Eval(params __Usual[] p)
         {
@@ -390,7 +387,7 @@ namespace solreTor.bServer
                 {
                     try
                     {
-                        XSharp.Internal.CompilerServices.EnterBeginSequence();
+                        CompilerServices.EnterBeginSequence();
                         if (IsNil(lOnlyFirstMatch))
                         {
                             lOnlyFirstMatch = false;
@@ -408,7 +405,7 @@ namespace solreTor.bServer
                             lLimitedRecords = true;
                             iRecordCount = (uint)nNext;
                         }
-                        var lHasCbRelation = !IsNil(cbBlock);
+                        var lHasBlock = !IsNil(cbBlock);
                         var lHasForClause=!IsNil(cbFor);
                         var lHasWhileClause=!IsNil(cbWhile);
                         result = true;
@@ -418,7 +415,7 @@ namespace solreTor.bServer
                             {
                                 break;
                             }
-                            if ((!lHasForClause || (bool)XSharp.RT.Functions.Eval(cbFor, this)) & lHasCbRelation)
+                            if ((!lHasForClause || (bool)XSharp.RT.Functions.Eval(cbFor, this)) & lHasBlock)
                             {
                                 XSharp.RT.Functions.Eval(cbBlock, this);
                                 if ((bool) lOnlyFirstMatch)
@@ -436,15 +433,15 @@ namespace solreTor.bServer
                     }
                     finally
                     {
-                        XSharp.Internal.CompilerServices.ExitBeginSequence();
+                        CompilerServices.ExitBeginSequence();
                     }
                 }
                 catch (Exception e)
                 {
                     __Usual errObj;
-                    if (e is XSharp.Internal.WrappedException)
+                    if (e is WrappedException)
                     {
-                        errObj=((XSharp.Internal.WrappedException) e).Value;
+                        errObj=((WrappedException) e).Value;
                     }
                     else if (e is XSharp.Error)
                     {
@@ -509,16 +506,16 @@ namespace solreTor.bServer
             }
             else
             {
-                if (__Usual.__InexactEquals(auOrder[(int)iOrderNo-1,6], 0))
+                if (__Usual.__InexactEquals(auOrder[(int)iOrderNo-1,BASOI_KEYCOUNT - 1], 0))
                 {
-                    auOrder[(int)iOrderNo-1,5] = 1;
+                    auOrder[(int)iOrderNo-1,BASOI_KEYNO - 1] = 1;
                     iRecNo = iLastRec+1;
                     AtBof = true;
                     AtEof = true;
                 }
-                else if (__Usual.__InexactNotEquals(auOrder[(int)iOrderNo-1,10], __Usual._NIL))
+                else if (__Usual.__InexactNotEquals(auOrder[(int)iOrderNo-1,BASOI_SCOPEBOTTOM - 1], __Usual._NIL))
                 {
-                    if (!(bool) __Seek(auOrder[(int)iOrderNo-1,10],true, true) && (!AtEof || !(auOrder[(int)iOrderNo-1,7,(int)auOrder[(int)iOrderNo-1,6]-1,1] > auOrder[(int)iOrderNo-1,10])))
+                    if (!(bool) __Seek(auOrder[(int)iOrderNo-1,BASOI_SCOPEBOTTOM - 1],true, true) && (!AtEof || !(auOrder[(int)iOrderNo-1,BASOI_KEYLIST - 1,(int)auOrder[(int)iOrderNo-1,BASOI_KEYCOUNT - 1]-1,BASOI_KEYLIST_VALUE - 1] > auOrder[(int)iOrderNo-1,BASOI_SCOPEBOTTOM - 1])))
                     {
                         // the soft seek stopped on the first key past the bottom scope, or at EOF with every key below it:
                         // step back in the order from there (a record number in range, so that __Skip does not come back here)
@@ -528,8 +525,8 @@ namespace solreTor.bServer
                 }
                 else
                 {
-                    auOrder[(int)iOrderNo-1,5] = auOrder[(int)iOrderNo-1,6];
-                    iRecNo = (int)auOrder[(int)iOrderNo-1,7,(int)auOrder[(int)iOrderNo-1,6]-1,0];
+                    auOrder[(int)iOrderNo-1,BASOI_KEYNO - 1] = auOrder[(int)iOrderNo-1,BASOI_KEYCOUNT - 1];
+                    iRecNo = (int)auOrder[(int)iOrderNo-1,BASOI_KEYLIST - 1,(int)auOrder[(int)iOrderNo-1,BASOI_KEYCOUNT - 1]-1,BASOI_KEYLIST_RECNO - 1];
                     AtBof = false;
                     AtEof = false;
                     if (!(bool) IsDeletedInScope() && (bool) alDeleted[iRecNo-1])
@@ -551,41 +548,41 @@ namespace solreTor.bServer
         public virtual __Usual GoTo2(params __Usual[] p)
         {
             var count = p==null?0:p.Length;
-            __Usual iRecNo = count >= 1 ? p[0] : __Usual._NIL;
+            __Usual uRecNo = count >= 1 ? p[0] : __Usual._NIL;
             AtBof = false;
             AtEof = false;
             var validRecord = false;
             if (iOrderNo == 0)
             {
                 // physical order
-                this.iRecNo = (int)iRecNo;
-                if (this.iRecNo < 1)
+                iRecNo = (int)uRecNo;
+                if (iRecNo < 1)
                 {
-                    this.iRecNo = 1;
+                    iRecNo = 1;
                     AtBof = true;
                 }
-                if (this.iRecNo > iLastRec)
+                if (iRecNo > iLastRec)
                 {
-                    this.iRecNo = iLastRec + 1;
+                    iRecNo = iLastRec + 1;
                     AtEof = true;
                 }
-                if (iRecNo >= 1 && iRecNo <= iLastRec)
+                if (uRecNo >= 1 && uRecNo <= iLastRec)
                 {
                     validRecord = true;
                 }
             }
             else
             {
-                auOrder[(int)iOrderNo-1,5] = OrderKeyNoToRecord(iOrderNo, iRecNo);
-                if (auOrder[(int)iOrderNo-1,5] > 0)
+                auOrder[(int)iOrderNo-1,BASOI_KEYNO - 1] = OrderKeyNoToRecord(iOrderNo, uRecNo);
+                if (auOrder[(int)iOrderNo-1,BASOI_KEYNO - 1] > 0)
                 {
-                    this.iRecNo = (int)auOrder[(int)iOrderNo-1,7,(int)auOrder[(int)iOrderNo-1,5]-1,0];
+                    iRecNo = (int)auOrder[(int)iOrderNo-1,BASOI_KEYLIST - 1,(int)auOrder[(int)iOrderNo-1,BASOI_KEYNO - 1]-1,BASOI_KEYLIST_RECNO - 1];
                     validRecord = true;
                 }
                 else
                 {
-                    auOrder[(int)iOrderNo-1,5] = auOrder[(int)iOrderNo-1,6]+1;
-                    this.iRecNo = iLastRec+1;
+                    auOrder[(int)iOrderNo-1,BASOI_KEYNO - 1] = auOrder[(int)iOrderNo-1,BASOI_KEYCOUNT - 1]+1;
+                    iRecNo = iLastRec+1;
                     AtEof = true;
                 }
             }
