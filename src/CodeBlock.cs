@@ -2,7 +2,7 @@
 using System;
 using XSharp;
 
-// Code blocks made from Func delegates, each keeping its X# source text (the model is bArrayServer's UsualBlock).
+// Code blocks made from Func delegates, each keeping its X# source text.
 internal sealed class CodeBlock : Codeblock
 {
 	private readonly Func<__Usual, __Usual> body;

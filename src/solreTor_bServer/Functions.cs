@@ -1,7 +1,6 @@
-#pragma warning disable 1591
 using System;
-using System.Runtime.CompilerServices;
 using XSharp;
+using XSharp.RDD.Enums;
 using static XSharp.Core.Functions;
 using static XSharp.RT.Functions;
 
@@ -147,71 +146,69 @@ namespace solreTor_bServer
 
 		internal static __Array AsciiTableCache;
 
-		[XSharp.Internal.ClipperCallingConventionAttribute(new string[] { "kOrderInfoType", "uIndex", "uOrder", "uValue" })]
-		public static __Usual bdbOrderInfo([CompilerGenerated] params __Usual[] args)
+		[XSharp.Internal.ClipperCallingConvention(new string[] { "kOrderInfoType", "uIndex", "uOrder", "uValue" })]
+		public static __Usual bdbOrderInfo(params __Usual[] args)
 		{
 			int nArgs;
 			__Usual kOrderInfoType;
-			__Usual uidx;
-			__Usual uvalue;
-			__Usual nextra;
+			__Usual uIndex;
+			__Usual uOrder;
+			__Usual uValue;
 			nArgs = args == null ? 0 : args.Length;
 			kOrderInfoType = nArgs >= 1 ? args[0] : __Usual._NIL;
-			uidx = nArgs >= 2 ? args[1] : __Usual._NIL;
-			uvalue = nArgs >= 3 ? args[2] : __Usual._NIL;
-			nextra = nArgs >= 4 ? args[3] : __Usual._NIL;
+			uIndex = nArgs >= 2 ? args[1] : __Usual._NIL;
+			uOrder = nArgs >= 3 ? args[2] : __Usual._NIL;
+			uValue = nArgs >= 4 ? args[3] : __Usual._NIL;
 			try
 			{
 				string cIndex;
 				cIndex = "";
-				if (IsInstanceOfUsual(uidx, (string)RddSymbols._filespec))
+				if (IsInstanceOfUsual(uIndex, (string)RddSymbols._filespec))
 				{
-					cIndex = (string)IVarGet(__Usual.ToObject(uidx), "FullPath");
+					cIndex = (string)IVarGet(__Usual.ToObject(uIndex), "FullPath");
 				}
-				else if (IsString(uidx))
+				else if (IsString(uIndex))
 				{
-					cIndex = (string)uidx;
+					cIndex = (string)uIndex;
 				}
-				if (__Usual.__InexactEquals(kOrderInfoType, 3) || __Usual.__InexactEquals(kOrderInfoType, 26))
+				if (__Usual.__InexactEquals(kOrderInfoType, (int)DbOrder_Info.DBOI_POSITION) || __Usual.__InexactEquals(kOrderInfoType, (int)DbOrder_Info.DBOI_KEYCOUNT))
 				{
 					bool lDeleted;
 					lDeleted = SetDeleted(false);
-					VoDbOrderInfo((uint)kOrderInfoType, cIndex, uvalue, ref nextra);
+					VoDbOrderInfo((uint)kOrderInfoType, cIndex, uOrder, ref uValue);
 					SetDeleted(lDeleted);
 				}
 				else
 				{
-					VoDbOrderInfo((uint)kOrderInfoType, cIndex, uvalue, ref nextra);
+					VoDbOrderInfo((uint)kOrderInfoType, cIndex, uOrder, ref uValue);
 				}
-				return nextra;
+				return uValue;
 			}
 			finally {
 				if (nArgs >= 4)
 				{
-					args[3] = nextra;
+					args[3] = uValue;
 				}
 			}
 		}
 
 		public static uint bdbRestoreSelect(uint iSelect)
 		{
-			uint o;
-			o = VoDbSetSelect((int)iSelect);
-			return o;
+			return VoDbSetSelect((int)iSelect);
 		}
 
 		public static bool bdbSeek(__Usual uValue, bool lSoftSeek, bool lLast)
 		{
-			bool o;
+			bool lFound;
 			string cDriver;
 			__Usual uKeyValue = __Usual._NIL;
-			o = false;
+			lFound = false;
 			cDriver = Upper(RddName());
 			if (cDriver == "DBFCDX" || cDriver == RDDNAME_ADSCDX || cDriver == RDDNAME_ADSADT)
 			{
 				if (DbSeek(uValue, lSoftSeek, lLast))
 				{
-					o = VoDbFound();
+					lFound = VoDbFound();
 				}
 			}
 			else
@@ -220,7 +217,7 @@ namespace solreTor_bServer
 				{
 					if (VoDbSeek(uValue, lSoftSeek))
 					{
-						o = VoDbFound();
+						lFound = VoDbFound();
 					}
 				}
 				else
@@ -237,12 +234,12 @@ namespace solreTor_bServer
 					VoDbSeek(cKeyStart, true);
 					if (VoDbSkip(-1))
 					{
-						if (VoDbOrderInfo(38u, "", 0, ref uKeyValue))
+						if (VoDbOrderInfo((uint)DbOrder_Info.DBOI_KEYVAL, "", 0, ref uKeyValue))
 						{
-							o = __Usual.__InexactEquals(uKeyValue, uValue);
+							lFound = __Usual.__InexactEquals(uKeyValue, uValue);
 						}
 					}
-					if (!o)
+					if (!lFound)
 					{
 						if (!VoDbEof())
 						{
@@ -252,155 +249,155 @@ namespace solreTor_bServer
 					}
 				}
 			}
-			return o;
+			return lFound;
 		}
 
 		public static bool bIsCodeblock(__Usual uValue)
 		{
-			bool o;
-			o = IsCodeBlock(uValue);
-			if (!o)
+			bool lCodeblock;
+			lCodeblock = IsCodeBlock(uValue);
+			if (!lCodeblock)
 			{
 				if (IsObject(uValue))
 				{
 					if (IsMethod(__Usual.ToObject(uValue), (string)RddSymbols._eval))
 					{
-						o = true;
+						lCodeblock = true;
 					}
 				}
 			}
-			return o;
+			return lCodeblock;
 		}
 
 		public static uint bUsualTypeFromValType(string cType)
 		{
-			uint o;
+			uint dwType;
 			cType = Upper(cType);
 			if ("A" == cType)
 			{
-				o = 5u;
+				dwType = (uint)__UsualType.Array;
 			}
 			else if ("B" == cType)
 			{
-				o = 9u;
+				dwType = (uint)__UsualType.Codeblock;
 			}
 			else if ("C" == cType)
 			{
-				o = 7u;
+				dwType = (uint)__UsualType.String;
 			}
 			else if ("M" == cType)
 			{
-				o = 7u;
+				dwType = (uint)__UsualType.String;
 			}
 			else if ("D" == cType)
 			{
-				o = 2u;
+				dwType = (uint)__UsualType.Date;
 			}
 			else if ("L" == cType)
 			{
-				o = 8u;
+				dwType = (uint)__UsualType.Logic;
 			}
 			else if ("N" == cType)
 			{
-				o = 3u;
+				dwType = (uint)__UsualType.Float;
 			}
 			else if ("O" == cType)
 			{
-				o = 6u;
+				dwType = (uint)__UsualType.Object;
 			}
 			else if ("U" == cType)
 			{
-				o = 0u;
+				dwType = (uint)__UsualType.Void;
 			}
 			else if ("#" == cType)
 			{
-				o = 10u;
+				dwType = (uint)__UsualType.Symbol;
 			}
 			else if ("-" == cType)
 			{
-				o = 18u;
+				dwType = (uint)__UsualType.Ptr;
 			}
 			else
 			{
-				o = 0u;
+				dwType = 0u;
 			}
-			return o;
+			return dwType;
 		}
 
 		public static __Usual bValueDecrease(__Usual uValue)
 		{
-			__Usual o;
+			__Usual uResult;
 			uint uType;
-			o = __Usual._NIL;
+			uResult = __Usual._NIL;
 			uType = UsualType(uValue);
-			if (uType == 8u)
+			if (uType == (uint)__UsualType.Logic)
 			{
-				o = !uValue;
+				uResult = !uValue;
 			}
-			else if (uType == 2u)
+			else if (uType == (uint)__UsualType.Date)
 			{
-				o = uValue - 1;
+				uResult = uValue - 1;
 			}
-			else if (uType == 1u)
+			else if (uType == (uint)__UsualType.Long)
 			{
-				o = uValue - 1;
+				uResult = uValue - 1;
 			}
 			else
 			{
 				byte cChar;
 				__Array baWithAsciiOrder;
 				int nPos;
-				if (uType == 3u)
+				if (uType == (uint)__UsualType.Float)
 				{
 					uint dwDecimal;
 					dwDecimal = SLen(SubStr2(NTrim((__Usual)Frac((__Float)uValue)), 3));
-					o = uValue - 1 / Math.Pow(10, dwDecimal);
+					uResult = uValue - 1 / Math.Pow(10, dwDecimal);
 				}
-				else if (uType == 7u)
+				else if (uType == (uint)__UsualType.String)
 				{
 					uint dwLenNoRight;
 					dwLenNoRight = SLen((string)uValue);
 					if (dwLenNoRight == 0)
 					{
-						o = "";
+						uResult = "";
 					}
 					else
 					{
 						baWithAsciiOrder = AsciiTable.bGetASCIITable();
-						o = uValue;
-						cChar = (byte)(Asc(CharPos((string)o, dwLenNoRight)) & 255);
+						uResult = uValue;
+						cChar = (byte)(Asc(CharPos((string)uResult, dwLenNoRight)) & 255);
 						nPos = (int)AScan(baWithAsciiOrder, cChar);
 						if (nPos == 1)
 						{
-							o = Left((string)o, checked(dwLenNoRight - 1));
+							uResult = Left((string)uResult, dwLenNoRight - 1);
 						}
 						else
 						{
-							o = Left((string)o, checked(dwLenNoRight - 1)) + Chr((uint)baWithAsciiOrder[checked(nPos - 1) - 1]);
+							uResult = Left((string)uResult, dwLenNoRight - 1) + Chr((uint)baWithAsciiOrder[nPos - 2]);
 						}
 					}
 				}
 			}
-			return o;
+			return uResult;
 		}
 
 		public static __Usual bValueIncrease(__Usual uValue)
 		{
-			__Usual o;
+			__Usual uResult;
 			uint uType;
-			o = __Usual._NIL;
+			uResult = __Usual._NIL;
 			uType = UsualType(uValue);
-			if (uType == 8u)
+			if (uType == (uint)__UsualType.Logic)
 			{
-				o = !uValue;
+				uResult = !uValue;
 			}
-			else if (uType == 2u)
+			else if (uType == (uint)__UsualType.Date)
 			{
-				o = uValue + 1;
+				uResult = uValue + 1;
 			}
-			else if (uType == 1u)
+			else if (uType == (uint)__UsualType.Long)
 			{
-				o = uValue + 1;
+				uResult = uValue + 1;
 			}
 			else
 			{
@@ -408,13 +405,13 @@ namespace solreTor_bServer
 				__Array baWithAsciiOrder;
 				int nPos;
 				bool lCharFound;
-				if (uType == 3u)
+				if (uType == (uint)__UsualType.Float)
 				{
 					uint dwDecimal;
 					dwDecimal = SLen(SubStr2(NTrim((__Usual)Frac((__Float)uValue)), 3));
-					o = uValue + 1 / Math.Pow(10, dwDecimal);
+					uResult = uValue + 1 / Math.Pow(10, dwDecimal);
 				}
-				else if (uType == 7u)
+				else if (uType == (uint)__UsualType.String)
 				{
 					uint dwLenNoRight;
 					uint dwPos;
@@ -422,18 +419,18 @@ namespace solreTor_bServer
 					if (dwLenNoRight == 0)
 					{
 						baWithAsciiOrder = AsciiTable.bGetASCIITable();
-						o = Chr((uint)baWithAsciiOrder[0]);
+						uResult = Chr((uint)baWithAsciiOrder[0]);
 					}
 					else
 					{
 						baWithAsciiOrder = AsciiTable.bGetASCIITable();
 						// This also delivers a clone
-						o = uValue;
+						uResult = uValue;
 						nPos = 0;
 						lCharFound = false;
 						for (dwPos = dwLenNoRight; dwPos >= 1; dwPos--)
 						{
-							cChar = (byte)(Asc(CharPos((string)o, dwPos)) & 255);
+							cChar = (byte)(Asc(CharPos((string)uResult, dwPos)) & 255);
 							nPos = (int)AScan(baWithAsciiOrder, cChar);
 							if (nPos < 256)
 							{
@@ -443,17 +440,17 @@ namespace solreTor_bServer
 						}
 						if (!lCharFound)
 						{
-							o += Chr((uint)baWithAsciiOrder[0]);
+							uResult += Chr((uint)baWithAsciiOrder[0]);
 							// Did not find character that can be increased -> increase size
 						}
 						else
 						{
-							o = Left((string)o, checked(dwPos - 1)) + Chr((uint)baWithAsciiOrder[checked(nPos + 1) - 1]);
+							uResult = Left((string)uResult, dwPos - 1) + Chr((uint)baWithAsciiOrder[nPos]);
 						}
 					}
 				}
 			}
-			return o;
+			return uResult;
 		}
 	}
 

@@ -5,6 +5,8 @@ namespace solreTor.bServer
 	using XSharp.Internal;
 	using RT = XSharp.RT.Functions;
 	using Core = XSharp.Core.Functions;
+	using static solreTor_bServer.Functions;
+	using XSharp.RDD.Enums;
 
 	public partial class bDBServer : VO.DbServer
 	{
@@ -15,10 +17,10 @@ namespace solreTor.bServer
 			__Usual symProperty = count >= 1 ? args[0] : __Usual._NIL;
 			__Usual uDefault = count >= 2 ? args[1] : __Usual._NIL;
 			__Usual uAnswer = default(__Usual);
-			uint dwRec = RT.AScan(auProperty, (__Usual)new CodeBlock(new Func<__Usual, __Usual>(row => row[0] == symProperty), "{|auProperty| auProperty[1]=symProperty}"));
-			if (dwRec > 0u)
+			uint dwRow = RT.AScan(auProperty, new CodeBlock(row => row[0] == symProperty, "{|auProperty| auProperty[1]=symProperty}"));
+			if (dwRow > 0u)
 			{
-				uAnswer = auProperty[(int)dwRec - 1, 1];
+				uAnswer = auProperty[(int)dwRow - 1, 1];
 			}
 			else if (!RT.IsNil(uDefault))
 			{
@@ -54,7 +56,7 @@ namespace solreTor.bServer
 			__Usual lSelectAreaActive = count >= 3 ? args[2] : __Usual._NIL;
 			__Usual lProcessConcurrency = count >= 4 ? args[3] : __Usual._NIL;
 			bool lAnswer = false;
-			__Array aiOrder1 = null, aiOrder2 = null;
+			__Array acOrder1 = null, acOrder2 = null;
 			uint dwOrder1, dwOrder2, dwSelect = 0u;
 			uint dw;
 			SuspendNotification();
@@ -62,19 +64,19 @@ namespace solreTor.bServer
 			{
 				RT.VoDbSelect(wWorkArea, out dwSelect);
 			}
-			if (iRecordFilterMode == 1)
+			if (iRecordFilterMode == DBRFM_EXCLUDE)
 			{
 				lAnswer = (bool)base.ClearIndex(uOrder, cIndexFileName);
 			}
-			else if (iRecordFilterMode == 0)
+			else if (iRecordFilterMode == DBRFM_INCLUDE)
 			{
 				dwOrder1 = (uint)RT.DbOrderInfo(44);
 				if (dwOrder1 != 0u)
 				{
-					aiOrder1 = RT.ArrayCreate(dwOrder1);
+					acOrder1 = RT.ArrayCreate(dwOrder1);
 					for (dw = 1u; dw <= dwOrder1; dw++)
 					{
-						aiOrder1[(int)dw - 1] = RT.DbOrderInfo(5, __Usual._NIL, dw);
+						acOrder1[(int)dw - 1] = RT.DbOrderInfo((int)DbOrder_Info.DBOI_NAME, __Usual._NIL, dw);
 					}
 				}
 				lAnswer = (bool)base.ClearIndex(uOrder, cIndexFileName);
@@ -83,10 +85,10 @@ namespace solreTor.bServer
 					dwOrder2 = (uint)RT.DbOrderInfo(44);
 					if (dwOrder2 != 0u)
 					{
-						aiOrder2 = RT.ArrayCreate(dwOrder2);
+						acOrder2 = RT.ArrayCreate(dwOrder2);
 						for (dw = 1u; dw <= dwOrder2; dw++)
 						{
-							aiOrder2[(int)dw - 1] = RT.DbOrderInfo(5, __Usual._NIL, dw);
+							acOrder2[(int)dw - 1] = RT.DbOrderInfo((int)DbOrder_Info.DBOI_NAME, __Usual._NIL, dw);
 						}
 					}
 					if (dwOrder1 == dwOrder2)
@@ -102,7 +104,7 @@ namespace solreTor.bServer
 						uint dwPos = 1u;
 						for (dw = 1u; dw <= dwOrderCount; dw++)
 						{
-							if (RT.AScanExact(aiOrder2, aiOrder1[(int)dw - 1]) == 0u)
+							if (RT.AScanExact(acOrder2, acOrder1[(int)dw - 1]) == 0u)
 							{
 								dwOrder1 -= 1u;
 								RT.ADel(auRecordFilterOrder, dwPos);
@@ -141,9 +143,8 @@ namespace solreTor.bServer
 			__Usual lSelectAreaActive = count >= 3 ? args[2] : __Usual._NIL;
 			uint dwSelect = 0u;
 			bool lAnswer = false;
-			string cAlias = "";
+			string cField = "";
 			__Array aOrder;
-			__Array aField;
 			bool lChkRec;
 			int iOrder;
 			int iRecNo;
@@ -151,7 +152,7 @@ namespace solreTor.bServer
 			uint dwAt, dw, dwLength, dwCount;
 			int iOrderActive;
 			int iOrderCount;
-			if (iRecordFilterMode == 0)
+			if (iRecordFilterMode == DBRFM_INCLUDE)
 			{
 				if (RT.Empty(lSelectAreaActive))
 				{
@@ -162,17 +163,17 @@ namespace solreTor.bServer
 				{
 					if (RT.IsString(uField))
 					{
-						cAlias = Core.Upper((string)uField);
+						cField = Core.Upper((string)uField);
 					}
 					else if (RT.IsSymbol(uField))
 					{
-						cAlias = RT.Symbol2String((__Symbol)uField);
+						cField = RT.Symbol2String((__Symbol)uField);
 					}
 					else
 					{
-						cAlias = (string)FieldInfo(1, uField);
+						cField = (string)FieldInfo(1, uField);
 					}
-					if ((bool)RecordInfo(6001))
+					if ((bool)RecordInfo(DBRI_BUFFERED))
 					{
 						lChkRec = true;
 					}
@@ -185,13 +186,12 @@ namespace solreTor.bServer
 						lChkRec = false;
 					}
 					iRecNo = (int)RT.VoDbRecno();
-					lAnswer = false;
-					iOrderActive = (int)RT.DbOrderInfo(6);
+					iOrderActive = (int)RT.DbOrderInfo(OrderInfoNumber);
 					for (iOrder = 1; iOrder <= iOrderCount; iOrder++)
 					{
 						if (RT.IsArray(auRecordFilterOrder[iOrder - 1]))
 						{
-							aOrder = new __Array(new __Usual[] { RT.DbOrderInfo(2, __Usual._NIL, iOrder), RT.DbOrderInfo(1, __Usual._NIL, iOrder) });
+							aOrder = new __Array(new __Usual[] { RT.DbOrderInfo((int)DbOrder_Info.DBOI_EXPRESSION, __Usual._NIL, iOrder), RT.DbOrderInfo((int)DbOrder_Info.DBOI_CONDITION, __Usual._NIL, iOrder) });
 							dwCount = RT.ALen(aOrder);
 							for (dw = 1u; dw <= dwCount; dw++)
 							{
@@ -207,7 +207,7 @@ namespace solreTor.bServer
 											cSource = Core.Stuff(cSource, dwAt, 1u, "~");
 										}
 									}
-									if (Core.At(cAlias, cSource) != 0u)
+									if (Core.At(cField, cSource) != 0u)
 									{
 										if (dw == 1u)
 										{
@@ -231,16 +231,14 @@ namespace solreTor.bServer
 												}
 												else
 												{
-													auRecordFilterOrder[new int[] { iOrder - 1, (int)dwAt - 1, 1 }] = RT.DbOrderInfo(38, __Usual._NIL, iOrder);		// KeyVal()
-													if (RT.Empty(RT.DbOrderInfo(22, __Usual._NIL, iOrder)))
+													auRecordFilterOrder[iOrder - 1, (int)dwAt - 1, 1] = RT.DbOrderInfo((int)DbOrder_Info.DBOI_KEYVAL, __Usual._NIL, iOrder);
+													if (RT.Empty(RT.DbOrderInfo(OrderInfoDescending, __Usual._NIL, iOrder)))
 													{
-														aField = (__Array)auRecordFilterOrder[iOrder - 1];
-														RT.ASort(aField, __Usual._NIL, __Usual._NIL, (__Usual)new SortBlock(new Func<__Usual, __Usual, __Usual>((x, y) => x[1] < y[1]), "{|x, y| x[2]<y[2]}"));
+														RT.ASort((__Array)auRecordFilterOrder[iOrder - 1], __Usual._NIL, __Usual._NIL, new SortBlock((x, y) => x[1] < y[1], "{|x, y| x[2]<y[2]}"));
 													}
 													else
 													{
-														aField = (__Array)auRecordFilterOrder[iOrder - 1];
-														RT.ASort(aField, __Usual._NIL, __Usual._NIL, (__Usual)new SortBlock(new Func<__Usual, __Usual, __Usual>((x, y) => x[1] > y[1]), "{|x, y| x[2]>y[2]}"));
+														RT.ASort((__Array)auRecordFilterOrder[iOrder - 1], __Usual._NIL, __Usual._NIL, new SortBlock((x, y) => x[1] > y[1], "{|x, y| x[2]>y[2]}"));
 													}
 													if (iOrder == iOrderActive)
 													{
@@ -280,7 +278,7 @@ namespace solreTor.bServer
 												}
 												else
 												{
-													auRecordFilterOrder[iOrder - 1] = (__Usual)(__Array)null;
+													auRecordFilterOrder[iOrder - 1] = __Usual._NIL;
 												}
 											}
 										}
@@ -310,13 +308,13 @@ namespace solreTor.bServer
 			__Usual lProcessConcurrency = count >= 2 ? args[1] : __Usual._NIL;
 			bool lAnswer = false;
 			uint dwSelect = 0u;
-			int dwOrder;
+			int iOrder;
 			uint dwLen;
 			if (RT.Empty(lSelectAreaActive))
 			{
 				RT.VoDbSelect(wWorkArea, out dwSelect);
 			}
-			if (iRecordFilterMode == 1)
+			if (iRecordFilterMode == DBRFM_EXCLUDE)
 			{
 				lAnswer = RT.VoDbGoBottom();
 				if (lAnswer && !RT.Empty((__Usual)aiRecordFilter))
@@ -328,17 +326,17 @@ namespace solreTor.bServer
 					if (RT.VoDbBof()) lAnswer = RT.VoDbGoBottom() && RT.VoDbSkip(1);
 					if (lAnswer)
 					{
-						if (!RT.VoDbEof() && (int)RT.DbOrderInfo(6) > 0)
+						if (!RT.VoDbEof() && (int)RT.DbOrderInfo(OrderInfoNumber) > 0)
 						{
 							lAnswer = (bool)RecordFilterOrderScopeSync(-1, true, false);
 						}
 					}
 				}
 			}
-			else if (iRecordFilterMode == 0)
+			else if (iRecordFilterMode == DBRFM_INCLUDE)
 			{
-				dwOrder = (int)RT.DbOrderInfo(6);
-				if (dwOrder == 0)
+				iOrder = (int)RT.DbOrderInfo(OrderInfoNumber);
+				if (iOrder == 0)
 				{
 					dwLen = RT.ALen(aiRecordFilter);
 					if (dwLen != 0u)
@@ -357,14 +355,14 @@ namespace solreTor.bServer
 				}
 				else
 				{
-					if (!RT.IsArray(auRecordFilterOrder[dwOrder - 1]))
+					if (!RT.IsArray(auRecordFilterOrder[iOrder - 1]))
 					{
-						RecordFilterOrderBuild(dwOrder, true);
+						RecordFilterOrderBuild(iOrder, true);
 					}
-					dwLen = RT.ALen((__Array)auRecordFilterOrder[dwOrder - 1]);
+					dwLen = RT.ALen((__Array)auRecordFilterOrder[iOrder - 1]);
 					if (dwLen != 0u)
 					{
-						lAnswer = RT.VoDbGoto(auRecordFilterOrder[new int[] { dwOrder - 1, (int)dwLen - 1, 0 }]);
+						lAnswer = RT.VoDbGoto(auRecordFilterOrder[iOrder - 1, (int)dwLen - 1, 0]);
 						if (lAnswer)
 						{
 							if (RT.VoDbDeleted() && Core.SetDeleted())
@@ -408,25 +406,25 @@ namespace solreTor.bServer
 			bool lAnswer = false;
 			uint dwSelect = 0u;
 			int iOrder;
-			int dwAt = 0;
+			int iAt = 0;
 			if (RT.Empty(lSelectAreaActive))
 			{
 				RT.VoDbSelect(wWorkArea, out dwSelect);
 			}
-			if (iRecordFilterMode == 1)
+			if (iRecordFilterMode == DBRFM_EXCLUDE)
 			{
 				lAnswer = RT.VoDbGoto(iRecNo);
 			}
-			else if (iRecordFilterMode == 0)
+			else if (iRecordFilterMode == DBRFM_INCLUDE)
 			{
-				iOrder = (int)RT.DbOrderInfo(6);
+				iOrder = (int)RT.DbOrderInfo(OrderInfoNumber);
 				if (iOrder == 0)
 				{
 					if (!RT.Empty((__Usual)aiRecordFilter))
 					{
-						dwAt = (int)RT.AScan(aiRecordFilter, iRecNo);
+						iAt = (int)RT.AScan(aiRecordFilter, iRecNo);
 					}
-					if (dwAt > 0)
+					if (iAt > 0)
 					{
 						lAnswer = RT.VoDbGoto(iRecNo);
 					}
@@ -444,9 +442,9 @@ namespace solreTor.bServer
 					}
 					if (!RT.Empty(auRecordFilterOrder[iOrder - 1]))
 					{
-						dwAt = (int)RT.AScan((__Array)auRecordFilterOrder[iOrder - 1], (__Usual)new CodeBlock(new Func<__Usual, __Usual>(row => row[0] == iRecNo), "{|auRecord| auRecord[1]=iRecNo}"));
+						iAt = (int)RT.AScan((__Array)auRecordFilterOrder[iOrder - 1], new CodeBlock(row => row[0] == iRecNo, "{|auRecord| auRecord[1]=iRecNo}"));
 					}
-					if (dwAt > 0)
+					if (iAt > 0)
 					{
 						lAnswer = RT.VoDbGoto(iRecNo);
 					}

@@ -1,6 +1,7 @@
 using System;
 using XSharp;
 using RT = XSharp.RT.Functions;
+using static solreTor_bServer.Functions;
 
 namespace solreTor.bServer
 {
@@ -17,7 +18,7 @@ namespace solreTor.bServer
             int count = args != null ? args.Length : 0;
             __Usual luSelectAreaInput = count >= 1 ? args[0] : __Usual._NIL;
             __Usual luProcessConcurrency = count >= 2 ? args[1] : __Usual._NIL;
-            bool llBelow = false;
+            bool lAnswer = false;
             uint lnSelect = 0;
 
             if (RT.Empty(luSelectAreaInput))
@@ -25,51 +26,51 @@ namespace solreTor.bServer
                 RT.VoDbSelect(wWorkArea, out lnSelect);
             }
 
-            if (iRecordFilterMode == 1)    // Filter Clause: .T.
+            if (iRecordFilterMode == DBRFM_EXCLUDE)
             {
-                llBelow = RT.VoDbGoTop();
-                if (llBelow && !RT.Empty((__Usual)aiRecordFilter))
+                lAnswer = RT.VoDbGoTop();
+                if (lAnswer && !RT.Empty((__Usual)aiRecordFilter))
                 {
-                    while (llBelow && !(bool)EoF && RT.AScan(aiRecordFilter, (__Usual)RT.VoDbRecno()) != 0u)
+                    while (lAnswer && !(bool)EoF && RT.AScan(aiRecordFilter, (__Usual)RT.VoDbRecno()) != 0u)
                     {
-                        llBelow = RT.VoDbSkip(1);
+                        lAnswer = RT.VoDbSkip(1);
                     }
-                    if (llBelow)
+                    if (lAnswer)
                     {
                         if (!RT.VoDbEof() && RT.DbOrderInfo(OrderInfoNumber) > (__Usual)0)
                         {
-                            llBelow = (bool)RecordFilterOrderScopeSync(1, true, false);
+                            lAnswer = (bool)RecordFilterOrderScopeSync(1, true, false);
                         }
                     }
                 }
             }
-            else if (iRecordFilterMode == 0)    // Filter Clause: .F.
+            else if (iRecordFilterMode == DBRFM_INCLUDE)
             {
-                int liRecordFilterOrderState = (int)RT.DbOrderInfo(OrderInfoNumber);
-                if (liRecordFilterOrderState == 0)    // Index not active
+                int iOrder = (int)RT.DbOrderInfo(OrderInfoNumber);
+                if (iOrder == 0)    // Index not active
                 {
                     if (!RT.Empty((__Usual)aiRecordFilter))
                     {
-                        llBelow = RT.VoDbGoto(aiRecordFilter[0]);
-                        if (llBelow)
+                        lAnswer = RT.VoDbGoto(aiRecordFilter[0]);
+                        if (lAnswer)
                         {
                             if (RT.VoDbDeleted() && XSharp.Core.Functions.SetDeleted())
                             {
-                                llBelow = (bool)RecordFilterSkip(1, true, false);
+                                lAnswer = (bool)RecordFilterSkip(1, true, false);
                             }
                             else if (RT.DbOrderInfo(OrderInfoNumber) > (__Usual)0)
                             {
-                                __Usual luRecNo = RT.OrdKeyVal();
+                                __Usual uKey = RT.OrdKeyVal();
                                 __Usual luScopeLowerLimit = RT.DbOrderInfo(OrderInfoScopeTop);
                                 __Usual luScopeUpperLimit = RT.DbOrderInfo(OrderInfoScopeBottom);
-                                if (!RT.IsNil(luScopeLowerLimit) && luRecNo < luScopeLowerLimit)
+                                if (!RT.IsNil(luScopeLowerLimit) && uKey < luScopeLowerLimit)
                                 {
-                                    llBelow = (bool)RecordFilterSkip(1, true, false);
+                                    lAnswer = (bool)RecordFilterSkip(1, true, false);
                                 }
-                                else if (!RT.IsNil(luScopeUpperLimit) && luRecNo > luScopeUpperLimit)
+                                else if (!RT.IsNil(luScopeUpperLimit) && uKey > luScopeUpperLimit)
                                 {
                                     RT.VoDbGoBottom();
-                                    llBelow = RT.VoDbSkip(1);
+                                    lAnswer = RT.VoDbSkip(1);
                                 }
                             }
                         }
@@ -77,34 +78,34 @@ namespace solreTor.bServer
                     else
                     {
                         RT.VoDbGoBottom();
-                        llBelow = RT.VoDbSkip(1);
+                        lAnswer = RT.VoDbSkip(1);
                     }
                 }
                 else    // Order active
                 {
-                    if (!RT.IsArray(auRecordFilterOrder[liRecordFilterOrderState - 1]))
+                    if (!RT.IsArray(auRecordFilterOrder[iOrder - 1]))
                     {
-                        RecordFilterOrderBuild(liRecordFilterOrderState, true);
+                        RecordFilterOrderBuild(iOrder, true);
                     }
-                    if (!RT.Empty(auRecordFilterOrder[liRecordFilterOrderState - 1]))
+                    if (!RT.Empty(auRecordFilterOrder[iOrder - 1]))
                     {
-                        llBelow = RT.VoDbGoto(auRecordFilterOrder[new int[] { liRecordFilterOrderState - 1, 0, 0 }]);
-                        if (llBelow)
+                        lAnswer = RT.VoDbGoto(auRecordFilterOrder[new int[] { iOrder - 1, 0, 0 }]);
+                        if (lAnswer)
                         {
                             if (RT.VoDbDeleted() && XSharp.Core.Functions.SetDeleted())
                             {
-                                llBelow = (bool)RecordFilterSkip(1, true, false);
+                                lAnswer = (bool)RecordFilterSkip(1, true, false);
                             }
                             else
                             {
-                                llBelow = (bool)RecordFilterOrderScopeSync(1, true, false);
+                                lAnswer = (bool)RecordFilterOrderScopeSync(1, true, false);
                             }
                         }
                     }
                     else
                     {
                         RT.VoDbGoBottom();
-                        llBelow = RT.VoDbSkip(1);
+                        lAnswer = RT.VoDbSkip(1);
                     }
                 }
             }
@@ -113,7 +114,7 @@ namespace solreTor.bServer
             {
                 if (!__ProcessConcurrency(false))
                 {
-                    llBelow = false;
+                    lAnswer = false;
                 }
             }
 
@@ -121,7 +122,7 @@ namespace solreTor.bServer
             {
                 solreTor_bServer.Functions.bdbRestoreSelect(lnSelect);
             }
-            return (__Usual)llBelow;
+            return (__Usual)lAnswer;
         }
 
         [XSharp.Internal.ClipperCallingConvention(new string[] { "uForBlock", "uWhileBlock", "uScope", "lSelectAreaActive", "lProcessConcurrency" })]
@@ -477,46 +478,46 @@ namespace solreTor.bServer
         public virtual __Usual RecordFilterOrderScopeSync(params __Usual[] args)
         {
             int count = args != null ? args.Length : 0;
-            __Usual y = count >= 1 ? args[0] : __Usual._NIL;
+            __Usual iDirection = count >= 1 ? args[0] : __Usual._NIL;
             __Usual luSelectAreaInput = count >= 2 ? args[1] : __Usual._NIL;
             __Usual luProcessConcurrency = count >= 3 ? args[2] : __Usual._NIL;
-            bool llBelow;
-            uint luNoActive = 0;
+            bool lAnswer;
+            uint dwSelect = 0;
 
             if (RT.Empty(luSelectAreaInput))
             {
-                RT.VoDbSelect(wWorkArea, out luNoActive);
+                RT.VoDbSelect(wWorkArea, out dwSelect);
             }
 
-            __Usual luRecNo = RT.OrdKeyVal();
+            __Usual uKey = RT.OrdKeyVal();
             __Usual luScopeLowerLimit = RT.DbOrderInfo(OrderInfoScopeTop);
             __Usual luScopeUpperLimit = RT.DbOrderInfo(OrderInfoScopeBottom);
-            if (!RT.IsNil(luScopeLowerLimit) && luRecNo < luScopeLowerLimit)
+            if (!RT.IsNil(luScopeLowerLimit) && uKey < luScopeLowerLimit)
             {
-                llBelow = (bool)RecordFilterSkip(y, true, false);
+                lAnswer = (bool)RecordFilterSkip(iDirection, true, false);
             }
-            else if (!RT.IsNil(luScopeUpperLimit) && luRecNo > luScopeUpperLimit)
+            else if (!RT.IsNil(luScopeUpperLimit) && uKey > luScopeUpperLimit)
             {
-                llBelow = (bool)RecordFilterSkip(y, true, false);
+                lAnswer = (bool)RecordFilterSkip(iDirection, true, false);
             }
             else
             {
-                llBelow = true;
+                lAnswer = true;
             }
 
             if (!RT.Empty(luProcessConcurrency))
             {
                 if (!__ProcessConcurrency(false))
                 {
-                    llBelow = false;
+                    lAnswer = false;
                 }
             }
 
             if (RT.Empty(luSelectAreaInput))
             {
-                solreTor_bServer.Functions.bdbRestoreSelect(luNoActive);
+                solreTor_bServer.Functions.bdbRestoreSelect(dwSelect);
             }
-            return (__Usual)llBelow;
+            return (__Usual)lAnswer;
         }
     }
 }

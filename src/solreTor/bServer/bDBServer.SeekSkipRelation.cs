@@ -1,5 +1,6 @@
 using System;
 using XSharp;
+using XSharp.Internal;
 using static XSharp.RT.Functions;
 using static solreTor_bServer.Functions;
 using Error = XSharp.Error;
@@ -14,39 +15,38 @@ namespace solreTor.bServer
         //{{{RecordSave()======================================================
         public virtual __Usual RecordSave(params __Usual[] o)
         {
-            __Array yaArray;
-            __Array yaChildren;
-            __Usual yuChild;
-            RecordInfo(6004, __Usual._NIL, true);
-            yaArray = new __Array(new __Usual[] { new __Array(new __Usual[] { RecNo, BoF, EoF }) });
-            yaChildren = (__Array)Children;
-            uint yaLen = ALen(yaChildren);
-            for (uint ya = 1; ya <= yaLen; ya++)
+            __Array aRecord;
+            __Array aChildren;
+            __Usual uChild;
+            RecordInfo(DBRI_SAVED, __Usual._NIL, true);
+            aRecord = new __Array(new __Usual[] { new __Array(new __Usual[] { RecNo, BoF, EoF }) });
+            aChildren = (__Array)Children;
+            uint dwLen = ALen(aChildren);
+            for (uint dw = 1; dw <= dwLen; dw++)
             {
-                yuChild = yaChildren[(int)ya - 1];
-                if (IsMethod(__Usual.ToObject(yuChild), "RECORDSAVE"))
+                uChild = aChildren[(int)dw - 1];
+                if (IsMethod(__Usual.ToObject(uChild), "RECORDSAVE"))
                 {
-                    AAdd(yaArray, new __Array(new __Usual[] { yuChild, Send(yuChild, "RecordSave") }));
+                    AAdd(aRecord, new __Array(new __Usual[] { uChild, Send(uChild, "RecordSave") }));
                 }
                 else
                 {
-                    AAdd(yaArray, new __Array(new __Usual[] { yuChild, IVarGet(__Usual.ToObject(yuChild), "RecNo") }));
+                    AAdd(aRecord, new __Array(new __Usual[] { uChild, IVarGet(__Usual.ToObject(uChild), "RecNo") }));
                 }
             }
-            return yaArray;
+            return aRecord;
         } //}}}RecordSave()
 
         //{{{Refresh()======================================================
         public override __Usual Refresh(params __Usual[] o)
         {
-            // - LookUp -
-            if (!(bool)RecordInfo(6001))
+            if (!(bool)RecordInfo(DBRI_BUFFERED))
             {
-                RecordInfo(6003, __Usual._NIL, false);
+                RecordInfo(DBRI_CHANGED, __Usual._NIL, false);
             }
             else
             {
-                RecordInfo(6002, __Usual._NIL, (__Array)null);
+                RecordInfo(DBRI_BUFFEREDDATA, __Usual._NIL, __Usual._NIL);
             }
             return base.Refresh();
         } //}}}Refresh()
@@ -69,7 +69,7 @@ namespace solreTor.bServer
             __Usual uSearch = iParams >= 1 ? o[0] : __Usual._NIL;
             __Usual lSoftSeek = iParams >= 2 ? o[1] : __Usual._NIL;
             __Usual lLast = iParams >= 3 ? o[2] : __Usual._NIL;
-            bool fFound = false;
+            bool lFound = false;
             try
             {
                 lErrorFlag = false;
@@ -87,21 +87,21 @@ namespace solreTor.bServer
                             lLast = false;
                         }
                         iRecordFilterLastRecNo = (int)RecNo;
-                        fFound = (bool)RecordFilterSeek(uSearch, lSoftSeek, lLast, false, true);
+                        lFound = (bool)RecordFilterSeek(uSearch, lSoftSeek, lLast, false, true);
                         // Announce that a SeekRecordFilter has finished
                         Notify(3);
                     }
                 }
                 else if (oSelection == null)
                 {
-                    fFound = (bool)base.Seek(uSearch, lSoftSeek, lLast);
+                    lFound = (bool)base.Seek(uSearch, lSoftSeek, lLast);
                 }
                 else if ((bool)Notify(2))
                 {
-                    uint hw;
+                    uint dwSelect;
 
                     // query current workarea and select self's workarea
-                    VoDbSelect(wWorkArea, out hw);
+                    VoDbSelect(wWorkArea, out dwSelect);
                     if (IsNil(uSearch))
                     {
                         uSearch = "";
@@ -119,7 +119,7 @@ namespace solreTor.bServer
                     // we can use dbcommands on it
                     if (VoDbSeek(uSearch, (bool)lSoftSeek, (bool)lLast))
                     {
-                        fFound = VoDbFound();
+                        lFound = VoDbFound();
                     }
 
                     // While a dataserver is filtered by a selection, the seek may land in an eof range
@@ -129,25 +129,25 @@ namespace solreTor.bServer
                         VoDbGoBottom();
                         VoDbSkip(1);
                         oSelection.Update(true, false);
-                        fFound = false;
+                        lFound = false;
                     }
 
                     // Concurrency support
                     if (!__ProcessConcurrency(false))
                     {
-                        fFound = false;
+                        lFound = false;
                     }
 
                     // restore old workarea
-                    bdbRestoreSelect(hw);
+                    bdbRestoreSelect(dwSelect);
                     // Notify() AFTER the Seek(), otherwise Shell mights gets an OnCurrentRecord call in the middle of the dbSeek().
-                    if (fFound)
+                    if (lFound)
                     {
                         Notify(3);
                     }
                 }
 
-                return fFound;
+                return lFound;
             }
             finally
             {
@@ -162,24 +162,24 @@ namespace solreTor.bServer
         {
             int iParams = o != null ? o.Length : 0;
             __Usual uIndexFileName = iParams >= 1 ? o[0] : __Usual._NIL;
-            bool fRet = false;
+            bool lRet = false;
 
             if (aiRecordFilter == null)
             {
                 // No Notify() here, RecordFilterSetIndex() is noticed only when performing an *action*
-                fRet = (bool)base.SetIndex(uIndexFileName);
+                lRet = (bool)base.SetIndex(uIndexFileName);
             }
             else if ((bool)Notify(2))
             {
                 iRecordFilterLastRecNo = (int)RecNo;
-                fRet = (bool)RecordFilterSetIndex(uIndexFileName, false, true);
-                if (fRet)
+                lRet = (bool)RecordFilterSetIndex(uIndexFileName, false, true);
+                if (lRet)
                 {
                     Notify(10);
                 }
             }
 
-            return fRet;
+            return lRet;
         }  //}}}SetIndex()
 
         //{{{SetOrder()====================================================
@@ -222,8 +222,8 @@ namespace solreTor.bServer
             string cRelExpr;
             __Usual bRelation = __Usual._NIL;
             __Usual oError;
-            __Usual xRetVal;
-            uint wTempWA;
+            __Usual cbOldErrorBlock;
+            uint dwPos;
             uint dwVarLen;
 
             try
@@ -237,7 +237,7 @@ namespace solreTor.bServer
                 }
                 else
                 {
-                    xRetVal = ErrorBlock(new CodeBlock(new Func<__Usual, __Usual>(oErr => { throw new XSharp.Internal.WrappedException(__Usual.ToObject(oErr)); }), "{|oError| _Break(oError)}"));
+                    cbOldErrorBlock = ErrorBlock(new CodeBlock(oErr => { throw new WrappedException(__Usual.ToObject(oErr)); }, "{|oError| _Break(oError)}"));
                     lErrorFlag = false;
 
                     try
@@ -281,9 +281,9 @@ namespace solreTor.bServer
                                 {
                                     dwVarLen = ALen((__Array)uRelation);
                                     cRelExpr = AsString(((__Array)uRelation)[0]);
-                                    for (wTempWA = 2; wTempWA <= dwVarLen; wTempWA++)
+                                    for (dwPos = 2; dwPos <= dwVarLen; dwPos++)
                                     {
-                                        cRelExpr = cRelExpr + "+Server:" + AsString(((__Array)uRelation)[(int)wTempWA - 1]);
+                                        cRelExpr = cRelExpr + "+Server:" + AsString(((__Array)uRelation)[(int)dwPos - 1]);
                                     }
                                     bRelation = Evaluate("{|Server| " + cRelExpr + "}");
                                 }
@@ -294,16 +294,16 @@ namespace solreTor.bServer
                                 AAdd(aRelationChildren, oChild);
                             }
 
-                            wTempWA = AScan(auRelation, new CodeBlock(new Func<__Usual, __Usual>(uItem => __Usual.__InexactEquals(((__Array)uItem)[0], oChild)), "{|auRelation| auRelation[1]=oChild}"));
-                            if (wTempWA == 0)
+                            dwPos = AScan(auRelation, new CodeBlock(uItem => __Usual.__InexactEquals(((__Array)uItem)[0], oChild), "{|auRelation| auRelation[1]=oChild}"));
+                            if (dwPos == 0)
                             {
                                 AAdd(auRelation, ArrayCreate(3));
-                                wTempWA = ALen(auRelation);
+                                dwPos = ALen(auRelation);
                             }
 
-                            auRelation[(int)wTempWA - 1, 0] = oChild;
-                            auRelation[(int)wTempWA - 1, 1] = cRelExpr;
-                            auRelation[(int)wTempWA - 1, 2] = bRelation;
+                            auRelation[(int)dwPos - 1, 0] = oChild;
+                            auRelation[(int)dwPos - 1, 1] = cRelExpr;
+                            auRelation[(int)dwPos - 1, 2] = bRelation;
 
                             lRelationsActive = true;
 
@@ -339,7 +339,7 @@ namespace solreTor.bServer
                         {
                             oError = Error.WrapRawException(oException);
                         }
-                        ErrorBlock((Codeblock)__Usual.ToObject(xRetVal));
+                        ErrorBlock((Codeblock)__Usual.ToObject(cbOldErrorBlock));
                         if (!Empty(oError))
                         {
                             oHLStatus = __GenerateStatusHL((Error)__Usual.ToObject(oError));
@@ -348,7 +348,7 @@ namespace solreTor.bServer
                         lRetVal = false;
                     }
 
-                    ErrorBlock((Codeblock)__Usual.ToObject(xRetVal));
+                    ErrorBlock((Codeblock)__Usual.ToObject(cbOldErrorBlock));
                 }
 
                 return lRetVal;
@@ -370,21 +370,21 @@ namespace solreTor.bServer
             int iOldRecNo = 0;
             int iParams = o != null ? o.Length : 0;
             __Usual uRecords = iParams >= 1 ? o[0] : __Usual._NIL;
-            int x;
-            uint hw;
-            __Usual u;
+            int iSkip;
+            uint dwSelect;
+            __Usual uValue;
             lErrorFlag = false;
 
             if (aiRecordFilter != null)
             {
                 if ((bool)Notify(2))
                 {
-                    x = IsNil(uRecords) ? 1 : (int)uRecords;
+                    iSkip = IsNil(uRecords) ? 1 : (int)uRecords;
                     iRecordFilterLastRecNo = (int)RecNo;
-                    lRetOk = (bool)RecordFilterSkip(x, false, true);
+                    lRetOk = (bool)RecordFilterSkip(iSkip, false, true);
                     if (lRetOk)
                     {
-                        Notify(3, x);
+                        Notify(3, iSkip);
                     }
                 }
             }
@@ -392,48 +392,48 @@ namespace solreTor.bServer
             {
                 if ((bool)Notify(2))
                 {
-                    x = IsNil(uRecords) ? 1 : (int)uRecords;
+                    iSkip = IsNil(uRecords) ? 1 : (int)uRecords;
                     skipAtBof = false;
                     SuspendNotification();
                     // query current workarea and select self's workarea
-                    VoDbSelect(wWorkArea, out hw);
-                    if (x == 0)
+                    VoDbSelect(wWorkArea, out dwSelect);
+                    if (iSkip == 0)
                     {
-                        u = XSharp.RT.Functions.Eval(uSBSkip, this, 0);
-                        if (IsLogic(u))
+                        uValue = Eval(uSBSkip, this, 0);
+                        if (IsLogic(uValue))
                         {
-                            lRetOk = (bool)u;
+                            lRetOk = (bool)uValue;
                         }
                         else
                         {
                             lRetOk = true;
                         }
                     }
-                    else if (x > 0)
+                    else if (iSkip > 0)
                     {
                         lRetOk = true;
-                        while (lRetOk && !VoDbEof() && x > 0)
+                        while (lRetOk && !VoDbEof() && iSkip > 0)
                         {
-                            u = XSharp.RT.Functions.Eval(uSBSkip, this, 1);
-                            if (IsLogic(u))
+                            uValue = Eval(uSBSkip, this, 1);
+                            if (IsLogic(uValue))
                             {
-                                lRetOk = (bool)u;
+                                lRetOk = (bool)uValue;
                             }
-                            x--;
+                            iSkip--;
                         }
                     }
-                    else if (x < 0)
+                    else if (iSkip < 0)
                     {
                         lRetOk = true;
-                        while (lRetOk && !VoDbBof() && x < 0)
+                        while (lRetOk && !VoDbBof() && iSkip < 0)
                         {
                             iOldRecNo = (int)VoDbRecno();
-                            u = XSharp.RT.Functions.Eval(uSBSkip, this, -1);
-                            if (IsLogic(u))
+                            uValue = Eval(uSBSkip, this, -1);
+                            if (IsLogic(uValue))
                             {
-                                lRetOk = (bool)u;
+                                lRetOk = (bool)uValue;
                             }
-                            x++;
+                            iSkip++;
                         }
                         if (VoDbBof())
                         {
@@ -451,7 +451,7 @@ namespace solreTor.bServer
                         lRetOk = false;
                     }
 
-                    bdbRestoreSelect(hw);
+                    bdbRestoreSelect(dwSelect);
                     ResetNotification();
                     if (lRetOk)
                     {
@@ -466,12 +466,12 @@ namespace solreTor.bServer
             else if ((bool)Notify(2))
             {
                 // query current workarea and select self's workarea
-                VoDbSelect(wWorkArea, out hw);
-                x = IsNil(uRecords) ? 1 : (int)uRecords;
+                VoDbSelect(wWorkArea, out dwSelect);
+                iSkip = IsNil(uRecords) ? 1 : (int)uRecords;
 
-                if (x > 0)
+                if (iSkip > 0)
                 {
-                    for (int i = 1; i <= x; i++)
+                    for (int i = 1; i <= iSkip; i++)
                     {
                         lRetOk = VoDbSkip(1);
                         // update selection information
@@ -482,7 +482,7 @@ namespace solreTor.bServer
                         {
                             break;
                         }
-                        if (oSelection.Status == 1)             // IF the new record is inside the selection
+                        if (oSelection.Status == 1)             // IF the new record is just after the selection's last row
                         {
                             break;
                         }
@@ -495,24 +495,24 @@ namespace solreTor.bServer
                         }
                     }
                 }
-                else if (x < 0)
+                else if (iSkip < 0)
                 {
                     iOldRecNo = (int)VoDbRecno();
 
                     if (VoDbEof())
                     {
-                        if ((bool)DbOrderInfo(22))
+                        if ((bool)DbOrderInfo(OrderInfoDescending))
                         {
-                            u = bValueDecrease(oSelection.SelectionValue);
+                            uValue = bValueDecrease(oSelection.SelectionValue);
                         }
                         else
                         {
-                            u = bValueIncrease(oSelection.SelectionValue);
+                            uValue = bValueIncrease(oSelection.SelectionValue);
                         }
-                        VoDbSeek(u, true);
+                        VoDbSeek(uValue, true);
                     }
 
-                    for (int i = 1; i <= (int)Abs(x); i++)
+                    for (int i = 1; i <= (int)Abs(iSkip); i++)
                     {
                         lRetOk = VoDbSkip(-1);
                         // update selection information
@@ -554,10 +554,10 @@ namespace solreTor.bServer
                 }
 
                 // restore old workarea
-                bdbRestoreSelect(hw);
+                bdbRestoreSelect(dwSelect);
                 if (lRetOk)
                 {
-                    Notify(3, x);
+                    Notify(3, iSkip);
                 }
             }
             return lRetOk;
@@ -582,7 +582,7 @@ namespace solreTor.bServer
 
             if (IsNil(iRecNo) || __Usual.__InexactEquals(RecNo, iRecNo))
             {
-                if (!(bool)RecordInfo(6006))
+                if (!(bool)RecordInfo(DBRI_BUFFEREDAPPENDPENDING))
                 {
                     RecordFlush();
                 }

@@ -3,6 +3,7 @@ using XSharp;
 using XSharp.Internal;
 using static XSharp.RT.Functions;
 using static solreTor_bServer.Functions;
+using XSharp.RDD.Enums;
 
 namespace solreTor.bServer
 {
@@ -105,8 +106,8 @@ namespace solreTor.bServer
             if (iOrder > 0)
             {
                 uKey = OrdKeyVal();
-                uScopeTop = DbOrderInfo(39);
-                uScopeBottom = DbOrderInfo(40);
+                uScopeTop = DbOrderInfo(OrderInfoScopeTop);
+                uScopeBottom = DbOrderInfo(OrderInfoScopeBottom);
                 if ((!IsNil(uScopeTop) && uKey < uScopeTop) || (!IsNil(uScopeBottom) && uKey > uScopeBottom))
                 {
                     return false;
@@ -181,7 +182,7 @@ namespace solreTor.bServer
             }
             else
             {
-                iOrder = (int)DbOrderInfo(6);
+                iOrder = (int)DbOrderInfo(OrderInfoNumber);
                 auList = __RecordFilterList(iOrder);
                 iLen = (int)ALen(auList);
                 iRecNo = (int)VoDbRecno();
@@ -260,7 +261,7 @@ namespace solreTor.bServer
             {
                 VoDbSelect(wWorkArea, out dwSelect);
             }
-            iOrder = (int)DbOrderInfo(6);
+            iOrder = (int)DbOrderInfo(OrderInfoNumber);
             if (iOrder != 0 && iRecordFilterMode == DBRFM_EXCLUDE)
             {
                 lFound = bdbSeek(uSearch, lSoftSeek, lLast);
@@ -280,7 +281,7 @@ namespace solreTor.bServer
             {
                 auList = __RecordFilterList(iOrder);
                 iLen = (int)ALen(auList);
-                lDescend = (bool)DbOrderInfo(22);
+                lDescend = (bool)DbOrderInfo(OrderInfoDescending);
                 for (iPos = 1; iPos <= iLen; iPos++)
                 {
                     uKey = auList[iPos - 1, 1];
@@ -507,7 +508,7 @@ namespace solreTor.bServer
                 }), "{|oParent| Eval(cbRelation, oParent)}");
             }
             VoDbSelect(wWorkArea, out dwSelect);
-            oSelection = new bDSSelection(this, DbOrderInfo(2), oDBParent, cbSelection);
+            oSelection = new bDSSelection(this, DbOrderInfo((int)DbOrder_Info.DBOI_EXPRESSION), oDBParent, cbSelection);
             oSelection.Update(true, false);
             bdbRestoreSelect(dwSelect);
             return true;

@@ -1,4 +1,5 @@
 using XSharp;
+using XSharp.RDD.Enums;
 using static XSharp.RT.Functions;
 
 namespace solreTor.bServer
@@ -37,7 +38,7 @@ namespace solreTor.bServer
 			bArrayServer oArrayServer = oServer as bArrayServer;
 			if (oArrayServer != null)
 			{
-				uKey = oArrayServer.OrderInfo(38);
+				uKey = oArrayServer.OrderInfo((int)DbOrder_Info.DBOI_KEYVAL);
 				lDescend = (bool)oArrayServer.OrderInfo(22);
 			}
 			else
