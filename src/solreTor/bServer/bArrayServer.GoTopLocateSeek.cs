@@ -17,9 +17,9 @@ namespace solreTor.bServer {
 					if (!(bool)IsDeletedInScope() && (bool)alDeleted[iRecNo - 1]) {
 						__Skip(1);
 					} else {
-						if (!Empty(uFilter)) {
+						if (!XSharp.RT.Functions.Empty(uFilter)) {
 							__UpdateRelations(RddSymbols._synchronize);
-							if (!(bool)XSharp.RT.Functions.Eval(uFilter, this, auFilterArg[0], auFilterArg[1], auFilterArg[2], auFilterArg[3], auFilterArg[4])) {
+							if (!(bool)XSharp.RT.Functions.Eval(uFilter, new __Usual(this), auFilterArg[0], auFilterArg[1], auFilterArg[2], auFilterArg[3], auFilterArg[4])) {
 								__Skip(1);
 							}
 						}
@@ -28,7 +28,7 @@ namespace solreTor.bServer {
 			} else {
 				if (auOrder[(int)iOrderNo - 1, BASOI_KEYCOUNT - 1] == 0) {
 					auOrder[(int)iOrderNo - 1, BASOI_KEYNO - 1] = 1;
-					iRecNo = iLastRec + 1;
+					iRecNo = (int)iLastRec + 1;
 					AtBof = true;
 					AtEof = true;
 				} else {
@@ -42,9 +42,9 @@ namespace solreTor.bServer {
 						if (!(bool)IsDeletedInScope() && (bool)alDeleted[iRecNo - 1]) {
 							__Skip(1);
 						} else {
-							if (!Empty(uFilter)) {
+							if (!XSharp.RT.Functions.Empty(uFilter)) {
 								__UpdateRelations(RddSymbols._synchronize);
-								if (!(bool)XSharp.RT.Functions.Eval(uFilter, this, auFilterArg[0], auFilterArg[1], auFilterArg[2], auFilterArg[3], auFilterArg[4])) {
+								if (!(bool)XSharp.RT.Functions.Eval(uFilter, new __Usual(this), auFilterArg[0], auFilterArg[1], auFilterArg[2], auFilterArg[3], auFilterArg[4])) {
 									__Skip(1);
 								}
 							}
@@ -64,25 +64,25 @@ namespace solreTor.bServer {
 			__Usual cbFor, cbWhile;
 			uint dwNext = 0;
 			var lLogicallyScoped = false;
-			if (IsNil(uForBlock)) {
+			if (XSharp.RT.Functions.IsNil(uForBlock)) {
 				cbFor = new CodeBlock2(() => true, "{|| True}");
-			} else if (IsString(uForBlock)) {
+			} else if (XSharp.RT.Functions.IsString(uForBlock)) {
 				cbFor = Evaluate("{|Server|" + (string)uForBlock + "}");
 			} else {
 				cbFor = uForBlock;
 			}
-			if (IsNil(uWhileBlock)) {
+			if (XSharp.RT.Functions.IsNil(uWhileBlock)) {
 				cbWhile = new CodeBlock2(() => true, "{|| True}");
 			} else {
 				lLogicallyScoped = true;
-				if (IsString(uWhileBlock)) {
+				if (XSharp.RT.Functions.IsString(uWhileBlock)) {
 					cbWhile = Evaluate("{|Server|" + (string)uWhileBlock + "}");
 				} else {
 					cbWhile = uWhileBlock;
 				}
 			}
-			if (!IsNil(uScope)) {
-				if (IsNumeric(uScope)) {
+			if (!XSharp.RT.Functions.IsNil(uScope)) {
+				if (XSharp.RT.Functions.IsNumeric(uScope)) {
 					dwNext = (uint)uScope;
 				} else {
 					lLogicallyScoped = (bool)uScope;
@@ -99,7 +99,7 @@ namespace solreTor.bServer {
 		}
 
 		public virtual __Usual __NotifyBufferFlush(params __Usual[] o) {
-			return this;
+			return new __Usual(this);
 		}
 
 		public virtual __Usual __Seek(params __Usual[] o) {
@@ -114,10 +114,10 @@ namespace solreTor.bServer {
 				if (iOrderNo == 0) {
 					return false;										// No active order, unable to seek
 				}
-				if (IsNil(uSoft)) {
+				if (XSharp.RT.Functions.IsNil(uSoft)) {
 					uSoft = XSharp.Core.Functions.SetSoftSeek();		// old behaviour
 				}
-				if (IsNil(uLast)) {
+				if (XSharp.RT.Functions.IsNil(uLast)) {
 					uLast = false;
 				}
 				AtBof = false;
@@ -140,17 +140,17 @@ namespace solreTor.bServer {
 							if ((bool)uLast && lFound) {
 								iRecNo = iFoundRecNo;
 							} else if (!(bool)uSoft || !lInScope) {
-								iRecNo = iLastRec + 1;
+								iRecNo = (int)iLastRec + 1;
 							}
 							break;
 						} else {
 							lInScope = true;
 						}
 						if (lInScope) {
-							if (!Empty(uFilter)) {
+							if (!XSharp.RT.Functions.Empty(uFilter)) {
 								__UpdateRelations(RddSymbols._synchronize);
 							}
-							if (Empty(uFilter) || (bool)XSharp.RT.Functions.Eval(uFilter, this, auFilterArg[0], auFilterArg[1], auFilterArg[2], auFilterArg[3], auFilterArg[4])) {		// Filter
+							if (XSharp.RT.Functions.Empty(uFilter) || (bool)XSharp.RT.Functions.Eval(uFilter, new __Usual(this), auFilterArg[0], auFilterArg[1], auFilterArg[2], auFilterArg[3], auFilterArg[4])) {		// Filter
 								if (__Usual.__InexactEquals(uRecordValue, uValue)) {
 									lFound = true;
 									iFoundRecNo = iRecNo;
@@ -161,14 +161,14 @@ namespace solreTor.bServer {
 									if ((bool)uLast && lFound) {
 										iRecNo = iFoundRecNo;
 									} else if (!(bool)uSoft) {
-										iRecNo = iLastRec + 1;
+										iRecNo = (int)iLastRec + 1;
 									}
 									break;
 								} else if (lDescend && uRecordValue < uValue) {
 									if ((bool)uLast && lFound) {
 										iRecNo = iFoundRecNo;
 									} else if (!(bool)uSoft) {
-										iRecNo = iLastRec + 1;
+										iRecNo = (int)iLastRec + 1;
 									}
 									break;
 								}
@@ -182,7 +182,7 @@ namespace solreTor.bServer {
 				auOrder[(int)iOrderNo - 1, BASOI_KEYNO - 1] = OrderKeyNoToRecord(iOrderNo, iRecNo);
 				if (auOrder[(int)iOrderNo - 1, BASOI_KEYNO - 1] == 0) {							// Eof, _BOF
 					auOrder[(int)iOrderNo - 1, BASOI_KEYNO - 1] = auOrder[(int)iOrderNo - 1, BASOI_KEYCOUNT - 1] + 1;
-					iRecNo = iLastRec + 1;
+					iRecNo = (int)iLastRec + 1;
 					AtEof = true;
 				}
 				return lFound;

@@ -91,7 +91,7 @@ namespace solreTor.bServer
                     {
                         if (iOrderNo == 0)
                         {
-                            for (uint i = 1; i <= iSkip; i++)
+                            for (uint i = 1; (__Usual)i <= iSkip; i++)
                             {
                                 iRecNo++;
                                 while (iRecNo <= iLastRec)
@@ -122,7 +122,7 @@ namespace solreTor.bServer
                         else
                         {
                             bound = auOrder[order, orderBottomScope];
-                            for (uint i = 1; i <= iSkip; i++)
+                            for (uint i = 1; (__Usual)i <= iSkip; i++)
                             {
                                 auOrder[order, orderAt] = auOrder[order, orderAt] + 1;
                                 while (auOrder[order, orderAt] <= auOrder[order, orderSize])
@@ -168,7 +168,7 @@ namespace solreTor.bServer
                         {
                             if (RT.Empty(uFilter))
                             {
-                                iRecNo = (int)(iRecNo + iSkip);
+                                iRecNo = (int)((__Usual)iRecNo + iSkip);
                                 if (iRecNo > iLastRec)
                                 {
                                     iRecNo = iLastRec + 1;
@@ -179,7 +179,7 @@ namespace solreTor.bServer
                             }
                             else
                             {
-                                for (uint i = 1; i <= iSkip; i++)
+                                for (uint i = 1; (__Usual)i <= iSkip; i++)
                                 {
                                     iRecNo++;
                                     while (iRecNo <= iLastRec)
@@ -237,7 +237,7 @@ namespace solreTor.bServer
                             else
                             {
                                 bound = auOrder[order, orderBottomScope];
-                                for (uint i = 1; i <= iSkip; i++)
+                                for (uint i = 1; (__Usual)i <= iSkip; i++)
                                 {
                                     auOrder[order, orderAt] = auOrder[order, orderAt] + 1;
                                     while (auOrder[order, orderAt] <= auOrder[order, orderSize])
@@ -359,7 +359,7 @@ namespace solreTor.bServer
                         {
                             if (RT.Empty(uFilter))
                             {
-                                iRecNo = (int)(iRecNo + iSkip);
+                                iRecNo = (int)((__Usual)iRecNo + iSkip);
                                 if (iRecNo < 1)
                                 {
                                     __GoTop();

@@ -1,7 +1,6 @@
 using XSharp;
 using System;
 using VO;
-using XSharp.Internal;
 using static XSharp.RT.Functions;
 using static solreTor_bServer.Functions;
 using XSharp.RDD.Enums;
@@ -49,7 +48,7 @@ namespace solreTor.bServer
                 bool isBoundary;
                 if (oSelection != null)
                 {
-                    isBoundary = InList(oSelection.Status, -1, -2) || AtBof;
+                    isBoundary = InList((__Usual)oSelection.Status, - 1, - 2) || AtBof;
                 }
                 else
                 {
@@ -135,7 +134,7 @@ namespace solreTor.bServer
                 bool isBoundary;
                 if (oSelection != null)
                 {
-                    isBoundary = InList(oSelection.Status, 1, -2);
+                    isBoundary = InList((__Usual)oSelection.Status, 1, - 2);
                 }
                 else
                 {
@@ -387,7 +386,7 @@ namespace solreTor.bServer
                 {
                     try
                     {
-                        CompilerServices.EnterBeginSequence();
+                        XSharp.Internal.CompilerServices.EnterBeginSequence();
                         if (IsNil(lOnlyFirstMatch))
                         {
                             lOnlyFirstMatch = false;
@@ -433,15 +432,15 @@ namespace solreTor.bServer
                     }
                     finally
                     {
-                        CompilerServices.ExitBeginSequence();
+                        XSharp.Internal.CompilerServices.ExitBeginSequence();
                     }
                 }
                 catch (Exception e)
                 {
                     __Usual errObj;
-                    if (e is WrappedException)
+                    if (e is XSharp.Internal.WrappedException)
                     {
-                        errObj=((WrappedException) e).Value;
+                        errObj=((XSharp.Internal.WrappedException) e).Value;
                     }
                     else if (e is XSharp.Error)
                     {

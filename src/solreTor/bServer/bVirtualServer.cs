@@ -537,7 +537,7 @@ namespace solreTor.bServer
                         if ((dwFlags & BVDSF_RECORDFIRSTNULL) != 0u)
                         {
                             xFilter = oDataSource.Info(BVDSI_JOINGOTOPBLOCK);
-                            if (bIsCodeblock(xFilter))
+                            if (solreTor_bServer.Functions.bIsCodeblock(xFilter))
                             {
                                 // Evaluate filter codeblock for parent
                                 RT.Eval(xFilter, new __Usual(oDataSource.Server), uJoinKey);
@@ -635,7 +635,7 @@ namespace solreTor.bServer
                             else
                             {
                                 xFilter = oDataSource.Info(BVDSI_JOINGOTOPBLOCK);
-                                if (!RT.Empty(xFilter) && bIsCodeblock(xFilter))
+                                if (!RT.Empty(xFilter) && solreTor_bServer.Functions.bIsCodeblock(xFilter))
                                 {
                                     // Evaluate filter codeblock for parent
                                     RT.Eval(xFilter, new __Usual(oServer), uParent);
@@ -677,7 +677,7 @@ namespace solreTor.bServer
                             else if ((oDataSource.Options & BVDSO_RELATION_1_1) != 0u)
                             {
                                 xFilter = oDataSource.Info(BVDSI_JOINSEARCHBLOCK);
-                                if (!RT.Empty(xFilter) && bIsCodeblock(xFilter))
+                                if (!RT.Empty(xFilter) && solreTor_bServer.Functions.bIsCodeblock(xFilter))
                                 {
                                     RT.Eval(xFilter, new __Usual(oDataSource.Server), uParent);
                                 }
@@ -694,7 +694,7 @@ namespace solreTor.bServer
                             else if ((oDataSource.Options & BVDSO_RELATION_1_N) != 0u || (oDataSource.Options & BVDSO_RELATION_1_NP) != 0u)
                             {
                                 xFilter = oDataSource.Info(BVDSI_JOINGOBOTTOMBLOCK);
-                                if (!RT.Empty(xFilter) && bIsCodeblock(xFilter))
+                                if (!RT.Empty(xFilter) && solreTor_bServer.Functions.bIsCodeblock(xFilter))
                                 {
                                     RT.Eval(xFilter, new __Usual(oDataSource.Server), uParent);
                                 }
@@ -704,7 +704,7 @@ namespace solreTor.bServer
                                 }
                                 else if ((oDataSource.Options & BVDSO_SERVER_SEEK) > 0u && RT.Send(new __Usual(oServer), "IndexOrd") > 0)
                                 {
-                                    __Usual uSeekValue = bValueIncrease(uParent);
+                                    __Usual uSeekValue = solreTor_bServer.Functions.bValueIncrease(uParent);
                                     RT.Send(new __Usual(oServer), "Seek", uSeekValue, true);
                                     RT.Send(new __Usual(oServer), "Skip", -1);
                                     if (!(oDataSource.Info(BVDSI_JOINVALUE) == uParent))
@@ -784,7 +784,7 @@ namespace solreTor.bServer
                     oDataSource.Flags = oDataSource.Flags & ~BVDSF_RECORDLASTNULL;
                     // Datasource record factor for current datasource
                     rRecordFactor = (__Float)oDataSource.Info(BVDSI_RECORDFACTOR);
-                    nGoToIndex = (int)RT.Integer((__Float)uRecNo / rRecordFactor);
+                    nGoToIndex = (int)RT.Integer((__Usual)((__Float)uRecNo / rRecordFactor));
                     if (oDataSource.Used)
                     {
                         if (nGoToIndex > 0)
@@ -798,7 +798,7 @@ namespace solreTor.bServer
                         {
                             xParent = oPrevDataSource.Info(BVDSI_JOINKEY);
                             xFilter = oDataSource.Info(BVDSI_JOINGOTOPBLOCK);
-                            if (!RT.Empty(xFilter) && bIsCodeblock(xFilter))
+                            if (!RT.Empty(xFilter) && solreTor_bServer.Functions.bIsCodeblock(xFilter))
                             {
                                 RT.Eval(xFilter, new __Usual(oServer), xParent);
                             }
@@ -830,7 +830,7 @@ namespace solreTor.bServer
                             RT.Send(new __Usual(oDataSource.Server), "Skip", 1);
                         }
                     }
-                    uRecNo = (__Float)uRecNo - (__Float)nGoToIndex * rRecordFactor;
+                    uRecNo = (__Usual)((__Float)uRecNo - (__Float)nGoToIndex * rRecordFactor);
                     oPrevDataSource = oDataSource;
                 }
             }
@@ -1206,7 +1206,7 @@ namespace solreTor.bServer
                     }
                     else
                     {
-                        uint dwType = bUsualTypeFromValType(cType);
+                        uint dwType = solreTor_bServer.Functions.bUsualTypeFromValType(cType);
                         uValue = RT.EmptyUsual(dwType);
                     }
                 }
@@ -1368,7 +1368,7 @@ namespace solreTor.bServer
                     lOk = __GoBottom();
                     ResetNotification();
                     Notify(4);
-                    RT.ErrorBlock((Codeblock)__Usual.ToObject(oldErrorHandler));
+                    RT.ErrorBlock((XSharp.Codeblock)__Usual.ToObject(oldErrorHandler));
                 }
                 finally
                 {
@@ -1393,7 +1393,7 @@ namespace solreTor.bServer
                 {
                     ResetNotification();
                 }
-                RT.ErrorBlock((Codeblock)__Usual.ToObject(oldErrorHandler));
+                RT.ErrorBlock((XSharp.Codeblock)__Usual.ToObject(oldErrorHandler));
                 if (RT.IsLogic(uError))
                 {
                     lOk = uError;
@@ -1434,7 +1434,7 @@ namespace solreTor.bServer
                     lOk = GoToCore(uRecNo);
                     ResetNotification();
                     Notify(3);
-                    RT.ErrorBlock((Codeblock)__Usual.ToObject(oldErrorHandler));
+                    RT.ErrorBlock((XSharp.Codeblock)__Usual.ToObject(oldErrorHandler));
                 }
                 finally
                 {
@@ -1459,7 +1459,7 @@ namespace solreTor.bServer
                 {
                     ResetNotification();
                 }
-                RT.ErrorBlock((Codeblock)__Usual.ToObject(oldErrorHandler));
+                RT.ErrorBlock((XSharp.Codeblock)__Usual.ToObject(oldErrorHandler));
                 if (RT.IsLogic(uError))
                 {
                     lOk = uError;
@@ -1498,7 +1498,7 @@ namespace solreTor.bServer
                     lOk = __GoTop();
                     ResetNotification();
                     Notify(5);
-                    RT.ErrorBlock((Codeblock)__Usual.ToObject(oldErrorHandler));
+                    RT.ErrorBlock((XSharp.Codeblock)__Usual.ToObject(oldErrorHandler));
                 }
                 finally
                 {
@@ -1523,7 +1523,7 @@ namespace solreTor.bServer
                 {
                     ResetNotification();
                 }
-                RT.ErrorBlock((Codeblock)__Usual.ToObject(oldErrorHandler));
+                RT.ErrorBlock((XSharp.Codeblock)__Usual.ToObject(oldErrorHandler));
                 if (RT.IsLogic(uError))
                 {
                     lOk = uError;
@@ -1745,7 +1745,7 @@ namespace solreTor.bServer
                     lOk = __Skip(iRecCount);
                     ResetNotification();
                     Notify(3, iRecCount);
-                    RT.ErrorBlock((Codeblock)__Usual.ToObject(oldErrorHandler));
+                    RT.ErrorBlock((XSharp.Codeblock)__Usual.ToObject(oldErrorHandler));
                 }
                 finally
                 {
@@ -1770,7 +1770,7 @@ namespace solreTor.bServer
                 {
                     ResetNotification();
                 }
-                RT.ErrorBlock((Codeblock)__Usual.ToObject(oldErrorHandler));
+                RT.ErrorBlock((XSharp.Codeblock)__Usual.ToObject(oldErrorHandler));
                 if (RT.IsLogic(uError))
                 {
                     lOk = uError;
