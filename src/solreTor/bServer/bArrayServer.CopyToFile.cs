@@ -69,8 +69,8 @@ namespace solreTor.bServer
 			FieldSpec oFieldSpec;
 			string cTextDelimiter;
 			__Array aServerFields;
-			uint uFieldCount;
-			__Array uFields;
+			uint dwFieldCount;
+			__Array auFields;
 			string cValue;
 			__Usual xValue;
 			__Usual cType;
@@ -158,7 +158,7 @@ namespace solreTor.bServer
 						}
 					}
 
-					uFieldCount = Rt.ALen(aServerFields);
+					dwFieldCount = Rt.ALen(aServerFields);
 
 					if (__Usual.__InexactNotEquals(symFormat, symDbf))
 					{
@@ -234,7 +234,7 @@ namespace solreTor.bServer
 							{
 								iField = 1;
 
-								while (iField <= uFieldCount)
+								while (iField <= dwFieldCount)
 								{
 									xValue = FIELDGET(aServerFields[(int)iField - 1, 0]);
 									cType = aServerFields[(int)iField - 1, 1];
@@ -303,7 +303,7 @@ namespace solreTor.bServer
 							{
 								iField = 1;
 
-								while (iField <= uFieldCount)
+								while (iField <= dwFieldCount)
 								{
 									xValue = FIELDGET(aServerFields[(int)iField - 1, 0]);
 									cType = aServerFields[(int)iField - 1, 1];
@@ -329,7 +329,7 @@ namespace solreTor.bServer
 										cValue = Rt.AsString(xValue);
 									}
 
-									Rt.FWriteText(ptrHandle, (__Usual)cValue + (iField >= uFieldCount ? (__Usual)"" : cDelimiter));
+									Rt.FWriteText(ptrHandle, (__Usual)cValue + (iField >= dwFieldCount ? (__Usual)"" : cDelimiter));
 
 									iField += 1;
 								}
@@ -347,7 +347,7 @@ namespace solreTor.bServer
 						Rt.__InternalSend(new __Usual(oServer), "SuspendNotification", new __Usual[0]);
 						lTargetSuspended = true;
 
-						uFields = Rt.ArrayCreate(uFieldCount);
+						auFields = Rt.ArrayCreate(dwFieldCount);
 
 						while (!(bool)EoF && dwScope > 0 && (Rt.IsNil(uWhileCondition) || (bool)Rt.Eval(uWhileCondition, new __Usual(this))))
 						{
@@ -355,9 +355,9 @@ namespace solreTor.bServer
 							{
 								iField = 1;
 
-								while (iField <= uFieldCount)
+								while (iField <= dwFieldCount)
 								{
-									uFields[(int)iField - 1] = FIELDGET(aServerFields[(int)iField - 1, 0]);
+									auFields[(int)iField - 1] = FIELDGET(aServerFields[(int)iField - 1, 0]);
 
 									iField += 1;
 								}
@@ -368,9 +368,9 @@ namespace solreTor.bServer
 								{
 									iField = 1;
 
-									while (iField <= uFieldCount)
+									while (iField <= dwFieldCount)
 									{
-										Rt.__InternalSend(new __Usual(oServer), "FieldPut", new __Usual[] { FieldSym(aServerFields[(int)iField - 1, 0]), uFields[(int)iField - 1] });
+										Rt.__InternalSend(new __Usual(oServer), "FieldPut", new __Usual[] { FieldSym(aServerFields[(int)iField - 1, 0]), auFields[(int)iField - 1] });
 
 										iField += 1;
 									}
@@ -390,7 +390,7 @@ namespace solreTor.bServer
 						Rt.__InternalSend(new __Usual(oServer), "ResetNotification", new __Usual[0]);
 						lTargetSuspended = false;
 
-						Rt.__InternalSend(new __Usual(oServer), "Notify", new __Usual[] { 10 });
+						Rt.__InternalSend(new __Usual(oServer), "Notify", new __Usual[] { NotifyFileChange });
 					}
 
 					lOk = true;

@@ -2,7 +2,9 @@ using System;
 using XSharp;
 using XSharp.Internal;
 using VO;
+using XSharp.RDD.Enums;
 using static XSharp.RT.Functions;
+using static solreTor_bServer.Functions;
 
 namespace solreTor.bServer
 {
@@ -19,41 +21,41 @@ namespace solreTor.bServer
 			__Usual cbEval = argCount >= 5 ? args[4] : __Usual._NIL;
 			__Usual iInterval = argCount >= 6 ? args[5] : __Usual._NIL;
 			bool lOk = false;
-			string symTag;
-			string symFor;
+			string cExpression;
+			string cForCondition;
 			__Usual uBlockWhile = __Usual._NIL;
 			bool lWhile = false;
 			bool lFor;
 			__Usual uOldEB;
 			__Usual oError;
-			uint iOrder;
+			uint dwKeyCount;
 			int iOldRecNo = iRecNo;
 			int iOldLastRec;
 			__Array uKeyList;
 			int i;
 			__Usual uKey;
-			symTag = "";
-			symFor = "";
+			cExpression = "";
+			cForCondition = "";
 			if (IsString(uExpression))
 			{
-				symTag = (string)uExpression;
+				cExpression = (string)uExpression;
 				uExpression = Evaluate("{|Server| " + (string)uExpression + "}");
 			}
 			else if (IsCodeBlock(uExpression))
 			{
-				symTag = "";
+				cExpression = "";
 			}
 			else if (IsInstanceOfUsual(uExpression, "bCodeBlock"))
 			{
-				symTag = (string)IVarGet(__Usual.ToObject(uExpression), "Expression");
+				cExpression = (string)IVarGet(__Usual.ToObject(uExpression), "Expression");
 			}
 			else if (IsObject(uExpression))
 			{
-				symTag = "";
+				cExpression = "";
 			}
 			else
 			{
-				symTag = "";
+				cExpression = "";
 				uExpression = __Usual._NIL;
 			}
 			if (Empty(uExpression))
@@ -62,24 +64,24 @@ namespace solreTor.bServer
 			}
 			if (IsString(uForCondition))
 			{
-				symFor = (string)uForCondition;
+				cForCondition = (string)uForCondition;
 				uForCondition = Evaluate("{|Server| " + (string)uForCondition + "}");
 			}
 			else if (IsCodeBlock(uForCondition))
 			{
-				symFor = "";
+				cForCondition = "";
 			}
 			else if (IsInstanceOfUsual(uForCondition, "bCodeBlock"))
 			{
-				symFor = (string)IVarGet(__Usual.ToObject(uForCondition), "Expression");
+				cForCondition = (string)IVarGet(__Usual.ToObject(uForCondition), "Expression");
 			}
 			else if (IsObject(uForCondition))
 			{
-				symFor = "";
+				cForCondition = "";
 			}
 			else
 			{
-				symFor = "";
+				cForCondition = "";
 				uForCondition = __Usual._NIL;
 			}
 			lFor = !Empty(uForCondition);
@@ -113,7 +115,7 @@ namespace solreTor.bServer
 					iInterval = 0;
 				}
 			}
-			if (!(bool)Notify(2))
+			if (!(bool)Notify(NotifyIntentToMove))
 			{
 				return false;
 			}
@@ -128,30 +130,30 @@ namespace solreTor.bServer
 					iOrderNo = 1;
 				}
 				iOrderCount += 1;
-				AAdd(auOrder, ArrayCreate(11));
-				auOrder[(int)iOrderCount - 1, 0] = symTag;
-				auOrder[(int)iOrderCount - 1, 1] = uExpression;
-				auOrder[(int)iOrderCount - 1, 2] = symFor;
-				auOrder[(int)iOrderCount - 1, 3] = uForCondition;
-				auOrder[(int)iOrderCount - 1, 4] = lDescend;
-				auOrder[(int)iOrderCount - 1, 5] = 0;
-				auOrder[(int)iOrderCount - 1, 6] = 0;
-				auOrder[(int)iOrderCount - 1, 8] = "";
-				auOrder[(int)iOrderCount - 1, 9] = __Usual._NIL;
-				auOrder[(int)iOrderCount - 1, 10] = __Usual._NIL;
+				AAdd(auOrder, ArrayCreate(BASOI_ITEMCOUNT));
+				auOrder[(int)iOrderCount - 1, BASOI_EXPRESSION - 1] = cExpression;
+				auOrder[(int)iOrderCount - 1, BASOI_EXPRESSIONBLOCK - 1] = uExpression;
+				auOrder[(int)iOrderCount - 1, BASOI_CONDITION - 1] = cForCondition;
+				auOrder[(int)iOrderCount - 1, BASOI_CONDITIONBLOCK - 1] = uForCondition;
+				auOrder[(int)iOrderCount - 1, BASOI_DESCEND - 1] = lDescend;
+				auOrder[(int)iOrderCount - 1, BASOI_KEYNO - 1] = 0;
+				auOrder[(int)iOrderCount - 1, BASOI_KEYCOUNT - 1] = 0;
+				auOrder[(int)iOrderCount - 1, BASOI_NAME - 1] = "";
+				auOrder[(int)iOrderCount - 1, BASOI_SCOPETOP - 1] = __Usual._NIL;
+				auOrder[(int)iOrderCount - 1, BASOI_SCOPEBOTTOM - 1] = __Usual._NIL;
 				SuspendNotification();
 				AtEof = false;
 				iOldRecNo = iRecNo;
 				iOldLastRec = iLastRec;
 				if (iOldLastRec == 0)
 				{
-					iOrder = 0;
+					dwKeyCount = 0;
 					uKeyList = new __Array();
 				}
 				else
 				{
-					iOrder = 0;
-					uKeyList = ArrayNew(iOldLastRec, 2);
+					dwKeyCount = 0;
+					uKeyList = ArrayNew(iOldLastRec, BASOI_KEYLIST_ITEMCOUNT);
 					for (i = 1; i <= iOldLastRec; i++)
 					{
 						iRecNo = i;
@@ -176,63 +178,63 @@ namespace solreTor.bServer
 						{
 							_Break(__CreateErrorObject(String2Symbol("CREATEORDER"), String2Symbol("EVAL"), "Order expression returns NIL"));
 						}
-						iOrder += 1;
-						uKeyList[(int)iOrder - 1, 1] = uKey;
-						uKeyList[(int)iOrder - 1, 0] = i;
+						dwKeyCount += 1;
+						uKeyList[(int)dwKeyCount - 1, BASOI_KEYLIST_VALUE - 1] = uKey;
+						uKeyList[(int)dwKeyCount - 1, BASOI_KEYLIST_RECNO - 1] = i;
 					}
-					ASize(uKeyList, iOrder);
-					if (iOrder != 0)
+					ASize(uKeyList, dwKeyCount);
+					if (dwKeyCount != 0)
 					{
 						if ((bool)lDescend)
 						{
-							if (IsLogic(uKeyList[0, 1]))
+							if (IsLogic(uKeyList[0, BASOI_KEYLIST_VALUE - 1]))
 							{
-								ASort(uKeyList, 1, iOrder, new DelegateBlock(2, a =>
+								ASort(uKeyList, 1, dwKeyCount, new DelegateBlock(2, a =>
 									(LogicKey(a[0]) == LogicKey(a[1]) && KeyRecNo(a[0]) > KeyRecNo(a[1]))
 									|| LogicKey(a[0]) > LogicKey(a[1])));
 							}
-							else if (IsSymbol(uKeyList[0, 1]))
+							else if (IsSymbol(uKeyList[0, BASOI_KEYLIST_VALUE - 1]))
 							{
-								ASort(uKeyList, 1, iOrder, new DelegateBlock(2, a =>
+								ASort(uKeyList, 1, dwKeyCount, new DelegateBlock(2, a =>
 									(SymbolKey(a[0]) == SymbolKey(a[1]) && KeyRecNo(a[0]) > KeyRecNo(a[1]))
 									|| SymbolKey(a[0]) > SymbolKey(a[1])));
 							}
 							else
 							{
-								ASort(uKeyList, 1, iOrder, new DelegateBlock(2, a =>
+								ASort(uKeyList, 1, dwKeyCount, new DelegateBlock(2, a =>
 									(KeyValue(a[0]) == KeyValue(a[1]) && KeyRecNo(a[0]) > KeyRecNo(a[1]))
 									|| KeyValue(a[0]) > KeyValue(a[1])));
 							}
 						}
 						else
 						{
-							if (IsLogic(uKeyList[0, 1]))
+							if (IsLogic(uKeyList[0, BASOI_KEYLIST_VALUE - 1]))
 							{
-								ASort(uKeyList, 1, iOrder, new DelegateBlock(2, a =>
+								ASort(uKeyList, 1, dwKeyCount, new DelegateBlock(2, a =>
 									(LogicKey(a[0]) == LogicKey(a[1]) && KeyRecNo(a[0]) < KeyRecNo(a[1]))
 									|| LogicKey(a[0]) < LogicKey(a[1])));
 							}
-							else if (IsSymbol(uKeyList[0, 1]))
+							else if (IsSymbol(uKeyList[0, BASOI_KEYLIST_VALUE - 1]))
 							{
-								ASort(uKeyList, 1, iOrder, new DelegateBlock(2, a =>
+								ASort(uKeyList, 1, dwKeyCount, new DelegateBlock(2, a =>
 									(SymbolKey(a[0]) == SymbolKey(a[1]) && KeyRecNo(a[0]) < KeyRecNo(a[1]))
 									|| SymbolKey(a[0]) < SymbolKey(a[1])));
 							}
 							else
 							{
-								ASort(uKeyList, 1, iOrder, new DelegateBlock(2, a =>
+								ASort(uKeyList, 1, dwKeyCount, new DelegateBlock(2, a =>
 									(KeyValue(a[0]) == KeyValue(a[1]) && KeyRecNo(a[0]) < KeyRecNo(a[1]))
 									|| KeyValue(a[0]) < KeyValue(a[1])));
 							}
 						}
 					}
 				}
-				auOrder[(int)iOrderCount - 1, 6] = iOrder;
-				auOrder[(int)iOrderCount - 1, 7] = uKeyList;
+				auOrder[(int)iOrderCount - 1, BASOI_KEYCOUNT - 1] = dwKeyCount;
+				auOrder[(int)iOrderCount - 1, BASOI_KEYLIST - 1] = uKeyList;
 				iRecNo = iOldRecNo;
 				__UpdateRelations(String2Symbol("SYNCHRONIZE"));
-				auOrder[(int)iOrderCount - 1, 5] = OrderKeyNoToRecord(iOrderCount, iRecNo);
-				if (iOrderCount == 1 && auOrder[(int)iOrderCount - 1, 5] == 0)
+				auOrder[(int)iOrderCount - 1, BASOI_KEYNO - 1] = OrderKeyNoToRecord(iOrderCount, iRecNo);
+				if (iOrderCount == 1 && auOrder[(int)iOrderCount - 1, BASOI_KEYNO - 1] == 0)
 				{
 					GoTop();
 				}
@@ -241,7 +243,7 @@ namespace solreTor.bServer
 					AtEof = true;
 				}
 				ResetNotification();
-				Notify(10);
+				Notify(NotifyFileChange);
 				lOk = true;
 				ErrorBlock((Codeblock)__Usual.ToObject(uOldEB));
 			}
@@ -285,12 +287,12 @@ namespace solreTor.bServer
 
 		private static __Usual KeyValue(__Usual entry)
 		{
-			return ((__Array)entry)[1];
+			return ((__Array)entry)[BASOI_KEYLIST_VALUE - 1];
 		}
 
 		private static __Usual KeyRecNo(__Usual entry)
 		{
-			return ((__Array)entry)[0];
+			return ((__Array)entry)[BASOI_KEYLIST_RECNO - 1];
 		}
 
 		private static __Usual LogicKey(__Usual entry)
@@ -371,7 +373,7 @@ namespace solreTor.bServer
 				lOk = true;
 				if (IsNil(lIrrevocable))
 				{
-					lIrrevocable = !InList(iDeletedScope, 0, 1);
+					lIrrevocable = !InList(iDeletedScope, BAUTO, BACTIVE);
 				}
 				if (!(bool)lIrrevocable)
 				{
@@ -382,7 +384,7 @@ namespace solreTor.bServer
 				{
 					if (iOrderNo != 0) // Aktuelle Position im alten Index merken
 					{
-						dwRecordOldMatch = (uint)auOrder[(int)iOrderNo - 1, 5];
+						dwRecordOldMatch = (uint)auOrder[(int)iOrderNo - 1, BASOI_KEYNO - 1];
 					}
 					//alle Indizes
 					for (dwTag = 1; dwTag <= iOrderCount; dwTag++)
@@ -415,10 +417,10 @@ namespace solreTor.bServer
 					else
 					{
 						SuspendNotification();
-						OrderKeyGoTo(Min(dwRecordOldMatch, OrderInfo(26, __Usual._NIL, iOrderNo)));
+						OrderKeyGoTo(Min(dwRecordOldMatch, OrderInfo((int)DbOrder_Info.DBOI_KEYCOUNT, __Usual._NIL, iOrderNo)));
 						ResetNotification();
 					}
-					Notify(10);
+					Notify(NotifyFileChange);
 				}
 			}
 			return lOk;
@@ -430,17 +432,17 @@ namespace solreTor.bServer
 			int argCount = args != null ? args.Length : 0;
 			__Usual oError = argCount >= 1 ? args[0] : __Usual._NIL;
 			__Usual symMethod = argCount >= 2 ? args[1] : __Usual._NIL;
-			string symClass;
+			string cValType;
 			if (!IsHandlingError)
 			{
 				IsHandlingError = true;
 				if (!IsInstanceOfUsual(oError, "Error"))
 				{
-					symClass = ValType(oError);
+					cValType = ValType(oError);
 					oError = new __Usual(new XSharp.Error());
 					IVarPut(__Usual.ToObject(oError), "GenCode", 53u);
 					IVarPut(__Usual.ToObject(oError), "Description", "Fehler im ErrorHandler" + "\r\n" +
-							"Argument: " + symClass + "\r\n" +
+							"Argument: " + cValType + "\r\n" +
 							"Erwartet: Error-Objekt");
 				}
 

@@ -68,7 +68,7 @@ namespace solreTor.bServer
             bool result = false;
             try
             {
-                if ((bool)(this.Notify(2)))
+                if ((bool)(this.Notify(NotifyIntentToMove)))
                 {
                     if (XSharp.RT.Functions.IsString(cbBlock))
                     {
@@ -125,7 +125,7 @@ namespace solreTor.bServer
                     {
                         result = ((bool)(this.__Eval(cbBlock)));
                     }
-                    this.Notify(10);
+                    this.Notify(NotifyFileChange);
                 }
                 return result;
             }
@@ -207,7 +207,7 @@ namespace solreTor.bServer
                         value = new XSharp.__Usual((object)null);
                     }
                 }
-                if (this.iDataFormat == 1 && valType == "C" && XSharp.RT.Functions.IsString(value))
+                if (this.iDataFormat == solreTor_bServer.Functions.BDATAFORMAT_DBASE && valType == "C" && XSharp.RT.Functions.IsString(value))
                 {
                     fieldLength = ((uint)(XSharp.RT.Functions.IVarGet(XSharp.__Usual.ToObject(fieldSpec), "Length")));
                     string text = ((string)(value));
@@ -485,7 +485,7 @@ namespace solreTor.bServer
                     {
                         uint fieldLength;
                         fieldLength = ((uint)(XSharp.RT.Functions.IVarGet(XSharp.__Usual.ToObject(XSharp.RT.Functions.IVarGet(XSharp.__Usual.ToObject(this.aDataFields[(int)(fieldNo - 1)]), "FieldSpec")), "Length")));
-                        if ((this.iDataFormat == 1))
+                        if ((this.iDataFormat == solreTor_bServer.Functions.BDATAFORMAT_DBASE))
                         {
                             newValue = ((XSharp.__Usual)(XSharp.Core.Functions.Left(((string)(uValue + ((XSharp.__Usual)(XSharp.Core.Functions.Space(fieldLength))))), fieldLength)));
                         }
@@ -521,7 +521,7 @@ namespace solreTor.bServer
                     {
                         if ((this.iOrderNo != 0u))
                         {
-                            oldKey = this.OrderInfo(38, XSharp.__Usual._NIL, this.iOrderNo);
+                            oldKey = this.OrderInfo(OrderInfoKeyValue, XSharp.__Usual._NIL, this.iOrderNo);
                         }
                         if ((((object)this.auRecord) == null))
                         {
@@ -540,19 +540,19 @@ namespace solreTor.bServer
                         for (; (orderNo <= this.iOrderCount); orderNo = (orderNo + 1u))
                         {
                             this.OrderKeyDel(orderNo, this.iRecNo);
-                            this.OrderKeyAdd(orderNo, this.OrderInfo(38, XSharp.__Usual._NIL, orderNo), this.iRecNo);
+                            this.OrderKeyAdd(orderNo, this.OrderInfo(OrderInfoKeyValue, XSharp.__Usual._NIL, orderNo), this.iRecNo);
                         }
                         if ((this.iOrderNo != 0u))
                         {
                             XSharp.__Usual newKey;
-                            newKey = this.OrderInfo(38, XSharp.__Usual._NIL, this.iOrderNo);
+                            newKey = this.OrderInfo(OrderInfoKeyValue, XSharp.__Usual._NIL, this.iOrderNo);
                             if (((oldKey == newKey) 
                                         == false))
                             {
-                                this.auOrder[((int)(this.iOrderNo - 1)), (int)(5)] = this.OrderKeyNoToRecord(this.iOrderNo, this.iRecNo);
+                                this.auOrder[((int)(this.iOrderNo - 1)), solreTor_bServer.Functions.BASOI_KEYNO - 1] = this.OrderKeyNoToRecord(this.iOrderNo, this.iRecNo);
                             }
                         }
-                        this.Notify(-1, XSharp.RT.Functions.IVarGet(XSharp.__Usual.ToObject(this.aDataFields[(int)(fieldNo - 1)]), "NameSym"));
+                        this.Notify(NotifyFieldChange, XSharp.RT.Functions.IVarGet(XSharp.__Usual.ToObject(this.aDataFields[(int)(fieldNo - 1)]), "NameSym"));
                     }
                 }
             }
@@ -763,7 +763,7 @@ namespace solreTor.bServer
                         {
                             state.Pair.uField2 = this.FieldPos(state.Pair.uField2);
                         }
-                        if ((bool)(!this.Notify(2)))
+                        if ((bool)(!this.Notify(NotifyIntentToMove)))
                         {
                             throw new XSharp.Internal.WrappedException(XSharp.__Usual.ToObject(XSharp.__Usual._NIL));
                         }
@@ -771,12 +771,12 @@ namespace solreTor.bServer
                         if ((XSharp.RT.Functions.IsNil(uSearchValue) == false) 
                                     && (bool)(!this.Seek(uSearchValue, false)))
                         {
-                            this.Notify(3);
+                            this.Notify(NotifyRecordChange);
                             throw new XSharp.Internal.WrappedException(XSharp.__Usual.ToObject(XSharp.__Usual._NIL));
                         }
                         XSharp.__Usual appendBlock = ((XSharp.__Usual)(new CodeBlock(new Func<XSharp.__Usual, XSharp.__Usual>(state.AppendFieldValues), "{|Server| AAdd(auResult, {Server:FieldGet(uField1), Server:FieldGet(uField2)})}")));
                         this.__Eval(appendBlock, XSharp.__Usual._NIL, XSharp.__Usual._NIL, iMaxRows, true, false, false);
-                        this.Notify(3);
+                        this.Notify(NotifyRecordChange);
                     }
                     finally
                     {

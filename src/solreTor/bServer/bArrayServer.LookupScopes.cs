@@ -1,6 +1,7 @@
 using XSharp;
 using XSharp.RT;
 using VO;
+using static solreTor_bServer.Functions;
 
 namespace solreTor.bServer
 {
@@ -8,13 +9,13 @@ namespace solreTor.bServer
     {
         private sealed partial class LookupState
         {
-            internal __Usual AppendFieldValues(__Usual Server)
+            internal __Usual AppendFieldValues(__Usual oServer)
             {
                 return Functions.AAdd((__Array)auResult,
                     new __Array(new __Usual[]
                     {
-                        Functions.__InternalSend(Server, "FieldGet", new __Usual[] { Pair.uField1 }),
-                        Functions.__InternalSend(Server, "FieldGet", new __Usual[] { Pair.uField2 })
+                        Functions.__InternalSend(oServer, "FieldGet", new __Usual[] { Pair.uField1 }),
+                        Functions.__InternalSend(oServer, "FieldGet", new __Usual[] { Pair.uField2 })
                     }));
             }
         }
@@ -25,7 +26,7 @@ namespace solreTor.bServer
 
             internal __Usual MatchRecordNumber(__Usual auKey)
             {
-                return __Usual.__InexactEquals(((IIndexer)auKey)[0], iRecNo);
+                return __Usual.__InexactEquals(((IIndexer)auKey)[BASOI_KEYLIST_RECNO - 1], iRecNo);
             }
         }
 

@@ -3,6 +3,7 @@ using XSharp;
 using XSharp.Internal;
 using VO;
 using static XSharp.RT.Functions;
+using static solreTor_bServer.Functions;
 
 namespace solreTor.bServer
 {
@@ -53,9 +54,9 @@ namespace solreTor.bServer
 			iSuspendNotification++;
 			for (dwChild = 1; dwChild <= iRelationCount; dwChild++)
 			{
-				if (!Empty(auRelation[(int)dwChild - 1, 0]))
+				if (!Empty(auRelation[(int)dwChild - 1, BASRELI_CHILDSERVER - 1]))
 				{
-					Send(auRelation[(int)dwChild - 1, 0], "SuspendNotification");
+					Send(auRelation[(int)dwChild - 1, BASRELI_CHILDSERVER - 1], "SuspendNotification");
 				}
 			}
 
@@ -141,7 +142,7 @@ namespace solreTor.bServer
 		[ClipperCallingConvention(new string[] { })]
 		public virtual __Usual IsDeletedInScope(params __Usual[] args)
 		{
-			return iDeletedScope == 2 || (iDeletedScope == 0 && !XSharp.Core.Functions.SetDeleted());
+			return iDeletedScope == BINACTIVE || (iDeletedScope == BAUTO && !XSharp.Core.Functions.SetDeleted());
 		}
 
 		[ClipperCallingConvention(new string[] { "iOrder", "iRecNo" })]
@@ -150,7 +151,7 @@ namespace solreTor.bServer
 			RecordLookup oLookup = new RecordLookup();
 			__Usual iOrder = args[0];
 			oLookup.iRecNo = args[1];
-			return AScan((__Array)auOrder[(int)iOrder - 1, 7], new CodeBlock(new Func<__Usual, __Usual>(oLookup.MatchRecordNumber), "{|auKey| auKey[1]=iRecNo}"));
+			return AScan((__Array)auOrder[(int)iOrder - 1, BASOI_KEYLIST - 1], new CodeBlock(new Func<__Usual, __Usual>(oLookup.MatchRecordNumber), "{|auKey| auKey[1]=iRecNo}"));
 		}
 
 		[ClipperCallingConvention(new string[] { "iKeyNo" })]
@@ -163,16 +164,16 @@ namespace solreTor.bServer
 				return false;
 			}
 			AtBof = false;
-			AtEof = !Between(iKeyNo, 1, auOrder[iOrder, 6]);
+			AtEof = !Between(iKeyNo, 1, auOrder[iOrder, BASOI_KEYCOUNT - 1]);
 			if (AtEof)
 			{
-				auOrder[iOrder, 5] = auOrder[iOrder, 6] + 1;
+				auOrder[iOrder, BASOI_KEYNO - 1] = auOrder[iOrder, BASOI_KEYCOUNT - 1] + 1;
 				iRecNo = iLastRec + 1;
 			}
 			else
 			{
-				auOrder[iOrder, 5] = iKeyNo;
-				iRecNo = (int)auOrder[iOrder, 7, (int)iKeyNo - 1, 0];
+				auOrder[iOrder, BASOI_KEYNO - 1] = iKeyNo;
+				iRecNo = (int)auOrder[iOrder, BASOI_KEYLIST - 1, (int)iKeyNo - 1, BASOI_KEYLIST_RECNO - 1];
 			}
 			__UpdateRelations(RddSymbols._synchronize);
 			return !AtEof;
@@ -184,10 +185,10 @@ namespace solreTor.bServer
 		{
 			int iOrder = (int)args[0] - 1;
 			__Usual uEntry = new __Array(new __Usual[] { args[2], args[1] });
-			bool lDescend = (bool)auOrder[iOrder, 4];
-			__Array auKeys = (__Array)auOrder[iOrder, 7];
+			bool lDescend = (bool)auOrder[iOrder, BASOI_DESCEND - 1];
+			__Array auKeys = (__Array)auOrder[iOrder, BASOI_KEYLIST - 1];
 			uint dwPos;
-			if (((int)args[2] > iLastRec && !lRecordChanged) || (!Empty(auOrder[iOrder, 3]) && !(bool)XSharp.RT.Functions.Eval(auOrder[iOrder, 3], new __Usual(this))))
+			if (((int)args[2] > iLastRec && !lRecordChanged) || (!Empty(auOrder[iOrder, BASOI_CONDITIONBLOCK - 1]) && !(bool)XSharp.RT.Functions.Eval(auOrder[iOrder, BASOI_CONDITIONBLOCK - 1], new __Usual(this))))
 			{
 				return false;
 			}
@@ -202,7 +203,7 @@ namespace solreTor.bServer
 				AIns(auKeys, dwPos);
 				auKeys[(int)dwPos - 1] = uEntry;
 			}
-			auOrder[iOrder, 6] = auOrder[iOrder, 6] + 1;
+			auOrder[iOrder, BASOI_KEYCOUNT - 1] = auOrder[iOrder, BASOI_KEYCOUNT - 1] + 1;
 			return true;
 		}
 
@@ -223,22 +224,22 @@ namespace solreTor.bServer
 		{
 			int iOrder = (int)args[0] - 1;
 			__Usual iRecord = args[1];
-			__Array auKeys = (__Array)auOrder[iOrder, 7];
+			__Array auKeys = (__Array)auOrder[iOrder, BASOI_KEYLIST - 1];
 			uint dwPos = (uint)OrderKeyNoToRecord(args[0], iRecord);
 			uint dw;
 			if (dwPos != 0)
 			{
 				ADel(auKeys, dwPos);
 				ASize(auKeys, ALen(auKeys) - 1);
-				auOrder[iOrder, 6] = auOrder[iOrder, 6] - 1;
+				auOrder[iOrder, BASOI_KEYCOUNT - 1] = auOrder[iOrder, BASOI_KEYCOUNT - 1] - 1;
 			}
 			if (args.Length >= 3 && (bool)args[2])
 			{
 				for (dw = 1; dw <= ALen(auKeys); dw++)
 				{
-					if (auKeys[(int)dw - 1, 0] > iRecord)
+					if (auKeys[(int)dw - 1, BASOI_KEYLIST_RECNO - 1] > iRecord)
 					{
-						auKeys[(int)dw - 1, 0] = auKeys[(int)dw - 1, 0] - 1;
+						auKeys[(int)dw - 1, BASOI_KEYLIST_RECNO - 1] = auKeys[(int)dw - 1, BASOI_KEYLIST_RECNO - 1] - 1;
 					}
 				}
 			}
@@ -252,9 +253,9 @@ namespace solreTor.bServer
 			uint dwRelation;
 			for (dwRelation = 1; dwRelation <= iRelationCount; dwRelation++)
 			{
-				if (!Empty(auRelation[(int)dwRelation - 1, 0]))
+				if (!Empty(auRelation[(int)dwRelation - 1, BASRELI_CHILDSERVER - 1]))
 				{
-					Send(auRelation[(int)dwRelation - 1, 0], "Seek", XSharp.RT.Functions.Eval(auRelation[(int)dwRelation - 1, 2], new __Usual(this)));
+					Send(auRelation[(int)dwRelation - 1, BASRELI_CHILDSERVER - 1], "Seek", XSharp.RT.Functions.Eval(auRelation[(int)dwRelation - 1, BASRELI_EXPRESSIONBLOCK - 1], new __Usual(this)));
 				}
 			}
 			return true;
@@ -342,8 +343,8 @@ namespace solreTor.bServer
 		// The key beside the current one in the current order (NIL past its ends), for bDSSelection
 		internal __Usual __OrderKeyNext(int iDirection)
 		{
-			int iPos = iOrderNo == 0 ? 0 : (int)auOrder[(int)iOrderNo - 1, 5] + iDirection;
-			return iPos >= 1 && iPos <= (int)auOrder[(int)iOrderNo - 1, 6] ? auOrder[(int)iOrderNo - 1, 7, iPos - 1, 1] : __Usual._NIL;
+			int iPos = iOrderNo == 0 ? 0 : (int)auOrder[(int)iOrderNo - 1, BASOI_KEYNO - 1] + iDirection;
+			return iPos >= 1 && iPos <= (int)auOrder[(int)iOrderNo - 1, BASOI_KEYCOUNT - 1] ? auOrder[(int)iOrderNo - 1, BASOI_KEYLIST - 1, iPos - 1, BASOI_KEYLIST_VALUE - 1] : __Usual._NIL;
 		}
 
 		private sealed class LookupArgs

@@ -2,6 +2,7 @@ using System;
 using XSharp;
 using XSharp.Internal;
 using static XSharp.RT.Functions;
+using static solreTor_bServer.Functions;
 
 namespace solreTor.bServer
 {
@@ -181,7 +182,7 @@ namespace solreTor.bServer
                         cKeyNew = OrderInfo(OrderInfoKeyValue, __Usual._NIL, iOrderNo);
                         if (!(cKeyOld == cKeyNew))
                         {
-                            auOrder[(int)iOrderNo - 1, 5] = OrderKeyNoToRecord(iOrderNo, iRecNo);
+                            auOrder[(int)iOrderNo - 1, BASOI_KEYNO - 1] = OrderKeyNoToRecord(iOrderNo, iRecNo);
                         }
                     }
                 }
@@ -264,7 +265,7 @@ namespace solreTor.bServer
         [ClipperCallingConvention(new string[] { })]
         public virtual __Usual Refresh(params __Usual[] args)
         {
-            uint dwSelect;
+            uint dwOrder;
             bool lReturn;
 
             lReturn = true;
@@ -272,20 +273,20 @@ namespace solreTor.bServer
             {
                 auRecord = null;
                 lRecordChanged = false;
-                for (dwSelect = 1; dwSelect <= iOrderCount; dwSelect++)
+                for (dwOrder = 1; dwOrder <= iOrderCount; dwOrder++)
                 {
-                    if (!(bool)OrderKeyDel(dwSelect, iRecNo) && lErrorFlag)
+                    if (!(bool)OrderKeyDel(dwOrder, iRecNo) && lErrorFlag)
                     {
                         lReturn = false;
                     }
-                    if (!(bool)OrderKeyAdd(dwSelect, OrderInfo(OrderInfoKeyValue, __Usual._NIL, dwSelect), iRecNo) && lErrorFlag)
+                    if (!(bool)OrderKeyAdd(dwOrder, OrderInfo(OrderInfoKeyValue, __Usual._NIL, dwOrder), iRecNo) && lErrorFlag)
                     {
                         lReturn = false;
                     }
                 }
                 if (iOrderNo != 0)
                 {
-                    auOrder[(int)iOrderNo - 1, 5] = OrderKeyNoToRecord(iOrderNo, iRecNo);
+                    auOrder[(int)iOrderNo - 1, BASOI_KEYNO - 1] = OrderKeyNoToRecord(iOrderNo, iRecNo);
                 }
                 Notify(NotifyRecordChange);
             }
@@ -312,9 +313,9 @@ namespace solreTor.bServer
             {
                 for (dwRelation = 1; dwRelation <= iRelationCount; dwRelation++)
                 {
-                    if (!Empty(auRelation[(int)dwRelation - 1, 0]))
+                    if (!Empty(auRelation[(int)dwRelation - 1, BASRELI_CHILDSERVER - 1]))
                     {
-                        if (__Usual.__InexactEquals(auRelation[(int)dwRelation - 1, 0], uRelation))
+                        if (__Usual.__InexactEquals(auRelation[(int)dwRelation - 1, BASRELI_CHILDSERVER - 1], uRelation))
                         {
                             break;
                         }
@@ -323,7 +324,7 @@ namespace solreTor.bServer
             }
             if (dwRelation > 0 && dwRelation <= iRelationCount)
             {
-                cReturn = (string)auRelation[(int)dwRelation - 1, 1];
+                cReturn = (string)auRelation[(int)dwRelation - 1, BASRELI_EXPRESSION - 1];
             }
 
             return cReturn;
@@ -337,9 +338,9 @@ namespace solreTor.bServer
             iSuspendNotification--;
             for (dwChild = 1; dwChild <= iRelationCount; dwChild++)
             {
-                if (!Empty(auRelation[(int)dwChild - 1, 0]))
+                if (!Empty(auRelation[(int)dwChild - 1, BASRELI_CHILDSERVER - 1]))
                 {
-                    Send(auRelation[(int)dwChild - 1, 0], "ResetNotification");
+                    Send(auRelation[(int)dwChild - 1, BASRELI_CHILDSERVER - 1], "ResetNotification");
                 }
             }
 
@@ -398,8 +399,8 @@ namespace solreTor.bServer
                                 }
                                 else if (iOrderNo != 0)
                                 {
-                                    auOrder[(int)iOrderNo - 1, 5] = auOrder[(int)iOrderNo - 1, 6] + 1;
-                                    if (__Usual.__InexactEquals(auOrder[(int)iOrderNo - 1, 6], 0))
+                                    auOrder[(int)iOrderNo - 1, BASOI_KEYNO - 1] = auOrder[(int)iOrderNo - 1, BASOI_KEYCOUNT - 1] + 1;
+                                    if (__Usual.__InexactEquals(auOrder[(int)iOrderNo - 1, BASOI_KEYCOUNT - 1], 0))
                                     {
                                         AtBof = true;
                                     }
@@ -576,8 +577,8 @@ namespace solreTor.bServer
                 this.iOrderNo = (uint)iOrderNo;
                 if (this.iOrderNo != 0)
                 {
-                    auOrder[(int)this.iOrderNo - 1, 5] = OrderKeyNoToRecord(this.iOrderNo, iRecNo);
-                    if (__Usual.__InexactEquals(auOrder[(int)this.iOrderNo - 1, 5], 0))
+                    auOrder[(int)this.iOrderNo - 1, BASOI_KEYNO - 1] = OrderKeyNoToRecord(this.iOrderNo, iRecNo);
+                    if (__Usual.__InexactEquals(auOrder[(int)this.iOrderNo - 1, BASOI_KEYNO - 1], 0))
                     {
                         SuspendNotification();
                         GoTop();
